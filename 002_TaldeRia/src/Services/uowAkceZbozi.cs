@@ -1,0 +1,26 @@
+using TaldeRia.Core.PelneNor.v1;
+using TaldeRia.Models;
+
+namespace TaldeRia.Services
+{
+	internal class uowAkceZbozi : _uowBase
+	{
+		/// <summary>
+		/// Substring match: an AkceZboziVlast entry also enables this export.
+		/// </summary>
+		public override void Export()
+		{
+			foreach (Eshop e in App.Eshopy)
+			{
+				if (e.Typ == TypEshop.etPelneNor && e.API_verze == "1.0" && string.Join(",", e.SupportedMethod.ToArray()).ToLower().Contains("AkceZbozi".ToLower()))
+				{
+					using (csAkceZbozi s = new csAkceZbozi(e)) { s.ExportData(); }
+				}
+			}
+		}
+
+		public override void Import()
+		{
+		}
+	}
+}

@@ -1,0 +1,24 @@
+using TaldeRia.Core.PelneNor.v1;
+using TaldeRia.Models;
+
+namespace TaldeRia.Services
+{
+	internal class uowBlackList : _uowBase
+	{
+		public override void Export()
+		{
+			// Runs for version 1.0 shops whose SupportedMethod contains BlackList.
+			foreach (Eshop e in App.Eshopy)
+			{
+				if (e.Typ == TypEshop.etPelneNor && e.API_verze == "1.0" && string.Join(",", e.SupportedMethod.ToArray()).ToLower().Contains("BlackList".ToLower()))
+				{
+					using (csBlackList s = new csBlackList(e)) { s.ExportData(); }
+				}
+			}
+		}
+
+		public override void Import()
+		{
+		}
+	}
+}

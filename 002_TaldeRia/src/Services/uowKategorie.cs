@@ -1,0 +1,24 @@
+using TaldeRia.Core.PelneNor.v1;
+using TaldeRia.Models;
+
+namespace TaldeRia.Services
+{
+	internal class uowKategorie : _uowBase
+	{
+		public override void Export()
+		{
+			// Substring match: a KategorieVlast entry also enables this export.
+			foreach (Eshop e in App.Eshopy)
+			{
+				if (e.Typ == TypEshop.etPelneNor && e.API_verze == "1.0" && string.Join(",", e.SupportedMethod.ToArray()).ToLower().Contains("Kategorie".ToLower()))
+				{
+					using (csKategorie s = new csKategorie(e)) { s.ExportData(); }
+				}
+			}
+		}
+
+		public override void Import()
+		{
+		}
+	}
+}

@@ -1,0 +1,25 @@
+using TaldeRia.Core.PelneNor.v1;
+using TaldeRia.Models;
+
+namespace TaldeRia.Services
+{
+	internal class uowStatSkupMustek : _uowBase
+	{
+		public override void Export()
+		{
+			// Runs for version 1.0 shops whose SupportedMethod contains StatySkupMustek, matched
+			// by case-insensitive substring.
+			foreach (Eshop e in App.Eshopy)
+			{
+				if (e.Typ == TypEshop.etPelneNor && e.API_verze == "1.0" && string.Join(",", e.SupportedMethod.ToArray()).ToLower().Contains("StatySkupMustek".ToLower()))
+				{
+					using (csStatSkupMustek s = new csStatSkupMustek(e)) { s.ExportData(); }
+				}
+			}
+		}
+
+		public override void Import()
+		{
+		}
+	}
+}
