@@ -17,7 +17,7 @@ namespace TaldeRia.Core
         
 
         protected abstract void ExportOwn();
-        protected abstract void ImportOwn();
+        protected virtual void ImportOwn() { }
 
         public _Base(Eshop pEshop)
         {

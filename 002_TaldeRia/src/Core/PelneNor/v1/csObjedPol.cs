@@ -131,7 +131,7 @@ namespace TaldeRia.Core.PelneNor.v1
                                 // logged, and that batch is not retried during this run.
                                 if (response.StatusCode == HttpStatusCode.OK)
                                 {
-                                    var result = JsonConvert.DeserializeObject<Synchronizace._soResult>(response.Content.ReadAsStringAsync().Result);
+                                    var result = JsonConvert.DeserializeObject<RenreNor.Data.Models.Synchronizace._soResult>(response.Content.ReadAsStringAsync().Result);
                                     ExportResultProcess(result);
                                 }
                                 else

@@ -27,7 +27,7 @@ namespace TaldeRia.Core.PelneNor.v1
             _param.CaptionExp = "Zboží - export (eshop č. " + _eshop.ID.ToString() + "): ";
             _captionImpSled = "Zboží - import sledování (eshop č. " + _eshop.ID.ToString() + "): ";
 
-            _param.BinCheckTyp = TaldeRia.enBinCheckTyp.Zbozi;
+            _param.BinCheckTyp = TaldeRia.Core.enBinCheckTyp.Zbozi;
             // These columns feed BINARY_CHECKSUM in the export query. A change to any of them
             // changes BinCheck, and the product is sent again. Text columns are cast to
             // varchar(max) so the checksum can take them. Only fields listed in

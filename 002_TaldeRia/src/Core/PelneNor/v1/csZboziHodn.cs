@@ -27,7 +27,7 @@ namespace TaldeRia.Core.PelneNor.v1
 
             _param.CaptionExp = "Zboží vlastnosti - export (eshop č. " + _eshop.ID.ToString() + "): ";
 
-            _param.BinCheckTyp = TaldeRia.enBinCheckTyp.ZboziHodn;
+            _param.BinCheckTyp = TaldeRia.Core.enBinCheckTyp.ZboziHodn;
             _param.BinCheckFields = "zbh.ID_ZboziHodn, zbh.ID_Vlastnosti, zbh.Hodnota, zbh.xGUID, Hodnoty.ID_Hodnoty";
             // Property values are small, so batches are larger than for products.
             _param.Davka = 2000;
