@@ -23,6 +23,12 @@ namespace RenreNor.Utils.Classes
     public class AukroLib
     {
         /// <summary>
+        /// Base address (e.g. "http://127.0.0.1:5080") used instead of both Aukro hosts (backend.aukro.cz
+        /// and the sandbox be.djp.aukro.cloud); null keeps the real hosts.
+        /// </summary>
+        public static string AukroBaseUrl { get; set; }
+
+        /// <summary>
         /// Slouzi k jednorazovemu stazeni kategorii z Aukra
         /// </summary>
         public static Result GetAukroCategories(string fileName, string token, bool sandbox, bool getTree, bool getChildIDs)
@@ -276,12 +282,12 @@ namespace RenreNor.Utils.Classes
                         string apiURL;
                         if (sandbox)
                         {
-                            apiURL = "https://be.djp.aukro.cloud/backend-web/api/v2/categories";
+                            apiURL = (AukroBaseUrl ?? "https://be.djp.aukro.cloud") + "/backend-web/api/v2/categories";
                             client.Headers.Add("X-Aukro-Api-Key", "<AUKRO_SANDBOX_API_KEY>");
                         }
                         else
                         {
-                            apiURL = "https://backend.aukro.cz/backend-web/api/v2/categories";
+                            apiURL = (AukroBaseUrl ?? "https://backend.aukro.cz") + "/backend-web/api/v2/categories";
                             client.Headers.Add("X-Aukro-Api-Key", "<AUKRO_API_KEY>");
                         }
                         // The download goes to a side file first, so a failed or partial download
@@ -334,9 +340,9 @@ namespace RenreNor.Utils.Classes
         {
             Result res = new Result();
 
-            var aukroURL = "https://backend.aukro.cz/backend-web/api/offers";
+            var aukroURL = (AukroBaseUrl ?? "https://backend.aukro.cz") + "/backend-web/api/offers";
 
-            string zboziPath = Path.Combine(importParams.imageStorage, @"Zbozi\Aukro");
+            string zboziPath = Path.Combine(importParams.imageStorage, "Zbozi", "Aukro");
             progressCallback(false, "", $"Začátek importu: {DateTime.Now}");
             //Nactu si info o aukru
             using (SqlConnection sqlCon = new SqlConnection(importParams.connectionString))
@@ -350,7 +356,7 @@ namespace RenreNor.Utils.Classes
                     // follows is reported by the outer catch.
                     if (eparametr.AukroDemo)
                     {
-                        aukroURL = "https://be.djp.aukro.cloud/backend-web/api/offers";
+                        aukroURL = (AukroBaseUrl ?? "https://be.djp.aukro.cloud") + "/backend-web/api/offers";
                     }
 
                     // Only rows with imported = 1 are removed. Image rows go first because they
