@@ -564,13 +564,11 @@ namespace RenreNor.Utils.Classes
                                                     sqlCon.Execute("Insert into AukroObr(id_aukro,soubor,poradi) values(@id_aukro, @soubor, @poradi)", new { id_aukro = id_aukro, soubor = image.Item1, poradi = images.IndexOf(image) }, trans);
                                                 }
 
-                                                // This inserts a row for every imported offer in
-                                                // vAukro, not only the one just added. Each
-                                                // committed offer therefore adds rows for all
-                                                // earlier imports as well.
+                                                // The eMustek row of the offer just added, so the
+                                                // export sees it as already sent.
                                                 sqlCon.Execute(@"insert into eMustek (typ, doklad,bincheck,ID_eParametry)
                                                                     select cast(49 as int) as typ, ID_Aukro as doklad, BINARY_CHECKSUM(ID_Aukro, AuctionPrice, BuyNowPrice, BuyNowQuantity, StateType, Mnoz_dostupne) as BinCheck, cast(@eParamId as int) as id_eparametry
-                                                                        from vAukro where Imported = 1", new { eParamId = importParams.eParamId }, trans);
+                                                                        from vAukro where Imported = 1 and ID_Aukro = @id_aukro", new { eParamId = importParams.eParamId, id_aukro }, trans);
                                                 trans.Commit();
                                                 cntNew++;
                                             }

@@ -78,7 +78,7 @@ namespace RenreNor.Utils.Classes
                             if (OnlyOneItem)
                             {
                                 // Summary line for OnlyOneItem mode. Its Ks starts at 0 and is
-                                // raised later, per whole-moved item.
+                                // raised later by each item taken.
                                 SmlouvyPol pol = new SmlouvyPol
                                 {
                                     ID_Smlouvy = vykupID,
@@ -146,15 +146,6 @@ namespace RenreNor.Utils.Classes
                                     commandText = $"Update Zbozi set komise = 0 where id_zbozi = {pol.id_zbozi}";
                                     //Zboží přestane být komisní
                                     con.Execute(commandText, null, transaction);
-
-                                    if(OnlyOneItem)
-                                    {
-                                        // The summary line starts at Ks = 0 and adds only the
-                                        // quantity of whole-moved items. Split items are not added
-                                        // here.
-                                        commandText = $"Update SmlouvyPol set Ks = Ks + @Ks where id_smlouvypol = {vykupSmlPol}";
-                                        con.Execute(commandText, new { Ks = ks }, transaction);
-                                    }
                                 }
                                 else
                                 {
@@ -207,6 +198,14 @@ namespace RenreNor.Utils.Classes
                                     //k novému zboží připojím nový pol
                                     commandText = $"Insert into ZboziPol(id_zbozi,id_smlouvypol,id_smlouvy,ks,storno,datum) values(@id_zbozi,@id_smlouvypol,@id_smlouvy,@ks,@storno,@datum)";
                                     con.Execute(commandText, vykupZboziPol, transaction);
+                                }
+
+                                if(OnlyOneItem)
+                                {
+                                    // The summary line starts at Ks = 0 and adds the quantity of
+                                    // every item taken, whole-moved or split.
+                                    commandText = $"Update SmlouvyPol set Ks = Ks + @Ks where id_smlouvypol = {vykupSmlPol}";
+                                    con.Execute(commandText, new { Ks = ks }, transaction);
                                 }
                             }
 
