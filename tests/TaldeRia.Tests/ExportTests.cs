@@ -1,0 +1,273 @@
+using System;
+using System.IO;
+using System.Linq;
+using Dapper;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace TaldeRia.Tests
+{
+    /// <summary>Full-sync exports to the PelneNor shop (shop 1) and what eMustek keeps of them.</summary>
+    [Collection("hosts")]
+    public class ExportTests
+    {
+        readonly Hosts hosts;
+        public ExportTests(Hosts hosts) { this.hosts = hosts; }
+
+        string AllLog() => Directory.Exists(Path.Combine(hosts.WorkDir, "_SynchroLog")) ? hosts.Log() : "";
+
+        /// <summary>Runs TaldeRia, expects exit code 0 and returns the log lines of this run.</summary>
+        string Run(params string[] args)
+        {
+            int from = AllLog().Length;
+            Assert.Equal(0, hosts.Run(args));
+            return AllLog().Substring(from);
+        }
+
+        JArray Shop(string name) => (JArray)hosts.Get("synchronizace/" + name);
+        JObject Record(string name, int id) => Shop(name).OfType<JObject>().Single(r => (int)r["ID"] == id);
+        int Katalog() => (int?)hosts.Get("service/state").SelectToken("Service.Katalog.Pocet") ?? 0;
+        T Scalar<T>(string sql) { using var con = hosts.Db(); return con.ExecuteScalar<T>(sql); }
+        int[] Ids(string sql) { using var con = hosts.Db(); return con.Query<int>(sql).ToArray(); }
+        void Sql(string sql) { using var con = hosts.Db(); con.Execute(sql); }
+        void Put(string name, byte[] data)
+        {
+            string path = Path.Combine(hosts.WorkDir, name);
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            File.WriteAllBytes(path, data);
+        }
+
+        [Fact]
+        public void Goods_SentWithLabelsStockPricesValuesAndImages_ThenOnlyChangesAndDeletions()
+        {
+            hosts.Reset(@"INSERT INTO dbo.Vlastnosti (Nazev, Typ, Export_web) VALUES (N'Barva', 1, 1);
+                INSERT INTO dbo.Hodnoty (ID_Vlastnosti, Nazev) VALUES (1, N'modrá');
+                INSERT INTO dbo.Stitky (Nazev_CZ, Typ, Umisteni, ID_Vlastnosti) VALUES (N'Barevné', 1, 1, 1);
+                INSERT INTO dbo.Zbozi (Cislo, Nazev_CZ, Export_web_ID, xGUID) VALUES
+                    ('Z1', N'Hrnek', '2,1', 'A1B2C3D4-0000-0000-0000-000000000001'),
+                    ('Z2', N'Talíř', '11', 'A1B2C3D4-0000-0000-0000-000000000002'),
+                    ('Z3', N'Miska', '1', 'A1B2C3D4-0000-0000-0000-000000000003');
+                INSERT INTO dbo.ZboziHodn (ID_Vlastnosti, Hodnota, xGUID) VALUES (1, N'Modrá', 'A1B2C3D4-0000-0000-0000-000000000001');
+                INSERT INTO dbo.SkladPohyby (ID_Zbozi, Datum, Mnoz) VALUES (1, '2024-01-01', 5), (3, '2024-01-01', 1);
+                INSERT INTO dbo.ObjedHla (ID_StavObj, Datum) VALUES (1, '2024-01-02');
+                INSERT INTO dbo.ObjedPol (ID_ObjedHla, ID_Zbozi, Ks) VALUES (1, 1, 2);
+                INSERT INTO dbo.Cenik (ID_Zbozi, CenaProdCelkem) VALUES (1, 121), (2, 99);
+                INSERT INTO dbo.ZboziObr (ID_Zbozi, Soubor, Export_web) VALUES (1, 'hrnek.jpg', 1);");
+            byte[] img = { 1, 2, 3, 4 };
+            Put("obrazky/hrnek.jpg", img);
+
+            Run();
+            var zbozi = Shop("zbozi");
+            Assert.Equal(new[] { 1, 3 }, zbozi.Select(z => (int)z["ID"]));
+            Assert.Equal(("1", "Modrá", 3m), ((string)zbozi[0]["Stitky"], (string)zbozi[0]["StitkyPar"], (decimal)zbozi[0]["Mnoz"]));
+            Assert.Equal(3m, Scalar<decimal>("SELECT Mnoz FROM eMustek WHERE Typ = 1 AND Doklad = 1 AND ID_eParametry = 1"));
+            Assert.Equal(1, (int)Shop("cenik").Single()["ZboziID"]);
+            Assert.Equal(1, (int)Record("zbozihodn", 1)["HodnotyID"]);
+            Assert.Equal(Convert.ToBase64String(img), (string)Record("zboziobr", 1)["Img"]);
+            Assert.Equal(1, Katalog());
+
+            Assert.DoesNotContain("ke zpracování", Run());
+            Assert.Equal(1, Katalog());
+
+            Sql("UPDATE Zbozi SET Nazev_CZ = N'Hrnek velký' WHERE ID_Zbozi = 1; INSERT INTO SkladPohyby (ID_Zbozi, Datum, Mnoz) VALUES (3, '2024-02-01', 2); UPDATE Cenik SET CenaProdCelkem = 150 WHERE ID_Cenik = 1");
+            Assert.Contains("Zboží - export (eshop č. 1): ke zpracování 2 záznam(ů)", Run());
+            Assert.Equal("Hrnek velký", (string)Record("zbozi", 1)["Nazev_CZ"]);
+            Assert.Equal(3m, (decimal)Record("zbozi", 3)["Mnoz"]);
+            Assert.Equal(150m, (decimal)Record("cenik", 1)["CenaProdCelkem"]);
+            Assert.Equal(2, Katalog());
+
+            Sql("DELETE FROM Zbozi WHERE ID_Zbozi = 1");
+            Run();
+            Assert.Equal(new[] { 3 }, Shop("zbozi").Select(z => (int)z["ID"]));
+            Assert.Empty(Shop("cenik"));
+            Assert.Empty(Shop("zbozihodn"));
+            Assert.Empty(Shop("zboziobr"));
+            Assert.Equal(1, Scalar<int>("SELECT COUNT(*) FROM eMustek WHERE Typ IN (1, 2, 3, 4) AND ID_eParametry = 1"));
+        }
+
+        [Fact]
+        public void Goods_PriceCheckAndArchiveLeaveOutUnpricedAndLongUnmovedGoods()
+        {
+            hosts.Reset(@"UPDATE ParAplikace SET UseKontrolaProdCena = 1; UPDATE eParametry SET ArchivLastMonth = 6 WHERE ID_eParametry = 1;
+                INSERT INTO dbo.Zbozi (Cislo, Export_web_ID, ProdCenaOK) VALUES ('Z1', '1', 1), ('Z2', '1', 0), ('Z3', '1', 1), ('Z4', '1', 1);
+                INSERT INTO dbo.SkladPohyby (ID_Zbozi, Datum, Mnoz) VALUES (1, '2020-01-01', 1), (2, '2020-01-01', 1),
+                    (3, '2020-01-01', 1), (3, '2020-02-01', -1), (4, '2020-01-01', 1), (4, DATEADD(DAY, -10, GETDATE()), -1);");
+            Run();
+            Assert.Equal(new[] { 1, 4 }, Shop("zbozi").Select(z => (int)z["ID"]));
+        }
+
+        [Fact]
+        public void GoodsImages_WithCheckCrc_FileChangeResendsTheImage()
+        {
+            hosts.Reset(@"UPDATE eParametry SET CheckCRC = 1 WHERE ID_eParametry = 1;
+                INSERT INTO dbo.Zbozi (Cislo, Nazev_CZ, Export_web_ID) VALUES ('Z1', N'Hrnek', '1');
+                INSERT INTO dbo.ZboziObr (ID_Zbozi, Soubor, Export_web) VALUES (1, 'hrnek.jpg', 1);");
+            Put("obrazky/hrnek.jpg", new byte[] { 1, 2, 3 });
+            Run();
+            long crc = Scalar<long>("SELECT CRC FROM eMustek WHERE Typ = 4 AND Doklad = 1 AND ID_eParametry = 1");
+            Assert.NotEqual(0, crc);
+
+            Assert.DoesNotContain("Zboží obrázky - export (eshop č. 1):  zpracováno", Run());
+
+            byte[] img = { 9, 8, 7, 6 };
+            Put("obrazky/hrnek.jpg", img);
+            Assert.Contains("Zboží obrázky - export (eshop č. 1):  zpracováno 1", Run());
+            Assert.Equal(Convert.ToBase64String(img), (string)Record("zboziobr", 1)["Img"]);
+            Assert.NotEqual(crc, Scalar<long>("SELECT CRC FROM eMustek WHERE Typ = 4 AND Doklad = 1 AND ID_eParametry = 1"));
+        }
+
+        [Fact]
+        public void Templates_OnlyThoseTheShopSettingsNameAreSent()
+        {
+            hosts.Reset(@"INSERT INTO dbo.Sablony (Nazev_sabl, Subjekt) VALUES
+                    (N'Objednávka', N'Vaše objednávka'), (N'Heslo', N'Nové heslo'), (N'Vlastní A', 'A'), (N'Vlastní B', 'B'), (N'Nepoužitá', 'X');
+                UPDATE eParametry SET ID_SablObjed = 1, ID_SablHeslo = 2, CustomSablonyID = '3, 4' WHERE ID_eParametry = 1;");
+            Run();
+            Assert.Equal(new[] { 1, 2, 3, 4 }, Shop("sablony").Select(s => (int)s["ID"]));
+            Assert.Equal("Vaše objednávka", (string)Record("sablony", 1)["Subjekt"]);
+            Assert.Equal(4, Scalar<int>("SELECT COUNT(*) FROM eMustek WHERE Typ = 25 AND ID_eParametry = 1"));
+        }
+
+        [Fact]
+        public void Customers_WithEmailAndSettingsFilterSentWithGroups_ThenTheirAccountBalances()
+        {
+            hosts.Reset(@"INSERT INTO dbo.Klient (Cislo, Fak_nazev, Fak_email) VALUES ('K1', N'Jan', 'jan@example.cz'), ('K2', N'Bez e-mailu', ' '), ('K3', N'Eva', 'eva@example.cz');
+                INSERT INTO dbo.KlientSkupMustek (Id_Klient, ID_KlientSkup, Aktivni) VALUES (1, 3, 1), (1, 5, 1), (1, 7, 0), (3, 3, 1);
+                INSERT INTO dbo.ProdejHla (Id_Klient, Typ, Celkem, Uhrazeno, Storno) VALUES (1, 2, -100, 0, 0);
+                INSERT INTO dbo.Smlouvy (ID_Klient, DruhSml, StavsmlKod, Storno) VALUES (1, 1, 2, 0), (1, 2, 2, 0);
+                INSERT INTO dbo.ZboziPol (ID_Smlouvy, Ks, VyplatitKs, Cena) VALUES (1, 2, 2, 30), (2, 1, 1, 40);");
+            string settings = Path.Combine(hosts.WorkDir, "TaldeRia.xml");
+            File.WriteAllText(settings, File.ReadAllText(settings).Replace("<klient_where></klient_where>", "<klient_where> AND Cislo &lt;&gt; 'K3'</klient_where>"));
+            Run();
+            var klient = Shop("klienti").Single();
+            Assert.Equal((1, "3;5"), ((int)klient["ID_Klient"], (string)klient["Skupiny"]));
+            var konto = Shop("klientimustek").Single();
+            Assert.Equal((1, 100m, 40m, 60m), ((int)konto["ID_Doklad"], (decimal)konto["klKonto_dobropisy"], (decimal)konto["klKonto_komise"], (decimal)konto["klKonto_vykup"]));
+            using (var con = hosts.Db())
+                Assert.Equal((100m, 40m, 60m), con.QuerySingle<(decimal, decimal, decimal)>("SELECT Konto_dobropis, Konto_komise, Konto_vykup FROM eMustek WHERE Typ = 5 AND ID_eParametry = 1"));
+
+            Assert.DoesNotContain("ke zpracování", Run());
+            Sql("INSERT INTO ProdejHla (Id_Klient, Typ, Celkem, Uhrazeno, Storno) VALUES (1, 2, -50, 0, 0)");
+            string log = Run();
+            Assert.DoesNotContain("Klienti - export", log);
+            Assert.Equal(150m, (decimal)Shop("klientimustek").Single()["klKonto_dobropisy"]);
+        }
+
+        [Fact]
+        public void Categories_UnderTheMenuStartAreSentWithTheirImage()
+        {
+            hosts.Reset(@"INSERT INTO dbo.Nomenklatura (ID_NomenVazba, Popis, Img, Aktivni) VALUES
+                    (NULL, N'Kuchyň', NULL, 1), (1, N'Hrnky', 'kat/hrnky.png', 1), (2, N'Porcelán', NULL, NULL), (NULL, N'Zahrada', NULL, 1), (1, N'Stará', NULL, 0);
+                UPDATE eParametry SET KategMenuStartID = 1 WHERE ID_eParametry = 1;");
+            byte[] img = { 5, 6, 7 };
+            Put("kat/hrnky.png", img);
+            Run();
+            Assert.Equal(new[] { 2, 3 }, Shop("kategorie").Select(k => (int)k["ID"]));
+            var hrnky = Record("kategorie", 2);
+            Assert.Equal(("kat_2.png", Convert.ToBase64String(img), 1), ((string)hrnky["Img"], (string)hrnky["Img_img"], (int)hrnky["KategVazbaID"]));
+            Assert.Equal(2, Scalar<int>("SELECT COUNT(*) FROM eMustek WHERE Typ = 26 AND ID_eParametry = 1"));
+        }
+
+        [Fact]
+        public void Banners_OfTheShopSentWithImages_AndAgainWhenAnImageFileChanges()
+        {
+            hosts.Reset(@"INSERT INTO dbo.eBaneryHla (ID_eParametry, Typ, Sirka, Vyska) VALUES (1, 1, 800, 200), (2, 1, 400, 100);
+                INSERT INTO dbo.eBaneryPol (ID_eBaneryHla, Nazev, Img_CZ, Aktivni, Poradi) VALUES (1, N'Léto', 'ban/leto.png', 1, 1), (2, N'Cizí', NULL, 1, 1);");
+            Put("ban/leto.png", new byte[] { 1, 1, 1 });
+            Run();
+            Assert.Equal(1, (int)Shop("baneryhla").Single()["ID"]);
+            Assert.Equal(1, (int)Shop("banerypol").Single()["ID"]);
+            long crc = Scalar<long>("SELECT CRC FROM eMustek WHERE Typ = 45 AND Doklad = 1 AND ID_eParametry = 1");
+            Assert.NotEqual(0, crc);
+            Assert.DoesNotContain("Banery", Run());
+
+            byte[] img = { 2, 2, 2, 2 };
+            Put("ban/leto.png", img);
+            Assert.Contains("Banery (položky) - export (eshop č. 1): ke zpracování 1", Run());
+            Assert.Equal(Convert.ToBase64String(img), (string)Record("banerypol", 1)["Image_CZ"]);
+            Assert.NotEqual(crc, Scalar<long>("SELECT CRC FROM eMustek WHERE Typ = 45 AND Doklad = 1 AND ID_eParametry = 1"));
+        }
+
+        [Fact]
+        public void ShopParameters_SentWithLogoAndFavicon()
+        {
+            hosts.Reset("UPDATE eParametry SET Logo = 'logo.png', Favicon = 'favicon.ico', Firma = N'Obchod s.r.o.' WHERE ID_eParametry = 1");
+            byte[] logo = { 1, 2 }, favicon = { 3, 4 };
+            Put("logo.png", logo);
+            Put("favicon.ico", favicon);
+            Run();
+            var par = Shop("parametry").Single();
+            Assert.Equal((1, "Obchod s.r.o.", Convert.ToBase64String(logo), Convert.ToBase64String(favicon)),
+                ((int)par["ID"], (string)par["Spolecnost"], (string)par["Logo_img"], (string)par["Favicon_img"]));
+            Assert.Equal(1, Scalar<int>("SELECT COUNT(*) FROM eMustek WHERE Typ = 10 AND ID_eParametry = 1"));
+        }
+
+        [Fact]
+        public void ConsignmentContracts_FollowKontoSynchroGroupAndDate_AndAreWithdrawnWhenSwitchedOff()
+        {
+            hosts.Reset(@"UPDATE eParametry SET KontoSynchro = 1, KontoKlientSkupID = 9, KontoSmlouvyOD = '2023-01-01' WHERE ID_eParametry = 1;
+                INSERT INTO dbo.Klient (Cislo, Fak_email) VALUES ('K1', 'jan@example.cz'), ('K2', 'eva@example.cz');
+                INSERT INTO dbo.KlientSkupMustek (Id_Klient, ID_KlientSkup, Aktivni) VALUES (1, 9, 1);
+                INSERT INTO dbo.Zbozi (Cislo, Nazev_CZ) VALUES ('Z1', N'Kolo');
+                INSERT INTO dbo.Smlouvy (CisloSml, ID_Klient, DruhSml, StavsmlKod, Dat_Smlouvy, Storno) VALUES
+                    ('S1', 1, 2, 2, '2024-03-01', 0), ('S2', 2, 2, 2, '2024-03-01', 0), ('S3', 1, 2, 1, '2024-03-01', 0), ('S4', 1, 2, 2, '2022-03-01', 0);
+                INSERT INTO dbo.ZboziPol (ID_Zbozi, ID_Smlouvy, Ks, VyplatitKs, Cena, Dat_splat, Storno) VALUES (1, 1, 2, 1, 40, '2024-04-01', 0), (1, 2, 1, 1, 10, '2024-04-01', 0);");
+            Run();
+            var smlouva = Shop("smlouvy").Single();
+            Assert.Equal((1, "S1", 40m), ((int)smlouva["ID"], (string)smlouva["Cislo"], (decimal)smlouva["Vyplatit"]));
+            var pol = Shop("smlouvypol").Single();
+            Assert.Equal((1, 1, 1m, 40m), ((int)pol["ID"], (int)pol["SmlouvyID"], (decimal)pol["Mnoz_vyplatitAkt"], (decimal)pol["NarokAkt"]));
+
+            Sql("UPDATE eParametry SET KontoSynchro = 0 WHERE ID_eParametry = 1");
+            Run();
+            Assert.Empty(Shop("smlouvy"));
+            Assert.Empty(Shop("smlouvypol"));
+            Assert.Equal(0, Scalar<int>("SELECT COUNT(*) FROM eMustek WHERE Typ IN (29, 47)"));
+        }
+
+        [Fact]
+        public void BaseDataMode_ExportsCodeListsAndAukroOffersButNoCustomersOrdersOrGoods()
+        {
+            hosts.Reset(@"INSERT INTO dbo.Klient (Cislo, Fak_email) VALUES ('K1', 'jan@example.cz');
+                INSERT INTO dbo.ObjedHla (ID_Klient, ID_StavObj, Cislo, Datum, Sml_na_dalku, Storno) VALUES (1, 1, 'OB1', '2024-05-01', 0, 0);
+                INSERT INTO dbo.Zbozi (Cislo, Nazev_CZ, Export_web_ID) VALUES ('Z1', N'Kolo', '1');
+                INSERT INTO dbo.Aukro (Name, StateType, CategoryId, ShippingTemplateId, Duration, BuyNowQuantity, BuyNowPrice, BestOffer, HighlightOffer, TopOffer, OnlyVerified, BoldTitle, AutoExtend, Storno)
+                    VALUES (N'Kolo', 2, 100, 5, 7, 1, 500, 0, 0, 0, 0, 0, 0, 0);");
+            Run("-base");
+            Assert.Equal(2, Shop("staty").Count);
+            Assert.Equal("Kolo", (string)hosts.Get("api/v1/aukro/offers").Single()["name"]);
+            Assert.Empty(Shop("klienti"));
+            Assert.Empty(Shop("objedhla"));
+            Assert.Empty(Shop("zbozi"));
+
+            Run();
+            Assert.Single(Shop("klienti"));
+            Assert.Single(Shop("objedhla"));
+            Assert.Single(Shop("zbozi"));
+        }
+
+        [Fact]
+        public void RejectedRecordsLeaveMustekAndAreSentAgain_UnsupportedMethodsAreSkipped()
+        {
+            hosts.Reset(@"UPDATE eParametry SET API_token = 'wrong-token', SupportedMethod = REPLACE(SupportedMethod, 'jednotky,', '') WHERE ID_eParametry = 1;
+                SET IDENTITY_INSERT dbo.Meny ON;
+                INSERT INTO dbo.Meny (ID_Meny, Kod, Nazev) VALUES (0, 'XXX', N'Bez ID'), (1, 'CZK', N'Koruna');
+                SET IDENTITY_INSERT dbo.Meny OFF;
+                INSERT INTO dbo.Jednotky (Kod, Popis) VALUES ('ks', N'kus');");
+            Assert.Contains("Eshop (č. 1) - status: 401", Run());
+            Assert.Empty(Shop("staty"));
+            Assert.Equal(0, Scalar<int>("SELECT COUNT(*) FROM eMustek WHERE ID_eParametry = 1"));
+
+            Sql("UPDATE eParametry SET API_token = 'pelnenor-token' WHERE ID_eParametry = 1");
+            Assert.Contains("Měny - export (eshop č. 1):  chyba webservice, záznam ID(0)", Run());
+            Assert.Equal(2, Shop("staty").Count);
+            Assert.Equal(1, (int)Shop("meny").Single()["ID"]);
+            Assert.Equal(new[] { 1 }, Ids("SELECT Doklad FROM eMustek WHERE Typ = 16 AND ID_eParametry = 1"));
+
+            string log = Run();
+            Assert.Contains("Měny - export (eshop č. 1): ke zpracování 1 záznam(ů)", log);
+            Assert.DoesNotContain("Jednotky", AllLog());
+            Assert.Empty(Shop("jednotky"));
+        }
+    }
+}
