@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading.Tasks;
 using ElreTec.Email;
 using Xunit;
 
@@ -23,10 +24,10 @@ namespace TaldeRia.Tests
         }
 
         [Fact]
-        public void SendEmail_HandsAValidMessageToTheProvider()
+        public async Task SendEmail_HandsAValidMessageToTheProvider()
         {
             var provider = new RecordingProvider();
-            new EmailManager(provider).SendEmailAsync(Message("shop@example.cz", "buyer@example.cz"), "backup").Wait();
+            await new EmailManager(provider).SendEmailAsync(Message("shop@example.cz", "buyer@example.cz"), "backup");
             Assert.Single(provider.Sent);
         }
 
