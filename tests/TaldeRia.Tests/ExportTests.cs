@@ -14,14 +14,12 @@ namespace TaldeRia.Tests
         readonly Hosts hosts;
         public ExportTests(Hosts hosts) { this.hosts = hosts; }
 
-        string AllLog() => Directory.Exists(Path.Combine(hosts.WorkDir, "_SynchroLog")) ? hosts.Log() : "";
-
         /// <summary>Runs TaldeRia, expects exit code 0 and returns the log lines of this run.</summary>
         string Run(params string[] args)
         {
-            int from = AllLog().Length;
-            Assert.Equal(0, hosts.Run(args));
-            return AllLog().Substring(from);
+            var run = hosts.RunLogged(args);
+            Assert.Equal(0, run.Code);
+            return run.Log;
         }
 
         JArray Shop(string name) => (JArray)hosts.Get("synchronizace/" + name);
@@ -266,7 +264,7 @@ namespace TaldeRia.Tests
 
             string log = Run();
             Assert.Contains("Měny - export (eshop č. 1): ke zpracování 1 záznam(ů)", log);
-            Assert.DoesNotContain("Jednotky", AllLog());
+            Assert.DoesNotContain("Jednotky", hosts.Log());
             Assert.Empty(Shop("jednotky"));
         }
     }

@@ -85,8 +85,20 @@ namespace TaldeRia.Tests
             return JToken.Parse(client.GetStringAsync(WebUrl + "/" + path).Result);
         }
 
-        /// <summary>The lines TaldeRia logged in this working folder.</summary>
-        public string Log() => string.Join("\n", Directory.GetFiles(Path.Combine(WorkDir, "_SynchroLog"), "synchro-*.log").Select(File.ReadAllText));
+        /// <summary>The lines TaldeRia logged in this working folder ("" before its first run).</summary>
+        public string Log()
+        {
+            string dir = Path.Combine(WorkDir, "_SynchroLog");
+            return Directory.Exists(dir) ? string.Join("\n", Directory.GetFiles(dir, "synchro-*.log").Select(File.ReadAllText)) : "";
+        }
+
+        /// <summary>Runs TaldeRia and returns its exit code and the lines it logged in this run.</summary>
+        public (int Code, string Log) RunLogged(params string[] args)
+        {
+            int before = Log().Length;
+            int code = Run(args);
+            return (code, Log().Substring(before));
+        }
 
         void Stop()
         {
