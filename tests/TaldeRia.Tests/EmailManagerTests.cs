@@ -32,10 +32,11 @@ namespace TaldeRia.Tests
         }
 
         [Fact]
-        public void SendEmail_RejectsBadAddressesAndMissingAttachments()
+        public void SendEmail_RejectsMissingOrBadAddressesAndMissingAttachments()
         {
             var provider = new RecordingProvider();
             var manager = new EmailManager(provider);
+            Assert.Throws<ArgumentNullException>(() => manager.SendEmail(Message(null, "buyer@example.cz")));
             Assert.Throws<FormatException>(() => manager.SendEmail(Message("not an address", "buyer@example.cz")));
             Assert.Throws<FormatException>(() => manager.SendEmail(Message("shop@example.cz", "buyer@")));
             var msg = Message("shop@example.cz", "buyer@example.cz");
