@@ -264,8 +264,111 @@ namespace TaldeRia.Tests
 
             string log = Run();
             Assert.Contains("Měny - export (eshop č. 1): ke zpracování 1 záznam(ů)", log);
-            Assert.DoesNotContain("Jednotky", hosts.Log());
+            Assert.DoesNotContain("Jednotky", log);
             Assert.Empty(Shop("jednotky"));
+        }
+
+        [Fact]
+        public void CodeLists_EachSentOnce_ThenOnlyChangedRowsAndDeletions()
+        {
+            hosts.Reset(@"INSERT INTO dbo.eParametryVazby (ID_eParametry, Domena, Def_lang, ID_Meny, Poradi) VALUES (1, 'shop.cz', 'cs', 1, 1);
+                INSERT INTO dbo.Meny (Kod, Nazev, Symbol, Vychozi_kurz) VALUES ('CZK', N'Koruna', N'Kč', 1), ('EUR', 'Euro', N'€', 25);
+                INSERT INTO dbo.Kurzy (ID_Meny, Datum, Kurz) VALUES (2, '2024-01-01', 25.1);
+                INSERT INTO dbo.Jednotky (Kod, Popis) VALUES ('ks', N'kus');
+                INSERT INTO dbo.VlastnostiSkup (Nazev_CZ, Poradi) VALUES (N'Vzhled', 1);
+                INSERT INTO dbo.Vlastnosti (Nazev, Typ, Export_web, ID_VlastnostiSkup) VALUES (N'Barva', 1, 1, 1);
+                INSERT INTO dbo.Hodnoty (ID_Vlastnosti, Nazev) VALUES (1, N'modrá');
+                INSERT INTO dbo.Dopravci (Kod, Nazev, Aktivni) VALUES (1, N'Pošta', 1);
+                INSERT INTO dbo.DopravciSluzby (ID_Dopravci, Nazev_sluzby, Aktivni) VALUES (1, N'Balík', 1);
+                INSERT INTO dbo.ZpPlatby (Popis, Hotovostni) VALUES (N'Hotově', 1);
+                INSERT INTO dbo.ZpDorucNew (ID_StatSkup, ID_Dopravci, ID_DopravciSluzby, Nazev, Aktivni, Rezervace) VALUES (1, 1, 1, N'Balík do ruky', 1, 0);
+                INSERT INTO dbo.ZpDorucNewPlatby (ID_ZpDorucNew, Id_ZpPlatby, Nazev, Aktivni) VALUES (1, 1, N'Dobírka', 1);
+                INSERT INTO dbo.eParametryZpDorucMustek (ID_eParametry, ID_ZpDoruc) VALUES (1, 1);
+                INSERT INTO dbo.eParametryZpDorucPlatbyMustek (ID_eParametry, ID_ZpDorucPlatby, BranaKodSluzby) VALUES (1, 1, 5);
+                INSERT INTO dbo.Nomenklatura (Kod, Popis, Aktivni) VALUES (1, N'Nádobí', 1);
+                INSERT INTO dbo.NomenVlast (ID_Nomenklatura, ID_Vlastnosti, Zdedeno) VALUES (1, 1, 0);
+                INSERT INTO dbo.eClankyHla (ID_eParametry, Kod, Nazev) VALUES (1, 1, N'O nás');
+                INSERT INTO dbo.eClankyPol (ID_eClankyHla, Platnost_OD, Text_CZ, Aktivni) VALUES (1, '2024-01-01', N'Text', 1);
+                INSERT INTO dbo.eRoutyHla (ID_eParametry, Nazev, RoutaTyp, Aktivni) VALUES (1, N'Akce', 1, 1);
+                INSERT INTO dbo.eBlackList (ID_eParametry, ID_eParametryVazby, RoutaTyp, RoutaID) VALUES (1, 1, 1, 1);
+                INSERT INTO dbo.TypCenik (Nazev, Aktivni) VALUES (N'Základní', 1);");
+            Run();
+            Assert.Equal(new[] { "blacklist", "clankyhla", "clankypol", "dopravci", "dopravcisluzby", "hodnoty", "jednotky", "kategorie", "kategorievlast",
+                    "kurzy", "meny", "parametry", "parametryvazby", "routy", "staty", "statyskup", "statyskupmustek", "stavobjed", "typcenik",
+                    "vlastnosti", "vlastnostiskup", "zpdoruc", "zpdorucplatby", "zpplatby" },
+                ((JObject)hosts.Get("service/state")["Exports"]).Properties().Where(p => (int)p.Value > 0).Select(p => p.Name).OrderBy(n => n, StringComparer.Ordinal));
+
+            Assert.DoesNotContain("ke zpracování", Run());
+
+            Sql("UPDATE Meny SET Nazev = N'Euro (EUR)' WHERE ID_Meny = 2; UPDATE TypCenik SET Nazev = N'Akční'; DELETE FROM Jednotky; DELETE FROM eBlackList;");
+            string log = Run();
+            Assert.Contains("Měny - export (eshop č. 1): ke zpracování 1 záznam(ů)", log);
+            Assert.Equal("Euro (EUR)", (string)Record("meny", 2)["Nazev"]);
+            Assert.Equal("Akční", (string)Record("typcenik", 1)["Nazev"]);
+            Assert.Empty(Shop("jednotky"));
+            Assert.Empty(Shop("blacklist"));
+            Assert.Equal(0, Scalar<int>("SELECT COUNT(*) FROM eMustek WHERE Typ IN (19, 43)"));
+        }
+
+        [Fact]
+        public void Batches_HoldDavkaRecords_OnlyVersion1PelneNorShopsAreServed()
+        {
+            hosts.Reset(@"UPDATE eParametry SET API_verze = '1.0', SupportedMethod = 'jednotky' WHERE ID_eParametry = 2;
+                INSERT INTO dbo.Jednotky (Kod) VALUES " + string.Join(", ", Enumerable.Range(1, 501).Select(i => $"('j{i}')")));
+            string log = Run();
+            Assert.Contains("Jednotky - export (eshop č. 1):  zpracováno 500 záznamů", log);
+            Assert.Contains("Jednotky - export (eshop č. 1):  zpracováno 501 záznamů", log);
+            Assert.Equal(501, Shop("jednotky").Count);
+            Assert.DoesNotContain("eshop č. 2", log);
+
+            Sql("UPDATE eParametry SET API_verze = '2.0' WHERE ID_eParametry = 1; INSERT INTO Jednotky (Kod) VALUES ('nová')");
+            Assert.DoesNotContain("Jednotky", Run());
+            Assert.Equal(501, Shop("jednotky").Count);
+        }
+
+        [Fact]
+        public void Orders_SentWithItemsAndActions_ThenChangesAndCancelledItems()
+        {
+            hosts.Reset(@"INSERT INTO dbo.Klient (Cislo, Fak_nazev, Fak_email) VALUES ('K1', N'Jan', 'jan@example.cz'), ('K2', N'Bez e-mailu', NULL);
+                INSERT INTO dbo.Zbozi (Cislo, Nazev_CZ) VALUES ('Z1', N'Hrnek');
+                INSERT INTO dbo.Akce (Typ, Nazev_CZ, Aktivni, PouzitiTyp) VALUES (1, N'Sleva', 1, 1);
+                INSERT INTO dbo.ObjedHla (ID_Klient, ID_StavObj, Cislo, Datum, Sml_na_dalku, Storno) VALUES (1, 1, 'OB1', '2024-05-01', 0, 0), (2, 1, 'OB2', '2024-05-01', 0, 0), (1, 1, 'OB3', '2016-05-01', 0, 0);
+                INSERT INTO dbo.ObjedPol (ID_ObjedHla, ID_Zbozi, Ks, CenaJedn, Nazev) VALUES (1, 1, 2, 100, N'hrnek z pokladny'), (1, NULL, 1, 99, N'Doprava'), (2, 1, 1, 100, NULL);
+                INSERT INTO dbo.ObjedHlaAkce (ID_ObjedHla, ID_Akce, Voucher, Aktivni) VALUES (1, 1, 'SLEVA10', 1);");
+            Run();
+            Assert.Equal("OB1", (string)Shop("objedhla").Single()["Cislo"]);
+            Assert.Equal(new[] { "Hrnek", "Doprava" }, Shop("objedpol").Select(p => (string)p["Nazev"]));
+            Assert.Equal("SLEVA10", (string)Shop("objedakce").Single()["Voucher"]);
+
+            Assert.DoesNotContain("ke zpracování", Run());
+
+            Sql("UPDATE ObjedHla SET ID_StavObj = 3 WHERE ID_ObjedHla = 1; UPDATE ObjedPol SET Storno = 1 WHERE ID_ObjedPol = 2");
+            Assert.Contains("Objednávky (hlavičky) - export (eshop č. 1): ke zpracování 1 záznam(ů)", Run());
+            Assert.Equal(3, (int)Shop("objedhla").Single()["StavObjID"]);
+            Assert.Equal(new[] { 1 }, Shop("objedpol").Select(p => (int)p["ID_ObjedPol"]));
+        }
+
+        [Fact]
+        public void Promotions_SentWithCustomersGoodsAndProperties_WithdrawnWhenInactive_AndLabels()
+        {
+            hosts.Reset(@"INSERT INTO dbo.Klient (Cislo, Fak_email) VALUES ('K1', 'jan@example.cz');
+                INSERT INTO dbo.Zbozi (Cislo, Nazev_CZ) VALUES ('Z1', N'Hrnek');
+                INSERT INTO dbo.Vlastnosti (Nazev, Typ, Export_web) VALUES (N'Barva', 1, 1);
+                INSERT INTO dbo.Akce (Typ, Nazev_CZ, Aktivni, PouzitiTyp, Voucher) VALUES (1, N'Sleva', 1, 2, 'SLEVA10'), (1, N'Pokladna', 1, 1, NULL);
+                INSERT INTO dbo.AkceKlient (ID_Akce, ID_Klient, Voucher) VALUES (1, 1, 'SLEVA10');
+                INSERT INTO dbo.AkceZbozi (ID_Akce, ID_Zbozi) VALUES (1, 1);
+                INSERT INTO dbo.AkceZboziVlast (ID_Akce, ID_Vlastnosti, sWhere) VALUES (1, 1, N'modrá');
+                INSERT INTO dbo.Stitky (Nazev_CZ, Typ, Umisteni) VALUES (N'Novinka', 1, 1);");
+            Run();
+            Assert.Equal("SLEVA10", (string)Shop("akce").Single()["Voucher"]);
+            Assert.Equal(1, (int)Shop("akceklient").Single()["ID_Klient"]);
+            Assert.Equal(1, (int)Shop("akcezbozi").Single()["ZboziID"]);
+            Assert.Single(Shop("akcezbozivlast"));
+            Assert.Equal("Novinka", (string)Shop("stitky").Single()["Nazev_CZ"]);
+
+            Sql("UPDATE Akce SET Aktivni = 0 WHERE ID_Akce = 1");
+            Run();
+            Assert.Empty(Shop("akce"));
         }
     }
 }

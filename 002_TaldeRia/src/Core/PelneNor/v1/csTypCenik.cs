@@ -74,14 +74,22 @@ namespace TaldeRia.Core.PelneNor.v1
 
                     lsPrenos.Add(tmpData);
 
-                    // A batch closes at Davka rows or at the last row. In this class no HTTP post
-                    // is made; the batch is only cleared.
+                    // A batch closes at Davka rows or at the last row.
                     if (lsPrenos.Count == _param.Davka || i == _data.Rows.Count)
                     {
                         try
                         {
                             App.Log.ShowInfo(_param.CaptionExp + " odeslání dat ke zpracování");
-                            _soResult tmpSoResult = new _soResult();
+                            using (var httpClient = new HttpClient())
+                            {
+                                var content = new StringContent(JsonConvert.SerializeObject(lsPrenos), System.Text.Encoding.UTF8, "application/json");
+                                content.Headers.Add("token", _eshop.API_token);
+                                var result = httpClient.PostAsync(_eshop.API_URL + "/synchronizace/typcenik", content).Result;
+                                if (result.StatusCode == System.Net.HttpStatusCode.OK)
+                                    ExportResultProcess(JsonConvert.DeserializeObject<_soResult>(result.Content.ReadAsStringAsync().Result));
+                                else
+                                    App.Log.AddLog("Eshop (č. " + _eshop.ID.ToString() + ") - status: " + ((int)result.StatusCode).ToString() + ", chyba (TypCenik): " + result.ReasonPhrase, true);
+                            }
                         }
                         catch (Exception e)
                         {
@@ -89,8 +97,6 @@ namespace TaldeRia.Core.PelneNor.v1
                         }
                         finally
                         {
-                        // Each batch is discarded after the step above, so no per-record results
-                        // come back for this type.
                         lsPrenos.Clear();
                         }
                     
