@@ -127,7 +127,7 @@ namespace TaldeRia.Tests
         }
 
         [Fact]
-        public void Customers_WithEmailAndSettingsFilterSentWithGroups_ThenTheirAccountBalances()
+        public void Customers_WithEmailAndSettingsFilterSentWithGroups_ThenTheirAccountBalances_ChangesAndCancellation()
         {
             hosts.Reset(@"INSERT INTO dbo.Klient (Cislo, Fak_nazev, Fak_email) VALUES ('K1', N'Jan', 'jan@example.cz'), ('K2', N'Bez e-mailu', ' '), ('K3', N'Eva', 'eva@example.cz');
                 INSERT INTO dbo.KlientSkupMustek (Id_Klient, ID_KlientSkup, Aktivni) VALUES (1, 3, 1), (1, 5, 1), (1, 7, 0), (3, 3, 1);
@@ -149,6 +149,13 @@ namespace TaldeRia.Tests
             string log = Run();
             Assert.DoesNotContain("Klienti - export", log);
             Assert.Equal(150m, (decimal)Shop("klientimustek").Single()["klKonto_dobropisy"]);
+
+            Sql("UPDATE Klient SET Fak_nazev = N'Jan Novák' WHERE ID_Klient = 1");
+            Run();
+            Assert.Equal("Jan Novák", (string)Shop("klienti").Single()["Fak_nazev"]);
+            Sql("UPDATE Klient SET Storno = 1 WHERE ID_Klient = 1");
+            Run();
+            Assert.Empty(Shop("klienti"));
         }
 
         [Fact]
