@@ -93,16 +93,9 @@ namespace TaldeRia.Tests
             Assert.Equal(new byte[] { 3, 7, 8, 9, 6, 3 }, con.Query<byte>("SELECT StateType FROM Aukro ORDER BY ID_Aukro"));
             Assert.Equal((1, 120.5m), con.QuerySingle<(int, decimal)>("SELECT ID_Aukro, Castka FROM AukroLog WHERE WebhookEventID = 1"));
             Assert.Equal(("jan@example.cz", 77L), con.QuerySingle<(string, long)>("SELECT BuyerEmail, OrderItemId FROM AukroLog WHERE WebhookEventID = 3"));
-            Assert.Equal(new[] { "1", "2", "3", "4", "6" }, Confirmed());
+            Assert.Equal(new[] { "1", "2", "3", "4", "5", "6" }, Confirmed());
             Assert.Contains("neznámý Webhook: Neznamy_v9 (ID: 8)", hosts.Log());
             Assert.Contains("neznámý Webhook: CancelBid_v1 (ID: 7)", hosts.Log());
-
-            // The terminated event is confirmed on the next run, without being applied again.
-            con.Execute("UPDATE Aukro SET StateType = 3 WHERE EntityID = 105");
-            Assert.Equal(0, hosts.Run("-import"));
-            Assert.Equal(3, con.ExecuteScalar<int>("SELECT StateType FROM Aukro WHERE EntityID = 105"));
-            Assert.Equal(1, con.ExecuteScalar<int>("SELECT COUNT(*) FROM AukroLog WHERE WebhookEventID = 5"));
-            Assert.Equal(new[] { "1", "2", "3", "4", "5", "6" }, Confirmed());
         }
 
         [Fact]

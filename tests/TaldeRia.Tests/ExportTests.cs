@@ -95,7 +95,7 @@ namespace TaldeRia.Tests
         }
 
         [Fact]
-        public void GoodsImages_WithCheckCrc_FileChangeResendsTheImage()
+        public void GoodsImages_WithCheckCrc_FileChangeResendsTheImage_MissingFileHoldsBackOnlyItsRow()
         {
             hosts.Reset(@"UPDATE eParametry SET CheckCRC = 1 WHERE ID_eParametry = 1;
                 INSERT INTO dbo.Zbozi (Cislo, Nazev_CZ, Export_web_ID) VALUES ('Z1', N'Hrnek', '1');
@@ -107,11 +107,20 @@ namespace TaldeRia.Tests
 
             Assert.DoesNotContain("Zboží obrázky - export (eshop č. 1):  zpracováno", Run());
 
+            // The new image (last row) names a file not on disk: only that row waits for it.
             byte[] img = { 9, 8, 7, 6 };
             Put("obrazky/hrnek.jpg", img);
-            Assert.Contains("Zboží obrázky - export (eshop č. 1):  zpracováno 1", Run());
+            Sql("INSERT INTO ZboziObr (ID_Zbozi, Soubor, Export_web) VALUES (1, 'miska.jpg', 1)");
+            string log = Run();
+            Assert.Contains("nenalezen soubor", log);
+            Assert.Contains("Zboží obrázky - export (eshop č. 1):  zpracováno 1", log);
             Assert.Equal(Convert.ToBase64String(img), (string)Record("zboziobr", 1)["Img"]);
             Assert.NotEqual(crc, Scalar<long>("SELECT CRC FROM eMustek WHERE Typ = 4 AND Doklad = 1 AND ID_eParametry = 1"));
+            Assert.Equal(0, Scalar<int>("SELECT COUNT(*) FROM eMustek WHERE Typ = 4 AND Doklad = 2"));
+
+            Put("obrazky/miska.jpg", img);
+            Run();
+            Assert.Equal(Convert.ToBase64String(img), (string)Record("zboziobr", 2)["Img"]);
         }
 
         [Fact]

@@ -19,15 +19,16 @@ SET IDENTITY_INSERT dbo.Klient OFF;";
         [Fact]
         public void Customers_NewGetsNumberAndLink_EditedIsUpdated_EachServedOnce()
         {
-            hosts.Reset(Petr, @"{ ""klienti"": [
+            // A series longer than 20 characters keeps the number's last digits.
+            hosts.Reset(Petr + "\nUPDATE dbo.CisRady SET Prefix = 'KL', PocetNul = 19, Cislo = 41 WHERE Typ = 'K';", @"{ ""klienti"": [
   { ""ID"": 101, ""ID_Klient"": null, ""Fak_nazev"": ""Jana Nová"", ""Fak_misto"": ""Praha"", ""Fak_email"": ""jana@example.cz"", ""StatFakID"": 1, ""Pohlavi"": 2 },
   { ""ID"": 102, ""ID_Klient"": 1, ""Cislo"": ""K0001"", ""Fak_nazev"": ""Petr Starý"", ""Fak_misto"": ""Ostrava"", ""Fak_email"": ""petr@example.cz"", ""Storno"": false, ""Aktivni"": true } ] }");
             Assert.Equal(0, hosts.Run("-import"));
             Assert.Equal(0, hosts.Run("-import"));
             using var con = hosts.Db();
             var jana = con.QuerySingle("SELECT ID_Klient, Cislo, Fak_misto, ID_StatFak, Aktivni FROM Klient WHERE Fak_email = 'jana@example.cz'");
-            Assert.Equal(("K000001", "Praha", 1, true), ((string)jana.Cislo, (string)jana.Fak_misto, (int)jana.ID_StatFak, (bool)jana.Aktivni));
-            Assert.Equal(1L, con.ExecuteScalar<long>("SELECT Cislo FROM CisRady WHERE Typ = 'K'"));
+            Assert.Equal(("KL000000000000000042", "Praha", 1, true), ((string)jana.Cislo, (string)jana.Fak_misto, (int)jana.ID_StatFak, (bool)jana.Aktivni));
+            Assert.Equal(42L, con.ExecuteScalar<long>("SELECT Cislo FROM CisRady WHERE Typ = 'K'"));
             Assert.Equal("Ostrava", con.ExecuteScalar<string>("SELECT Fak_misto FROM Klient WHERE ID_Klient = 1"));
             Assert.Equal(2, con.ExecuteScalar<int>("SELECT COUNT(*) FROM Klient"));
             // Both are linked to the shop; the shop's id is dropped from the link once the shop took the confirmation.
@@ -35,7 +36,7 @@ SET IDENTITY_INSERT dbo.Klient OFF;";
             Assert.Equal(new[] { 1, (int)jana.ID_Klient }, links.Select(l => (int)l.Doklad));
             Assert.All(links, l => { Assert.NotNull(l.BinCheck); Assert.Null(l.ID_wKlient); });
             var confirms = hosts.Get("synchronizace/klientiimportid");
-            Assert.Equal(new[] { "101:" + jana.ID_Klient + ":K000001", "102:1:K0001" },
+            Assert.Equal(new[] { "101:" + jana.ID_Klient + ":KL000000000000000042", "102:1:K0001" },
                 confirms.Select(c => $"{c["ID_wKlient"]}:{c["ID_Klient"]}:{c["Cislo"]}"));
         }
             [Fact]

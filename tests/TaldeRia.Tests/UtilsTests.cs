@@ -172,6 +172,7 @@ namespace TaldeRia.Tests
                 INSERT INTO dbo.ZboziHodn (ID_Vlastnosti, Hodnota, xGUID) VALUES (4, N'modrá', '22222222-2222-2222-2222-222222222222');
                 INSERT INTO dbo.Smlouvy (CisloSml, DruhSml, ID_Klient, Poznamka, Storno) VALUES ('KS1', 2, 9, N'Komise', 0), ('KS2', 2, 9, N'Vyřízená', 0), ('KS3', 2, 9, N'Dvě', 0);
                 INSERT INTO dbo.ParOdmeny (ID_ParOdmeny) VALUES (5);
+                UPDATE dbo.CisRady SET PocetNul = 19, Cislo = 41 WHERE Typ = 'ZB';
                 INSERT INTO dbo.ZboziPol (ID_Zbozi, ID_Smlouvy, ID_ParOdmeny, Ks, VracenoKs, VyplacenoKs, VyplatitKs, Storno) VALUES
                     (1, 1, 5, 1, 0, 0, 0, 0), (2, 1, NULL, 10, 2, 3, 0, 0), (3, 2, NULL, 1, 1, 0, 0, 0), (3, 3, NULL, 2, 0, 0, 0, 0), (4, 3, NULL, 6, 0, 1, 1, 0);");
             var r = KomiseLib.KomiseToVykup(hosts.ConnectionString, 1, false);
@@ -188,7 +189,7 @@ namespace TaldeRia.Tests
                 Assert.Equal(((int)sml.ID_Smlouvy, (int)pol[0].ID_SmlouvyPol, (int?)null), ((int)moved.ID_Smlouvy, (int)moved.ID_SmlouvyPol, (int?)moved.ID_ParOdmeny));
                 Assert.Equal((0, false), (con.ExecuteScalar<int>("SELECT COUNT(*) FROM ParOdmeny"), con.ExecuteScalar<bool>("SELECT Komise FROM Zbozi WHERE ID_Zbozi = 1")));
                 Assert.Equal(5m, con.ExecuteScalar<decimal>("SELECT Ks FROM ZboziPol WHERE ID_ZboziPol = 2"));
-                var copy = con.QuerySingle("SELECT * FROM Zbozi WHERE Cislo = 'ZB000001'");
+                var copy = con.QuerySingle("SELECT * FROM Zbozi WHERE Cislo = 'ZB000000000000000042'");
                 Assert.Equal(("Lampa ", false), ((string)copy.Nazev_CZ, (bool)copy.Komise));
                 var split = con.QuerySingle("SELECT * FROM ZboziPol WHERE ID_Zbozi = @id", new { id = (int)copy.ID_Zbozi });
                 Assert.Equal(((int)sml.ID_Smlouvy, (int)pol[1].ID_SmlouvyPol, 5m), ((int)split.ID_Smlouvy, (int)split.ID_SmlouvyPol, (decimal)split.Ks));

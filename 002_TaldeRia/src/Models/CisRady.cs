@@ -52,8 +52,8 @@ namespace TaldeRia.Models
             if (item.Prefix != null && item.Prefix.Length > 0)
             {
                 // When the prefix plus the number would exceed 20 characters, the number keeps
-                // only the characters from position 20 minus the prefix length onward.
-                if ((item.Prefix + cislo).Length > 20) cislo = item.Prefix + cislo.Substring(20 - item.Prefix.Length);
+                // only its last 20 minus the prefix length characters.
+                if ((item.Prefix + cislo).Length > 20) cislo = item.Prefix + cislo.Substring(cislo.Length - 20 + item.Prefix.Length);
                 else cislo = item.Prefix + cislo;
             }
             // The counter is incremented inside the caller's transaction, so a rollback also
@@ -81,7 +81,7 @@ namespace TaldeRia.Models
             }
             if (item.Prefix != null && item.Prefix.Length > 0)
             {
-                if ((item.Prefix + cislo).Length > 20) cislo = item.Prefix + cislo.Substring(20 - item.Prefix.Length);
+                if ((item.Prefix + cislo).Length > 20) cislo = item.Prefix + cislo.Substring(cislo.Length - 20 + item.Prefix.Length);
                 else cislo = item.Prefix + cislo;
             }
             App.AppConn.Execute(string.Format("Update Cisrady Set cislo = cislo + 1 Where ID_CisRady = {0}", item.ID_CisRady), null, trans);

@@ -34,7 +34,7 @@ namespace RenreNor.Utils.Models.Renrenor
             }
             if (item.Prefix != null && item.Prefix.Length > 0)
             {
-                if ((item.Prefix + cislo).Length > 20) cislo = item.Prefix + cislo.Substring(20 - item.Prefix.Length);
+                if ((item.Prefix + cislo).Length > 20) cislo = item.Prefix + cislo.Substring(cislo.Length - 20 + item.Prefix.Length);
                 else cislo = item.Prefix + cislo;
             }
             con.Execute(string.Format("Update Cisrady Set cislo = cislo + 1 Where ID_CisRady = {0}", item.ID_CisRady), null, trans);

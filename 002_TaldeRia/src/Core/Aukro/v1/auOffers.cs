@@ -663,7 +663,7 @@ namespace TaldeRia.Core.Aukro.v1
                     });
                 }
 
-                return false;
+                return true;
             }
             catch (Exception ex)
             {

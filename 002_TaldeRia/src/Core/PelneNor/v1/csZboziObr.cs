@@ -66,19 +66,20 @@ namespace TaldeRia.Core.PelneNor.v1
                     lCntData = _data.Rows.IndexOf(lRow) + 1;
                     App.Log.ShowInfo(_param.CaptionExp + " příprava dávky  (" + lCntData.ToString() + "/" + _data.Rows.Count.ToString() + ")");
                     lFileIsNeed = false;
+                    bool lSouborChybi = false;
                     string lFileName = lRow.Field<string>("Soubor")?.Trim() ?? "";
                     // A file is checked only for live, non-deleted rows. A relative name is
-                    // resolved against ObrazkyCesta. A missing file skips the row entirely, so no
-                    // sync state is written and the row is retried on the next run.
+                    // resolved against ObrazkyCesta. A missing file keeps the row from being sent, so
+                    // no sync state is written and the row is retried on the next run.
                     if (lFileName.Length > 0 && lRow.Field<bool?>("Storno") != true && lRow.Field<bool?>("Vymaz") != true)
                     {
                         if (!Path.IsPathRooted(lFileName)) lFileName = Path.Combine(App.Renrenor.ObrazkyCesta, lFileName);
                         if (!File.Exists(lFileName))
                         {
                             App.Log.AddLog(_param.CaptionExp + " nenalezen soubor " + lFileName + ", zboží (ID: " + lRow.Field<int>("ID_Zbozi") + ")", true);
-                            continue;
+                            lSouborChybi = true;
                         }
-                        lFileIsNeed = true;
+                        lFileIsNeed = !lSouborChybi;
                     }
                     long lCRCcur = 0;
                     if (lFileIsNeed)
@@ -91,7 +92,7 @@ namespace TaldeRia.Core.PelneNor.v1
                     // checksum and file hash both match the recorded ones, and it is not a
                     // deletion. A row with no file has lCRCcur 0, so it matches a recorded CRC of
                     // 0.
-                    if (!(lRow.Field<int?>("ID_eMustek") != null && lRow.Field<int?>("BinCheck") == lRow.Field<int?>("BinCheckMustek") && lRow.Field<long?>("CRC") == lCRCcur && !lRow.Field<bool>("Vymaz")))
+                    if (!lSouborChybi && !(lRow.Field<int?>("ID_eMustek") != null && lRow.Field<int?>("BinCheck") == lRow.Field<int?>("BinCheckMustek") && lRow.Field<long?>("CRC") == lCRCcur && !lRow.Field<bool>("Vymaz")))
                         lUdajeJsouKOdeslani = true;
                     if (lUdajeJsouKOdeslani)
                     {
@@ -126,9 +127,7 @@ namespace TaldeRia.Core.PelneNor.v1
 
                         lData.Add(lZboziObr);
                     }
-                    // The batch is flushed when it reaches Davka (50) or on the last row. A row
-                    // skipped by continue never reaches this check, so if the last row is a
-                    // missing file, the final partial batch is not sent in this run.
+                    // The batch is flushed when it reaches Davka (50) or on the last row.
                     if (lData.Count == _param.Davka || lCntData == _data.Rows.Count)
                     {
                         if (lData.Count > 0)
