@@ -386,5 +386,27 @@ namespace TaldeRia.Tests
             Run();
             Assert.Empty(Shop("akce"));
         }
+
+        [Fact]
+        public void LastRowThatFails_DoesNotHoldBackTheRowsCollectedBeforeIt()
+        {
+            // In each unit the last row fails (a NULL read as a value) or is skipped (an order line with unconfirmed shop changes).
+            hosts.Reset(@"INSERT INTO dbo.Stat (Kod, Nazev, Aktivni) VALUES ('XX', N'Bez příznaku', NULL);
+                INSERT INTO dbo.StatSkupMustek (ID_StatSkup, ID_Stat, Aktivni) VALUES (1, NULL, 1);
+                INSERT INTO dbo.Dopravci (Kod, Nazev, Aktivni) VALUES (1, N'Pošta', 1), (NULL, N'Bez kódu', 1);
+                INSERT INTO dbo.ZpDorucNew (ID_StatSkup, ID_Dopravci, Nazev, Aktivni, Rezervace) VALUES (1, 1, N'Do ruky', 1, 0), (1, 1, N'Na poštu', 1, NULL);
+                INSERT INTO dbo.eParametryZpDorucMustek (ID_eParametry, ID_ZpDoruc) VALUES (1, 1), (1, 2);
+                INSERT INTO dbo.Vlastnosti (Nazev, Typ, Export_web) VALUES (N'Barva', 1, 1), (N'Bez typu', NULL, 1);
+                INSERT INTO dbo.Stitky (Nazev_CZ, Typ, Umisteni) VALUES (N'Novinka', 1, 1), (N'Bez typu', NULL, 1);
+                INSERT INTO dbo.Akce (Typ, Nazev_CZ, Aktivni, PouzitiTyp) VALUES (1, N'Sleva', 1, 2), (NULL, N'Bez typu', 1, 2);
+                INSERT INTO dbo.Klient (Cislo, Fak_email) VALUES ('K1', 'jan@example.cz');
+                INSERT INTO dbo.ObjedHla (ID_Klient, ID_StavObj, Cislo, Datum, Sml_na_dalku, Storno) VALUES (1, 1, 'OB1', '2024-05-01', 0, 0), (1, 1, 'OB2', '2024-05-01', NULL, 0);
+                INSERT INTO dbo.ObjedPol (ID_ObjedHla, Ks, Nazev) VALUES (1, 1, N'Hrnek'), (1, 1, N'Talíř');
+                INSERT INTO dbo.eMustek (Typ, Doklad, BinCheck, ID_wObjedPol, ID_eParametry) VALUES (31, 2, 0, 7, 1);");
+            Run();
+            foreach (var (name, key) in new[] { ("staty", "ID"), ("statyskupmustek", "ID"), ("dopravci", "ID"), ("zpdoruc", "ID"), ("vlastnosti", "ID"),
+                ("stitky", "ID"), ("akce", "ID"), ("objedhla", "ID_ObjedHla"), ("objedpol", "ID_ObjedPol") })
+                Assert.Contains(1, Shop(name).Select(r => (int)r[key]));
+        }
     }
 }

@@ -112,10 +112,18 @@ namespace TaldeRia.Core
                             to.Zmena = true;
                         }
                         dataZpDorucNewPlatby.Add(to);
-
+                    }
+                    catch (Exception ex)
+                    {
+                        // A failure while preparing a row skips only that row, which is never
+                        // added to the batch.
+                        App.Log.AddLog(_param.CaptionExp + ex.GetFullMessage() + " (2); ID: " + row.Field<int>("ID_ZpDorucNewPlatby").ToString(), true);
+                    }
+                    finally
+                    {
                         // The batch is sent when it reaches Davka or on the last row; with 250
                         // rows and Davka 100 the shop gets three posts of 100, 100 and 50 records.
-                        if (dataZpDorucNewPlatby.Count == _param.Davka || _cnt == _data.Rows.Count)
+                        if (dataZpDorucNewPlatby.Count > 0 && (dataZpDorucNewPlatby.Count == _param.Davka || _cnt == _data.Rows.Count))
                         {
                             try
                             {
@@ -155,12 +163,6 @@ namespace TaldeRia.Core
                                 dataZpDorucNewPlatby.Clear();
                             }
                         }
-                    }
-                    catch (Exception ex)
-                    {
-                        // A failure while preparing a row skips only that row, which is never
-                        // added to the batch.
-                        App.Log.AddLog(_param.CaptionExp + ex.GetFullMessage() + " (2); ID: " + row.Field<int>("ID_ZpDorucNewPlatby").ToString(), true);
                     }
                 }
                 #endregion

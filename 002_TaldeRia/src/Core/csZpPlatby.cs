@@ -87,9 +87,15 @@ namespace TaldeRia.Core
                             to.Zmena = true;
                         }
                         dataPlatby.Add(to);
-
+                    }
+                    catch (Exception ex)
+                    {
+                        App.Log.AddLog(_param.CaptionExp + ex.GetFullMessage() + " (2); ID: " + row.Field<int>("ID_ZpPlatby").ToString(), true);
+                    }
+                    finally
+                    {
                         // The last row always flushes the batch, however few records it holds.
-                        if (dataPlatby.Count == _param.Davka || _cnt == _data.Rows.Count)
+                        if (dataPlatby.Count > 0 && (dataPlatby.Count == _param.Davka || _cnt == _data.Rows.Count))
                         {
                             try
                             {
@@ -122,10 +128,6 @@ namespace TaldeRia.Core
                                 dataPlatby.Clear();
                             }
                         }
-                    }
-                    catch (Exception ex)
-                    {
-                        App.Log.AddLog(_param.CaptionExp + ex.GetFullMessage() + " (2); ID: " + row.Field<int>("ID_ZpPlatby").ToString(), true);
                     }
                 }
                 #endregion

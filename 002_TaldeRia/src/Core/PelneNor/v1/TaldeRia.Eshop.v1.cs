@@ -101,11 +101,19 @@ namespace TaldeRia.Core.PelneNor.v1
                     }
 
                     items.Add(item);
-
+                }
+                catch (Exception ex)
+                {
+                    // A failure while preparing one row is logged with its ID, and the loop goes
+                    // on with the next row.
+                    App.Log.AddLog(_param.CaptionExp + ex.GetFullMessage() + " (2); ID: " + dr.Field<int?>("ID_Klient"), true);
+                }
+                finally
+                {
                     #region Odeslání dávky k vyřízení
                     // With 2500 rows and a batch of 1000, batches of 1000, 1000 and 500 are sent
                     // at rows 1000, 2000 and 2500.
-                    if (items.Count == _param.Davka || i == _data.Rows.Count)
+                    if (items.Count > 0 && (items.Count == _param.Davka || i == _data.Rows.Count))
                     {
                         try
                         {
@@ -142,12 +150,6 @@ namespace TaldeRia.Core.PelneNor.v1
                         }
                     }
                     #endregion
-                }
-                catch (Exception ex)
-                {
-                    // A failure while preparing one row is logged with its ID, and the loop goes
-                    // on with the next row.
-                    App.Log.AddLog(_param.CaptionExp + ex.GetFullMessage() + " (2); ID: " + dr.Field<int?>("ID_Klient"), true);
                 }
             }
         }
@@ -246,9 +248,17 @@ namespace TaldeRia.Core.PelneNor.v1
                     }
 
                     items.Add(item);
-
+                }
+                catch (Exception ex)
+                {
+                    // The ID is read as a non-nullable int here. If that read fails, the exception
+                    // escapes the catch block.
+                    App.Log.AddLog(_param.CaptionExp + ex.GetFullMessage() + " (2); ID: " + dr.Field<int>("ID_eBlackList"), true);
+                }
+                finally
+                {
                     #region Odeslání dávky k vyřízení
-                    if (items.Count == _param.Davka || i == _data.Rows.Count)
+                    if (items.Count > 0 && (items.Count == _param.Davka || i == _data.Rows.Count))
                     {
                         try
                         {
@@ -278,12 +288,6 @@ namespace TaldeRia.Core.PelneNor.v1
                         }
                     }
                     #endregion
-                }
-                catch (Exception ex)
-                {
-                    // The ID is read as a non-nullable int here. If that read fails, the exception
-                    // escapes the catch block.
-                    App.Log.AddLog(_param.CaptionExp + ex.GetFullMessage() + " (2); ID: " + dr.Field<int>("ID_eBlackList"), true);
                 }
             }
         }
@@ -358,9 +362,15 @@ namespace TaldeRia.Core.PelneNor.v1
                     }
 
                     items.Add(item);
-
+                }
+                catch (Exception ex)
+                {
+                    App.Log.AddLog(_param.CaptionExp + ex.GetFullMessage() + " (2); ID: " + dr.Field<int>("ID_ZboziPol"), true);
+                }
+                finally
+                {
                     #region Odeslání dávky k vyřízení
-                    if (items.Count == _param.Davka || i == _data.Rows.Count)
+                    if (items.Count > 0 && (items.Count == _param.Davka || i == _data.Rows.Count))
                     {
                         try
                         {
@@ -390,10 +400,6 @@ namespace TaldeRia.Core.PelneNor.v1
                         }
                     }
                     #endregion
-                }
-                catch (Exception ex)
-                {
-                    App.Log.AddLog(_param.CaptionExp + ex.GetFullMessage() + " (2); ID: " + dr.Field<int>("ID_ZboziPol"), true);
                 }
             }
         }
@@ -486,9 +492,15 @@ namespace TaldeRia.Core.PelneNor.v1
 
 
                     items.Add(item);
-
+                }
+                catch (Exception ex)
+                {
+                    App.Log.AddLog(_param.CaptionExp + ex.GetFullMessage() + " (2); ID: " + dr.Field<int>("ID_Smlouvy"), true);
+                }
+                finally
+                {
                     #region Odeslání dávky k vyřízení
-                    if (items.Count == _param.Davka || i == _data.Rows.Count)
+                    if (items.Count > 0 && (items.Count == _param.Davka || i == _data.Rows.Count))
                     {
                         try
                         {
@@ -518,10 +530,6 @@ namespace TaldeRia.Core.PelneNor.v1
                         }
                     }
                     #endregion
-                }
-                catch (Exception ex)
-                {
-                    App.Log.AddLog(_param.CaptionExp + ex.GetFullMessage() + " (2); ID: " + dr.Field<int>("ID_Smlouvy"), true);
                 }
             }
         }

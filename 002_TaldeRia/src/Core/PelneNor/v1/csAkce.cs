@@ -113,10 +113,18 @@ namespace TaldeRia.Core.PelneNor.v1
                     }
 
                     dataRows.Add(dataValue);
-
+                }
+                catch (Exception e)
+                {
+                    // Marker (2) means the row could not be prepared. That row is left out of the
+                    // batch.
+                    App.Log.AddLog(_param.CaptionExp + e.GetFullMessage() + " (2); ID: " + drow.Field<int>("ID_Akce").ToString(), true);
+                }
+                finally
+                {
                     // Sends the batch when it is full or when the last row is reached. For
                     // example, with Davka 100 and 250 rows, batches of 100, 100 and 50 are sent.
-                    if (dataRows.Count == _param.Davka || countProcess == _data.Rows.Count)
+                    if (dataRows.Count > 0 && (dataRows.Count == _param.Davka || countProcess == _data.Rows.Count))
                     {
                         //odeslání dat do eshopu
                         try
@@ -155,12 +163,6 @@ namespace TaldeRia.Core.PelneNor.v1
                             dataRows.Clear();
                         }
                     }
-                }
-                catch (Exception e)
-                {
-                    // Marker (2) means the row could not be prepared. That row is left out of the
-                    // batch.
-                    App.Log.AddLog(_param.CaptionExp + e.GetFullMessage() + " (2); ID: " + drow.Field<int>("ID_Akce").ToString(), true);
                 }
             }
         }

@@ -72,10 +72,18 @@ namespace TaldeRia.Core.PelneNor.v1
                     }
 
                     dataRows.Add(dataValue);
-
+                }
+                catch (Exception e)
+                {
+                    // Marker (2) means this row could not be built. It is skipped, and the loop
+                    // continues.
+                    App.Log.AddLog(_param.CaptionExp + e.GetFullMessage() + " (2); ID: " + drow.Field<int>("ID_AkceKlient").ToString(), true);
+                }
+                finally
+                {
                     // Sends when Davka rows are collected or the final row is reached. For
                     // example, Davka 50 and 120 rows give batches of 50, 50 and 20.
-                    if (dataRows.Count == _param.Davka || countProcess == _data.Rows.Count)
+                    if (dataRows.Count > 0 && (dataRows.Count == _param.Davka || countProcess == _data.Rows.Count))
                     {
                         //odeslání dat do eshopu
                         try
@@ -112,12 +120,6 @@ namespace TaldeRia.Core.PelneNor.v1
                             dataRows.Clear();
                         }
                     }
-                }
-                catch (Exception e)
-                {
-                    // Marker (2) means this row could not be built. It is skipped, and the loop
-                    // continues.
-                    App.Log.AddLog(_param.CaptionExp + e.GetFullMessage() + " (2); ID: " + drow.Field<int>("ID_AkceKlient").ToString(), true);
                 }
             }
         }

@@ -77,8 +77,17 @@ namespace TaldeRia.Core.PelneNor.v1
                     }
 
                     Data.Add(Zazn);
+                }
+                catch (Exception ex2)
+                {
+                    // If this row's own ID cannot be read, the logging line itself throws out of
+                    // the loop.
+                    App.Log.AddLog(_param.CaptionExp + ex2.GetFullMessage() + " (2); ID: " + dr.Field<int>("ID_AkceZbozi"), true);
+                }
+                finally
+                {
                     //Pokud je v dávce dostatek dat, provede se export do eshopu
-                    if (Data.Count == _param.Davka || i == _data.Rows.Count)
+                    if (Data.Count > 0 && (Data.Count == _param.Davka || i == _data.Rows.Count))
                     {
                         // A failed send is logged here and does not stop the loop. Its rows get no
                         // bridge update, so the next run selects them again.
@@ -114,12 +123,6 @@ namespace TaldeRia.Core.PelneNor.v1
                             Data.Clear();
                         }
                     }
-                }
-                catch (Exception ex2)
-                {
-                    // If this row's own ID cannot be read, the logging line itself throws out of
-                    // the loop.
-                    App.Log.AddLog(_param.CaptionExp + ex2.GetFullMessage() + " (2); ID: " + dr.Field<int>("ID_AkceZbozi"), true);
                 }
             }
         }

@@ -76,8 +76,15 @@ namespace TaldeRia.Core.PelneNor.v1
                     }
 
                     Data.Add(Zazn);
+                }
+                catch (Exception ex2)
+                {
+                    App.Log.AddLog(_param.CaptionExp + ex2.GetFullMessage() + " (2); ID: " + dr.Field<int>("ID_AkceZboziVlast"), true);
+                }
+                finally
+                {
                     //Pokud je v dávce dostatek dat, provede se export do eshopu
-                    if (Data.Count == _param.Davka || i == _data.Rows.Count)
+                    if (Data.Count > 0 && (Data.Count == _param.Davka || i == _data.Rows.Count))
                     {
                         try
                         {
@@ -111,10 +118,6 @@ namespace TaldeRia.Core.PelneNor.v1
                             Data.Clear();
                         }
                     }
-                }
-                catch (Exception ex2)
-                {
-                    App.Log.AddLog(_param.CaptionExp + ex2.GetFullMessage() + " (2); ID: " + dr.Field<int>("ID_AkceZboziVlast"), true);
                 }
             }
         }

@@ -80,9 +80,17 @@ namespace TaldeRia.Core.PelneNor.v1
 
                     //Připraveno pro přenos
                     vData.Add(data);
-
+                }
+                catch (Exception ex2)
+                {
+                    // Error code (2) marks a failure while preparing a row; (3) marks a failure
+                    // while sending a batch.
+                    App.Log.AddLog($"{_param.CaptionExp}" + $"{ex2.GetFullMessage()} (2); ID: {vRow.Field<int>("ID_eBaneryHla")}", true);
+                }
+                finally
+                {
                     //Připravena dávka pro přenos
-                    if ((vData.Count == _param.Davka) || (vStep == _data.Rows.Count))
+                    if (vData.Count > 0 && ((vData.Count == _param.Davka) || (vStep == _data.Rows.Count)))
                     {
                         try
                         {
@@ -118,13 +126,6 @@ namespace TaldeRia.Core.PelneNor.v1
                             vData.Clear();
                         }
                     }//if ((vData.Count == _param.Davka) || (vStep == _data.Rows.Count))
-
-                }
-                catch (Exception ex2)
-                {
-                    // Error code (2) marks a failure while preparing a row; (3) marks a failure
-                    // while sending a batch.
-                    App.Log.AddLog($"{_param.CaptionExp}" + $"{ex2.GetFullMessage()} (2); ID: {vRow.Field<int>("ID_eBaneryHla")}", true);
                 }
 
             }

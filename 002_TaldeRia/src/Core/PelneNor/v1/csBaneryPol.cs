@@ -154,8 +154,15 @@ namespace TaldeRia.Core.PelneNor.v1
                     }
 
                     Data.Add(Zazn);
+                }
+                catch (Exception ex2)
+                {
+                    App.Log.AddLog(_param.CaptionExp + ex2.GetFullMessage() + " (2); ID: " + dr.Field<int>("ID_eBaneryPol"), true);
+                }
+                finally
+                {
                     //Pokud je v dávce dostatek dat, provede se export do eshopu
-                    if (Data.Count == _param.Davka || i == Data2.Count())
+                    if (Data.Count > 0 && (Data.Count == _param.Davka || i == Data2.Count()))
                     {
                         try
                         {
@@ -187,10 +194,6 @@ namespace TaldeRia.Core.PelneNor.v1
                             Data.Clear();
                         }
                     }
-                }
-                catch (Exception ex2)
-                {
-                    App.Log.AddLog(_param.CaptionExp + ex2.GetFullMessage() + " (2); ID: " + dr.Field<int>("ID_eBaneryPol"), true);
                 }
             }
         }

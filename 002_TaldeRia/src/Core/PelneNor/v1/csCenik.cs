@@ -92,9 +92,17 @@ namespace TaldeRia.Core.PelneNor.v1
 
                     //Připraveno pro přenos
                     vData.Add(data);
-
+                }
+                catch (Exception ex2)
+                {
+                    // A row that fails to convert is logged with its ID and left out; the loop
+                    // goes on with the next row.
+                    App.Log.AddLog($"{_param.CaptionExp}" + $"{ex2.GetFullMessage()} (2); ID: {vRow.Field<int>("ID_Cenik")}", true);
+                }
+                finally
+                {
                     //Připravena dávka pro přenos
-                    if ((vData.Count == _param.Davka) || (vStep == _data.Rows.Count))
+                    if (vData.Count > 0 && ((vData.Count == _param.Davka) || (vStep == _data.Rows.Count)))
                     {
                         try
                         {
@@ -133,13 +141,6 @@ namespace TaldeRia.Core.PelneNor.v1
                             vData.Clear();
                         }
                     }//if ((vData.Count == _param.Davka) || (vStep == _data.Rows.Count))
-
-                }
-                catch (Exception ex2)
-                {
-                    // A row that fails to convert is logged with its ID and left out; the loop
-                    // goes on with the next row.
-                    App.Log.AddLog($"{_param.CaptionExp}" + $"{ex2.GetFullMessage()} (2); ID: {vRow.Field<int>("ID_Cenik")}", true);
                 }
 
             }

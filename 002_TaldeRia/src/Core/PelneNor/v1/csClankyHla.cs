@@ -107,9 +107,17 @@ namespace TaldeRia.Core.PelneNor.v1
 
                     //Připraveno pro přenos
                     vData.Add(data);
-
+                }
+                catch (Exception ex2)
+                {
+                    // Reading the ID again here can itself throw when that column is the cause of
+                    // the failure.
+                    App.Log.AddLog($"{_param.CaptionExp}" + $"{ex2.GetFullMessage()} (2); ID: {vRow.Field<int>("ID_eClankyHla")}", true);
+                }
+                finally
+                {
                     //Připravena dávka pro přenos
-                    if ((vData.Count == _param.Davka) || (vStep == _data.Rows.Count))
+                    if (vData.Count > 0 && ((vData.Count == _param.Davka) || (vStep == _data.Rows.Count)))
                     {
                         try
                         {
@@ -146,13 +154,6 @@ namespace TaldeRia.Core.PelneNor.v1
                             vData.Clear();
                         }
                     }//if ((vData.Count == _param.Davka) || (vStep == _data.Rows.Count))
-
-                }
-                catch (Exception ex2)
-                {
-                    // Reading the ID again here can itself throw when that column is the cause of
-                    // the failure.
-                    App.Log.AddLog($"{_param.CaptionExp}" + $"{ex2.GetFullMessage()} (2); ID: {vRow.Field<int>("ID_eClankyHla")}", true);
                 }
 
             }

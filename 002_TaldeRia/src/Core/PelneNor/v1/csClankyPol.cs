@@ -84,9 +84,17 @@ namespace TaldeRia.Core.PelneNor.v1
 
                     //Připraveno pro přenos
                     vData.Add(data);
-
+                }
+                catch (Exception ex2)
+                {
+                    // Row preparation errors are tagged (2) and carry the item ID, so the failed
+                    // item can be found.
+                    App.Log.AddLog($"{_param.CaptionExp}" + $"{ex2.GetFullMessage()} (2); ID: {vRow.Field<int>("ID_eClankyPol")}", true);
+                }
+                finally
+                {
                     //Připravena dávka pro přenos
-                    if ((vData.Count == _param.Davka) || (vStep == _data.Rows.Count))
+                    if (vData.Count > 0 && ((vData.Count == _param.Davka) || (vStep == _data.Rows.Count)))
                     {
                         try
                         {
@@ -124,13 +132,6 @@ namespace TaldeRia.Core.PelneNor.v1
                             vData.Clear();
                         }
                     }//if ((vData.Count == _param.Davka) || (vStep == _data.Rows.Count))
-
-                }
-                catch (Exception ex2)
-                {
-                    // Row preparation errors are tagged (2) and carry the item ID, so the failed
-                    // item can be found.
-                    App.Log.AddLog($"{_param.CaptionExp}" + $"{ex2.GetFullMessage()} (2); ID: {vRow.Field<int>("ID_eClankyPol")}", true);
                 }
 
             }

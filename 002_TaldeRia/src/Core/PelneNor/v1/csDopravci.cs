@@ -88,10 +88,18 @@ namespace TaldeRia.Core.PelneNor.v1
                     }
 
                     _davka.Add(_zaznam);
-                    
-                    // A batch is sent when it is full or at the last row. If the last row throws
-                    // before this point, any records already collected are never sent.
-                    if (_davka.Count == _param.Davka || _radek == _data.Rows.Count)
+                }
+                catch (Exception ex)
+                {
+                    // Errors while preparing or sending are logged per row and the loop goes on.
+                    // One bad row does not stop the export.
+                    App.Log.AddLog(_param.CaptionExp + ex.GetFullMessage() + " (2); ID: " + _r.Field<int>("ID_Dopravci").ToString(), true);
+                }
+                finally
+                {
+                    // A batch is sent when it is full or at the last row. The check runs in finally,
+                    // so records already collected are sent even when the last row throws.
+                    if (_davka.Count > 0 && (_davka.Count == _param.Davka || _radek == _data.Rows.Count))
                     {
                         try
                         {
@@ -129,12 +137,6 @@ namespace TaldeRia.Core.PelneNor.v1
                             _davka.Clear();
                         }
                     }
-                }
-                catch (Exception ex)
-                {
-                    // Errors while preparing or sending are logged per row and the loop goes on.
-                    // One bad row does not stop the export.
-                    App.Log.AddLog(_param.CaptionExp + ex.GetFullMessage() + " (2); ID: " + _r.Field<int>("ID_Dopravci").ToString(), true);
                 }
             }
         }

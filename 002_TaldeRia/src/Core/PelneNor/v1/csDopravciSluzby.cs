@@ -92,10 +92,16 @@ namespace TaldeRia.Core.PelneNor.v1
                     }
 
                     _davka.Add(_zaznam);
-
+                }
+                catch (Exception ex)
+                {
+                    App.Log.AddLog(_param.CaptionExp + ex.GetFullMessage() + " (2); ID: " + _r.Field<int>("ID_DopravciSluzby").ToString(), true);
+                }
+                finally
+                {
                     // If the batch size in _param.Davka is 0 or negative, the count never matches.
                     // Everything then goes out in one request at the last row.
-                    if (_davka.Count == _param.Davka || _radek == _data.Rows.Count)
+                    if (_davka.Count > 0 && (_davka.Count == _param.Davka || _radek == _data.Rows.Count))
                     {
                         try
                         {
@@ -132,10 +138,6 @@ namespace TaldeRia.Core.PelneNor.v1
                             _davka.Clear();
                         }
                     }
-                }
-                catch (Exception ex)
-                {
-                    App.Log.AddLog(_param.CaptionExp + ex.GetFullMessage() + " (2); ID: " + _r.Field<int>("ID_DopravciSluzby").ToString(), true);
                 }
             }
         }        

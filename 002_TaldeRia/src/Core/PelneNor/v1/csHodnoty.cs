@@ -98,10 +98,17 @@ namespace TaldeRia.Core.PelneNor.v1
                     }
 
                     _davka.Add(_zaznam);
-
+                }
+                catch (Exception ex)
+                {
+                    // Per-row errors are logged with the value ID and the loop continues.
+                    App.Log.AddLog(_param.CaptionExp + ex.GetFullMessage() + " (2); ID: " + _r.Field<int>("ID_Hodnoty").ToString(), true);
+                }
+                finally
+                {
                     // A batch is sent at _param.Davka records or at the last row. For example,
                     // with 250 rows and Davka 100, requests carry 100, 100 and 50 records.
-                    if (_davka.Count == _param.Davka || _radek == _data.Rows.Count)
+                    if (_davka.Count > 0 && (_davka.Count == _param.Davka || _radek == _data.Rows.Count))
                     {
                         try
                         {
@@ -138,11 +145,6 @@ namespace TaldeRia.Core.PelneNor.v1
                             _davka.Clear();
                         }
                     }
-                }
-                catch (Exception ex)
-                {
-                    // Per-row errors are logged with the value ID and the loop continues.
-                    App.Log.AddLog(_param.CaptionExp + ex.GetFullMessage() + " (2); ID: " + _r.Field<int>("ID_Hodnoty").ToString(), true);
                 }
             }
         }        

@@ -91,10 +91,16 @@ namespace TaldeRia.Core.PelneNor.v1
                     }
 
                     _davka.Add(_zaznam);
-
-                    // The final partial batch depends on the last row reaching this check. An
-                    // exception on the last row leaves earlier collected records unsent.
-                    if (_davka.Count == _param.Davka || _radek == _data.Rows.Count)
+                }
+                catch (Exception ex)
+                {
+                    App.Log.AddLog(_param.CaptionExp + ex.GetFullMessage() + " (2); ID: " + _r.Field<int>("ID_Jednotky").ToString(), true);
+                }
+                finally
+                {
+                    // The final partial batch is sent at the last row. The check runs in finally,
+                    // so an exception on the last row still sends the records collected before it.
+                    if (_davka.Count > 0 && (_davka.Count == _param.Davka || _radek == _data.Rows.Count))
                     {
                         try
                         {
@@ -131,10 +137,6 @@ namespace TaldeRia.Core.PelneNor.v1
                             _davka.Clear();
                         }
                     }
-                }
-                catch (Exception ex)
-                {
-                    App.Log.AddLog(_param.CaptionExp + ex.GetFullMessage() + " (2); ID: " + _r.Field<int>("ID_Jednotky").ToString(), true);
                 }
             }
         }

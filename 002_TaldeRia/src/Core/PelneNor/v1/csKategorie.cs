@@ -206,12 +206,21 @@ namespace TaldeRia.Core.PelneNor.v1
                     }
 
                     odesilaneKategorie.Add(kategorie);
-
+                }
+                catch (Exception e)
+                {
+                    // Error (2) covers failures while preparing a single row; the row is skipped
+                    // and the loop continues with the next one.
+                    App.Log.AddLog(_param.CaptionExp + e.GetFullMessage() + " (2); ID: " +
+                                dr.Field<int>("ID_Nomenklatura"), true);
+                }
+                finally
+                {
                     // The batch is sent when it reaches _param.Davka rows or when the last row is
                     // reached, so a final partial batch is never left behind. A row whose
-                    // preparation threw is not added, so i == Count still triggers the send if it
-                    // happens on the last row only when that row succeeded.
-                    if (odesilaneKategorie.Count == _param.Davka || i == _data.Rows.Count)
+                    // preparation threw is not added, and the check in finally still sends the
+                    // batch when that row is the last one.
+                    if (odesilaneKategorie.Count > 0 && (odesilaneKategorie.Count == _param.Davka || i == _data.Rows.Count))
                     {
                         try
                         {
@@ -258,14 +267,6 @@ namespace TaldeRia.Core.PelneNor.v1
                         }
 
                     }
-
-                }
-                catch (Exception e)
-                {
-                    // Error (2) covers failures while preparing a single row; the row is skipped
-                    // and the loop continues with the next one.
-                    App.Log.AddLog(_param.CaptionExp + e.GetFullMessage() + " (2); ID: " +
-                                dr.Field<int>("ID_Nomenklatura"), true);
                 }
 
             }

@@ -87,9 +87,16 @@ namespace TaldeRia.Core.PelneNor.v1
                     }
 
                     lsPrenos.Add(tmpData);
-
+                }
+                catch (Exception e)
+                {
+                    App.Log.AddLog(_param.CaptionExp + e.GetFullMessage() + " (2); ID: " + item.Field<int>("ID_NomenVlast").ToString(), true);
+                    continue;
+                }
+                finally
+                {
                     // With 2500 rows and Davka 1000, posts go out after rows 1000, 2000 and 2500.
-                    if (lsPrenos.Count == _param.Davka || i == _data.Rows.Count)
+                    if (lsPrenos.Count > 0 && (lsPrenos.Count == _param.Davka || i == _data.Rows.Count))
                     {
                         try
                         {
@@ -125,11 +132,6 @@ namespace TaldeRia.Core.PelneNor.v1
                         lsPrenos.Clear();
                         }
                     }
-                }
-                catch (Exception e)
-                {
-                    App.Log.AddLog(_param.CaptionExp + e.GetFullMessage() + " (2); ID: " + item.Field<int>("ID_NomenVlast").ToString(), true);
-                    continue;
                 }
             }
         }

@@ -115,12 +115,20 @@ namespace TaldeRia.Core.PelneNor.v1
                     }
 
                     items.Add(item);
-
+                }
+                catch (Exception ex)
+                {
+                    // The row's ID is logged when a row fails to build. That row never enters the
+                    // batch.
+                    App.Log.AddLog(_param.CaptionExp + ex.GetFullMessage() + " (2); ID: " + row.Field<int>("ID_Klient").ToString(), true);
+                }
+                finally
+                {
                     // A batch is sent when it reaches _param.Davka items or when the last row has
                     // been added. For example, 250 rows with Davka 100 are sent as 100, 100 and
                     // 50. If Davka is 0 or less, the count check never matches and everything goes
                     // in one final batch.
-                    if (items.Count == _param.Davka || rowIndex == _data.Rows.Count)
+                    if (items.Count > 0 && (items.Count == _param.Davka || rowIndex == _data.Rows.Count))
                     {
                         try
                         {
@@ -161,12 +169,6 @@ namespace TaldeRia.Core.PelneNor.v1
                             items.Clear();
                         }
                     }
-                }
-                catch (Exception ex)
-                {
-                    // The row's ID is logged when a row fails to build. That row never enters the
-                    // batch.
-                    App.Log.AddLog(_param.CaptionExp + ex.GetFullMessage() + " (2); ID: " + row.Field<int>("ID_Klient").ToString(), true);
                 }
             }
         }

@@ -80,9 +80,16 @@ namespace TaldeRia.Core.PelneNor.v1
                         kurz.Kurz = pr.Field<decimal?>("Kurz");
                     }
                     kurzyDav.Add(kurz);
+                }
+                catch (Exception e)
+                {
+                    App.Log.AddLog(_param.CaptionExp + e.GetFullMessage() + " (2); ID: " + pr.Field<int>("ID_Kurzy"), true);
+                }
+                finally
+                {
                     // The batch is flushed when it reaches _param.Davka items or at the last row;
-                    // if the last row throws before it is added, the pending batch is never sent.
-                    if (kurzyDav.Count == _param.Davka || _i == _data.Rows.Count)
+                    // the check runs in finally, so it is reached even when the last row throws.
+                    if (kurzyDav.Count > 0 && (kurzyDav.Count == _param.Davka || _i == _data.Rows.Count))
                     {
                         try
                         {
@@ -114,10 +121,6 @@ namespace TaldeRia.Core.PelneNor.v1
                             kurzyDav.Clear();
                         }
                     }
-                }
-                catch (Exception e)
-                {
-                    App.Log.AddLog(_param.CaptionExp + e.GetFullMessage() + " (2); ID: " + pr.Field<int>("ID_Kurzy"), true);
                 }
             }
         }

@@ -90,11 +90,19 @@ namespace TaldeRia.Core.PelneNor.v1
                     }
 
                     iDBlist.Add(iDB);
-
+                }
+                catch (Exception ex)
+                {
+                    // Reading the ID again here can throw itself if the column is null, which
+                    // would escape the loop.
+                    App.Log.AddLog(_param.CaptionExp + ex.GetFullMessage() + " (2); ID: " + row.Field<int>("ID_Meny").ToString(), true);
+                }
+                finally
+                {
                     // If one row throws before this point, it is only logged and never added. The
-                    // batch still flushes at the next full count or at the last row, unless the
+                    // batch still flushes at the next full count or at the last row, also when the
                     // failing row is the last one.
-                    if (iDBlist.Count == _param.Davka || (iAktRecord == _data.Rows.Count))
+                    if (iDBlist.Count > 0 && (iDBlist.Count == _param.Davka || (iAktRecord == _data.Rows.Count)))
                     {
                         try
                         {
@@ -135,13 +143,6 @@ namespace TaldeRia.Core.PelneNor.v1
                             iDBlist.Clear();
                         }
                     }
-
-                }
-                catch (Exception ex)
-                {
-                    // Reading the ID again here can throw itself if the column is null, which
-                    // would escape the loop.
-                    App.Log.AddLog(_param.CaptionExp + ex.GetFullMessage() + " (2); ID: " + row.Field<int>("ID_Meny").ToString(), true);
                 }
             }
         }

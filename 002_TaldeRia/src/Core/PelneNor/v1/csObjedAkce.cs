@@ -90,10 +90,18 @@ namespace TaldeRia.Core.PelneNor.v1
                     }
 
                     iDBlist.Add(iDB);
-
+                }
+                catch (Exception ex)
+                {
+                    // The "(2)" tag marks a failure while preparing a row, and "(3)" marks a
+                    // failure while sending a batch.
+                    App.Log.AddLog(_param.CaptionExp + ex.GetFullMessage() + " (2); ID: " + row.Field<int>("ID_ObjedHlaAkce").ToString(), true);
+                }
+                finally
+                {
                     // A row that threw earlier is not in the list. The batch is still sent at the
-                    // next full count or at the last row, unless the failing row is the last one.
-                    if (iDBlist.Count == _param.Davka || (iAktRecord == _data.Rows.Count))
+                    // next full count or at the last row, also when the failing row is the last one.
+                    if (iDBlist.Count > 0 && (iDBlist.Count == _param.Davka || (iAktRecord == _data.Rows.Count)))
                     {
                         try
                         {
@@ -133,13 +141,6 @@ namespace TaldeRia.Core.PelneNor.v1
                             iDBlist.Clear();
                         }
                     }
-
-                }
-                catch (Exception ex)
-                {
-                    // The "(2)" tag marks a failure while preparing a row, and "(3)" marks a
-                    // failure while sending a batch.
-                    App.Log.AddLog(_param.CaptionExp + ex.GetFullMessage() + " (2); ID: " + row.Field<int>("ID_ObjedHlaAkce").ToString(), true);
                 }
             }
         }

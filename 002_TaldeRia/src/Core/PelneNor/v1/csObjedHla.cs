@@ -137,10 +137,16 @@ namespace TaldeRia.Core.PelneNor.v1
                     }
 
                     _ures.Add(_objhla);
-
+                }
+                catch (Exception pExc)
+                {
+                    App.Log.AddLog(_param.CaptionExp + pExc.GetFullMessage() + " (2); ID: " + r.Field<Int32>("ID_ObjedHla").ToString(), true);
+                }
+                finally
+                {
                     // A batch is sent when it is full or when the last row of the data has been
                     // reached.
-                    if (_ures.Count == _param.Davka || V == _data.Rows.Count)
+                    if (_ures.Count > 0 && (_ures.Count == _param.Davka || V == _data.Rows.Count))
                     {
                         try
                         {
@@ -176,10 +182,6 @@ namespace TaldeRia.Core.PelneNor.v1
                             _ures.Clear();
                         }
                     }
-                }
-                catch (Exception pExc)
-                {
-                    App.Log.AddLog(_param.CaptionExp + pExc.GetFullMessage() + " (2); ID: " + r.Field<Int32>("ID_ObjedHla").ToString(), true);
                 }
             }
         }

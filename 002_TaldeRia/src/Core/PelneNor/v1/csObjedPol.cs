@@ -115,9 +115,17 @@ namespace TaldeRia.Core.PelneNor.v1
                         lData.ZvlastniRez = row.Field<Boolean?>("ZvlastniRez");
                     }
                     lDataList.Add(lData);
-
+                }
+                catch (Exception ex)
+                {
+                    // A failure on one row is logged with its ID, and the loop goes on with the
+                    // next row.
+                    App.Log.AddLog(_param.CaptionExp + ex.GetFullMessage() + $" (2); ID: {row.Field<Int32>("ID_ObjedPol")}", true);
+                }
+                finally
+                {
                     // Each batch is flushed once it is full or at the last row.
-                    if (lDataList.Count == _param.Davka || lPocetZbyva == _data.Rows.Count)
+                    if (lDataList.Count > 0 && (lDataList.Count == _param.Davka || lPocetZbyva == _data.Rows.Count))
                     {
                         try
                         {
@@ -151,12 +159,6 @@ namespace TaldeRia.Core.PelneNor.v1
                             lDataList.Clear();
                         }
                     }
-                }
-                catch (Exception ex)
-                {
-                    // A failure on one row is logged with its ID, and the loop goes on with the
-                    // next row.
-                    App.Log.AddLog(_param.CaptionExp + ex.GetFullMessage() + $" (2); ID: {row.Field<Int32>("ID_ObjedPol")}", true);
                 }
             }
         }

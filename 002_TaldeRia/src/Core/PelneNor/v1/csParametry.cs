@@ -77,13 +77,14 @@ namespace TaldeRia.Core.PelneNor.v1
             if (_data.Rows.Count > 0)
                 App.generujKatalog = true;
 
+            int pos = 0;
             foreach (DataRow item in _data.Rows)
             {
                 try
                 {
                     // The position is 1-based so it can be compared with Rows.Count to find the
                     // last row.
-                    int pos = _data.Rows.IndexOf(item) + 1;
+                    pos = _data.Rows.IndexOf(item) + 1;
                     App.Log.AddLog(_param.CaptionExp + $"ke zpracování {_data.Rows.Count} záznam(ů)", false);
                     itemOwn = new cParametry
                     {
@@ -222,9 +223,18 @@ namespace TaldeRia.Core.PelneNor.v1
                     }
 
                     ilistOwn.Add(itemOwn);
+                }
+                catch (Exception ex)
+                {
+                    // A failure while building one row is logged with marker (2) and its ID. That
+                    // row is left out and the remaining rows are still processed.
+                    App.Log.AddLog(_param.CaptionExp + ex.GetFullMessage() + " (2); ID: " + item.Field<int>("ID_eParametry"), true);
+                }
+                finally
+                {
                     // This sends when the batch is full or this is the last row. For example, with
                     // Davka 50 and 120 rows, batches of 50, 50 and 20 are sent.
-                    if (ilistOwn.Count == _param.Davka || pos == _data.Rows.Count)
+                    if (ilistOwn.Count > 0 && (ilistOwn.Count == _param.Davka || pos == _data.Rows.Count))
                     {
                         try
                         {
@@ -265,12 +275,6 @@ namespace TaldeRia.Core.PelneNor.v1
                             ilistOwn.Clear();
                         }
                     }
-                }
-                catch (Exception ex)
-                {
-                    // A failure while building one row is logged with marker (2) and its ID. That
-                    // row is left out and the remaining rows are still processed.
-                    App.Log.AddLog(_param.CaptionExp + ex.GetFullMessage() + " (2); ID: " + item.Field<int>("ID_eParametry"), true);
                 }
             }
         }

@@ -82,9 +82,18 @@ namespace TaldeRia.Core.PelneNor.v1
                         parametryVazby.Poradi = pr.Field<Byte?>("Poradi");
                     }
                     parametryVazbyDav.Add(parametryVazby);
+                }
+                catch (Exception e)
+                {
+                    // A row that fails while being prepared is logged and skipped; if it was the
+                    // last row, the pending batch is still sent in finally.
+                    App.Log.AddLog(_param.CaptionExp + e.GetFullMessage() + " (2); ID: " + pr.Field<int>("ID_eParametryVazby"), true);
+                }
+                finally
+                {
                     // If _param.Davka is zero or negative, the count check never matches, so
                     // everything goes out as a single batch at the final row.
-                    if (parametryVazbyDav.Count == _param.Davka || _i == _data.Rows.Count)
+                    if (parametryVazbyDav.Count > 0 && (parametryVazbyDav.Count == _param.Davka || _i == _data.Rows.Count))
                     {
                         try
                         {
@@ -122,12 +131,6 @@ namespace TaldeRia.Core.PelneNor.v1
                             parametryVazbyDav.Clear();
                         }
                     }
-                }
-                catch (Exception e)
-                {
-                    // A row that fails while being prepared is logged and skipped, but if it was
-                    // the last row, the pending batch is never sent.
-                    App.Log.AddLog(_param.CaptionExp + e.GetFullMessage() + " (2); ID: " + pr.Field<int>("ID_eParametryVazby"), true);
                 }
             }
         }

@@ -130,9 +130,18 @@ namespace TaldeRia.Core.PelneNor.v1
                         }
                     }
                     routyDav.Add(routa);
+                }
+                catch (Exception e)
+                {
+                    // A failure here skips only this route; if it is the last row, the pending
+                    // batch is still sent in finally.
+                    App.Log.AddLog(_param.CaptionExp + e.GetFullMessage() + " (2); ID: " + pr.Field<int>("ID_eRoutyHla"), true);
+                }
+                finally
+                {
                     // The batch is sent when it reaches _param.Davka items or when the last row is
                     // reached.
-                    if (routyDav.Count == _param.Davka || i == _data.Rows.Count)
+                    if (routyDav.Count > 0 && (routyDav.Count == _param.Davka || i == _data.Rows.Count))
                     {
                         try
                         {
@@ -167,12 +176,6 @@ namespace TaldeRia.Core.PelneNor.v1
                             routyDav.Clear();
                         }
                     }
-                }
-                catch (Exception e)
-                {
-                    // A failure here skips only this route; if it is the last row, the pending
-                    // batch is not sent.
-                    App.Log.AddLog(_param.CaptionExp + e.GetFullMessage() + " (2); ID: " + pr.Field<int>("ID_eRoutyHla"), true);
                 }
             }
         }

@@ -102,10 +102,18 @@ namespace TaldeRia.Core.PelneNor.v1
                     }
 
                     _sablony.Add(_sablona);
-
+                }
+                catch (Exception ex)
+                {
+                    // A failing row is skipped and logged with its ID, and the loop continues; it
+                    // is not added to the batch.
+                    App.Log.AddLog(_param.CaptionExp + ex.GetFullMessage() + " (2); ID: " + row.Field<int>("ID_Sablony"), true);
+                }
+                finally
+                {
                     // A batch is sent when it reaches Davka items or at the last row, e.g. 250
                     // rows with Davka 100 give batches of 100, 100 and 50.
-                    if (_sablony.Count == _param.Davka || _ind == _data.Rows.Count)
+                    if (_sablony.Count > 0 && (_sablony.Count == _param.Davka || _ind == _data.Rows.Count))
                     {
                         try
                         {
@@ -142,12 +150,6 @@ namespace TaldeRia.Core.PelneNor.v1
                         }
                         finally { _sablony.Clear(); }
                     }
-                }
-                catch (Exception ex)
-                {
-                    // A failing row is skipped and logged with its ID, and the loop continues; it
-                    // is not added to the batch.
-                    App.Log.AddLog(_param.CaptionExp + ex.GetFullMessage() + " (2); ID: " + row.Field<int>("ID_Sablony"), true);
                 }
             }
         }

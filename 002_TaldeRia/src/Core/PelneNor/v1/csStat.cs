@@ -80,9 +80,16 @@ namespace TaldeRia.Core.PelneNor.v1
                     }
 
                     _staty.Add(_stat);
-
+                }
+                catch (Exception ex)
+                {
+                    // A failing country is logged with its ID and the loop moves on.
+                    App.Log.AddLog(_param.CaptionExp + ex.GetFullMessage() + " (2); ID: " + row.Field<int>("ID_Stat"), true);
+                }
+                finally
+                {
                     // Batches of Davka items, with the remainder sent after the last row.
-                    if (_staty.Count == _param.Davka || _ind == _data.Rows.Count)
+                    if (_staty.Count > 0 && (_staty.Count == _param.Davka || _ind == _data.Rows.Count))
                     {
                         try
                         {
@@ -117,11 +124,6 @@ namespace TaldeRia.Core.PelneNor.v1
                         }
                         finally { _staty.Clear(); }
                     }
-                }
-                catch (Exception ex)
-                {
-                    // A failing country is logged with its ID and the loop moves on.
-                    App.Log.AddLog(_param.CaptionExp + ex.GetFullMessage() + " (2); ID: " + row.Field<int>("ID_Stat"), true);
                 }
             }
         }

@@ -71,9 +71,16 @@ namespace TaldeRia.Core.PelneNor.v1
                     }
 
                     _statSkupiny.Add(_statSkup);
-
+                }
+                catch (Exception ex)
+                {
+                    // Row errors are logged with the group ID without stopping the export.
+                    App.Log.AddLog(_param.CaptionExp + ex.GetFullMessage() + " (2); ID: " + row.Field<int>("ID_StatSkup"), true);
+                }
+                finally
+                {
                     // Sent every Davka items and once more at the last row.
-                    if (_statSkupiny.Count == _param.Davka || _ind == _data.Rows.Count)
+                    if (_statSkupiny.Count > 0 && (_statSkupiny.Count == _param.Davka || _ind == _data.Rows.Count))
                     {
                         try
                         {
@@ -106,11 +113,6 @@ namespace TaldeRia.Core.PelneNor.v1
                         }
                         finally { _statSkupiny.Clear(); }
                     }
-                }
-                catch (Exception ex)
-                {
-                    // Row errors are logged with the group ID without stopping the export.
-                    App.Log.AddLog(_param.CaptionExp + ex.GetFullMessage() + " (2); ID: " + row.Field<int>("ID_StatSkup"), true);
                 }
             }
         }

@@ -82,10 +82,19 @@ namespace TaldeRia.Core.PelneNor.v1
                     }
 
                     lsPrenos.Add(tmpData);
-
+                }
+                catch (Exception e)
+                {
+                    // A failure while building one row is logged with its ID and the loop goes on;
+                    // that row is then missing from the batch.
+                    App.Log.AddLog(_param.CaptionExp + e.GetFullMessage() + " (2); ID: " + item.Field<int>("ID_StatSkupMustek").ToString(), true);
+                    continue;
+                }
+                finally
+                {
                     // A batch is sent when it reaches Davka rows or the last row is reached; with
                     // 25 rows and Davka 10, posts go out after rows 10, 20 and 25.
-                    if (lsPrenos.Count == _param.Davka || i == _data.Rows.Count)
+                    if (lsPrenos.Count > 0 && (lsPrenos.Count == _param.Davka || i == _data.Rows.Count))
                     {
                         try
                         {
@@ -123,13 +132,6 @@ namespace TaldeRia.Core.PelneNor.v1
                         lsPrenos.Clear();
                         }
                     }
-                }
-                catch (Exception e)
-                {
-                    // A failure while building one row is logged with its ID and the loop goes on;
-                    // that row is then missing from the batch.
-                    App.Log.AddLog(_param.CaptionExp + e.GetFullMessage() + " (2); ID: " + item.Field<int>("ID_StatSkupMustek").ToString(), true);
-                    continue;
                 }
             }
         }

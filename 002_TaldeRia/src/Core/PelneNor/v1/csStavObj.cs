@@ -86,10 +86,19 @@ namespace TaldeRia.Core.PelneNor.v1
                     }
 
                     lsPrenos.Add(tmpData);
-
+                }
+                catch (Exception e)
+                {
+                    // Reading the ID here can throw again if that column caused the first error,
+                    // and that exception leaves this method.
+                    App.Log.AddLog(_param.CaptionExp + e.GetFullMessage() + " (2); ID: " + item.Field<int>("ID_StavObj").ToString(), true);
+                    continue;
+                }
+                finally
+                {
                     // The last row always closes a batch, so rows left over after full batches of
                     // Davka are still sent.
-                    if (lsPrenos.Count == _param.Davka || i == _data.Rows.Count)
+                    if (lsPrenos.Count > 0 && (lsPrenos.Count == _param.Davka || i == _data.Rows.Count))
                     {
                         try
                         {
@@ -127,13 +136,6 @@ namespace TaldeRia.Core.PelneNor.v1
                         lsPrenos.Clear();
                         }
                     }
-                }
-                catch (Exception e)
-                {
-                    // Reading the ID here can throw again if that column caused the first error,
-                    // and that exception leaves this method.
-                    App.Log.AddLog(_param.CaptionExp + e.GetFullMessage() + " (2); ID: " + item.Field<int>("ID_StavObj").ToString(), true);
-                    continue;
                 }
             }
         }

@@ -103,10 +103,17 @@ namespace TaldeRia.Core.PelneNor.v1
                     }
 
                     _stitky.Add(_stitek);
-
+                }
+                catch (Exception ex)
+                {
+                    // Row errors are logged with the label ID and do not stop the remaining rows.
+                    App.Log.AddLog(_param.CaptionExp + ex.GetFullMessage() + " (2); ID: " + row.Field<int>("ID_Stitky"), true);
+                }
+                finally
+                {
                     // Sends when the batch holds Davka items or the last row was processed,
                     // whichever comes first.
-                    if (_stitky.Count == _param.Davka || _ind == _data.Rows.Count)
+                    if (_stitky.Count > 0 && (_stitky.Count == _param.Davka || _ind == _data.Rows.Count))
                     {
                         try
                         {
@@ -140,11 +147,6 @@ namespace TaldeRia.Core.PelneNor.v1
                         }
                         finally { _stitky.Clear(); }
                     }
-                }
-                catch (Exception ex)
-                {
-                    // Row errors are logged with the label ID and do not stop the remaining rows.
-                    App.Log.AddLog(_param.CaptionExp + ex.GetFullMessage() + " (2); ID: " + row.Field<int>("ID_Stitky"), true);
                 }
             }
         }

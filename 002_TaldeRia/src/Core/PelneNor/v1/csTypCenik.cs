@@ -73,9 +73,16 @@ namespace TaldeRia.Core.PelneNor.v1
                     }
 
                     lsPrenos.Add(tmpData);
-
+                }
+                catch (Exception e)
+                {
+                    App.Log.AddLog(_param.CaptionExp + e.GetFullMessage() + " (2); ID: " + item.Field<int>("ID_TypCenik").ToString(), true);
+                    continue;
+                }
+                finally
+                {
                     // A batch closes at Davka rows or at the last row.
-                    if (lsPrenos.Count == _param.Davka || i == _data.Rows.Count)
+                    if (lsPrenos.Count > 0 && (lsPrenos.Count == _param.Davka || i == _data.Rows.Count))
                     {
                         try
                         {
@@ -101,11 +108,6 @@ namespace TaldeRia.Core.PelneNor.v1
                         }
                     
                     }
-                }
-                catch (Exception e)
-                {
-                    App.Log.AddLog(_param.CaptionExp + e.GetFullMessage() + " (2); ID: " + item.Field<int>("ID_TypCenik").ToString(), true);
-                    continue;
                 }
             }
         }

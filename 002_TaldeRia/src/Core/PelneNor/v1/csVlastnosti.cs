@@ -105,10 +105,18 @@ namespace TaldeRia.Core.PelneNor.v1
                     }
 
                     lstData.Add(tVlastnosti);
-
+                }
+                catch (Exception ex)
+                {
+                    // An exception in row preparation skips only that row; the batch collected so
+                    // far stays and goes out with later rows.
+                    App.Log.AddLog($"{_param.CaptionExp}{ex.GetFullMessage()} (2); ID: {drow.Field<int>("ID_Vlastnosti")}", true);
+                }
+                finally
+                {
                     // A batch is sent when it reaches _param.Davka or at the last row, so a final
                     // partial batch is never left unsent.
-                    if ((lstData.Count == _param.Davka) || (vPocetZaznamu == _data.Rows.Count))
+                    if (lstData.Count > 0 && ((lstData.Count == _param.Davka) || (vPocetZaznamu == _data.Rows.Count)))
                     {
 
                         try
@@ -146,12 +154,6 @@ namespace TaldeRia.Core.PelneNor.v1
                             lstData.Clear();
                         }
                     }
-                }
-                catch (Exception ex)
-                {
-                    // An exception in row preparation skips only that row; the batch collected so
-                    // far stays and goes out with later rows.
-                    App.Log.AddLog($"{_param.CaptionExp}{ex.GetFullMessage()} (2); ID: {drow.Field<int>("ID_Vlastnosti")}", true);
                 }
 
             }

@@ -87,10 +87,19 @@ namespace TaldeRia.Core.PelneNor.v1
                     }
 
                     lsPrenos.Add(tmpData);
-
+                }
+                catch (Exception e)
+                {
+                    // A failed row is logged with its ID and skipped, and the next rows keep going
+                    // into the same batch.
+                    App.Log.AddLog(_param.CaptionExp + e.GetFullMessage() + " (2); ID: " + item.Field<int>("ID_VlastnostiSkup").ToString(), true);
+                    continue;
+                }
+                finally
+                {
                     // The last row sends the partial batch; an empty result set sends nothing at
                     // all.
-                    if (lsPrenos.Count == _param.Davka || i == _data.Rows.Count)
+                    if (lsPrenos.Count > 0 && (lsPrenos.Count == _param.Davka || i == _data.Rows.Count))
                     {
                         try
                         {
@@ -127,13 +136,6 @@ namespace TaldeRia.Core.PelneNor.v1
                         lsPrenos.Clear();
                         }
                     }
-                }
-                catch (Exception e)
-                {
-                    // A failed row is logged with its ID and skipped, and the next rows keep going
-                    // into the same batch.
-                    App.Log.AddLog(_param.CaptionExp + e.GetFullMessage() + " (2); ID: " + item.Field<int>("ID_VlastnostiSkup").ToString(), true);
-                    continue;
                 }
             }
         }

@@ -156,9 +156,16 @@ namespace TaldeRia.Core.PelneNor.v1
 
                     //vše dám do temp Listu
                     List.Add(item);
-
+                }
+                catch (Exception e1)
+                {
+                    // A failing row is logged and skipped, and the loop goes on with the next row.
+                    App.Log.AddLog(_param.CaptionExp + e1.GetFullMessage() + " (2); ID: " + r.Field<int>("ID_Zbozi").ToString(), true);
+                }
+                finally
+                {
                     // Pokud je v Listu Davka položek anebo se jedná o poslední dávku, pak provést Export přes API
-                    if ((List.Count == _param.Davka) || (vRadek == _data.Rows.Count))
+                    if (List.Count > 0 && ((List.Count == _param.Davka) || (vRadek == _data.Rows.Count)))
                     {
                         try
                         {
@@ -199,11 +206,6 @@ namespace TaldeRia.Core.PelneNor.v1
                         }
 
                     }
-                }
-                catch (Exception e1)
-                {
-                    // A failing row is logged and skipped, and the loop goes on with the next row.
-                    App.Log.AddLog(_param.CaptionExp + e1.GetFullMessage() + " (2); ID: " + r.Field<int>("ID_Zbozi").ToString(), true);
                 }
             }
         }

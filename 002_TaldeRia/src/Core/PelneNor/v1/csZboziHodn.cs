@@ -104,9 +104,15 @@ namespace TaldeRia.Core.PelneNor.v1
 
                     //vše dám do temp Listu
                     List.Add(item);
-
+                }
+                catch (Exception e1)
+                {
+                    App.Log.AddLog(_param.CaptionExp + e1.GetFullMessage() + " (2); ID: " + r.Field<int>("ID_ZboziHodn").ToString(), true);
+                }
+                finally
+                {
                     // Pokud je v Listu Davka položek anebo se jedná o poslední dávku, pak provést Export přes API
-                    if ((List.Count == _param.Davka) || (vRadek == _data.Rows.Count))
+                    if (List.Count > 0 && ((List.Count == _param.Davka) || (vRadek == _data.Rows.Count)))
                     {
                         try
                         {
@@ -145,10 +151,6 @@ namespace TaldeRia.Core.PelneNor.v1
                         }
 
                     }
-                }
-                catch (Exception e1)
-                {
-                    App.Log.AddLog(_param.CaptionExp + e1.GetFullMessage() + " (2); ID: " + r.Field<int>("ID_ZboziHodn").ToString(), true);
                 }
             }
         }

@@ -127,6 +127,15 @@ namespace TaldeRia.Core.PelneNor.v1
 
                         lData.Add(lZboziObr);
                     }
+                }
+                catch (Exception ex)
+                {
+                    // Errors are caught per row, so one bad row does not stop the loop. The batch
+                    // it would have joined is still flushed in finally.
+                    App.Log.AddLog(_param.CaptionExp + ex.GetFullMessage() + " (2); ID: " + lRow.Field<int>("ID_ZboziObr"), true);
+                }
+                finally
+                {
                     // The batch is flushed when it reaches Davka (50) or on the last row.
                     if (lData.Count == _param.Davka || lCntData == _data.Rows.Count)
                     {
@@ -167,12 +176,6 @@ namespace TaldeRia.Core.PelneNor.v1
                             }
                         }
                     }
-                }
-                catch (Exception ex)
-                {
-                    // Errors are caught per row, so one bad row does not stop the loop. The batch
-                    // it would have joined is still flushed by a later row.
-                    App.Log.AddLog(_param.CaptionExp + ex.GetFullMessage() + " (2); ID: " + lRow.Field<int>("ID_ZboziObr"), true);
                 }
             }
         }

@@ -87,10 +87,17 @@ namespace TaldeRia.Core.PelneNor.v1
                         lZpDorucNew.Zmena = true;
                     }
                     lData.Add(lZpDorucNew);
+                }
+                catch (Exception ex)
+                {
+                    App.Log.AddLog(_param.CaptionExp + ex.GetFullMessage() + " (2); ID: " + lRow.Field<int>("ID_ZpDorucNew").ToString(), true);
+                }
+                finally
+                {
                     // Every selected row is sent because the SQL already returned only changes.
                     // The flush runs at Davka or on the last row. Davka is not set in this
                     // constructor, so it is the base default.
-                    if (lData.Count == _param.Davka || lCntData == _data.Rows.Count)
+                    if (lData.Count > 0 && (lData.Count == _param.Davka || lCntData == _data.Rows.Count))
                     {
                         try
                         {
@@ -125,10 +132,6 @@ namespace TaldeRia.Core.PelneNor.v1
                             lData.Clear();
                         }
                     }
-                }
-                catch (Exception ex)
-                {
-                    App.Log.AddLog(_param.CaptionExp + ex.GetFullMessage() + " (2); ID: " + lRow.Field<int>("ID_ZpDorucNew").ToString(), true);
                 }
             }
         }
