@@ -263,11 +263,15 @@ namespace TaldeRia.Tests
         [Fact]
         public void RejectedRecordsLeaveMustekAndAreSentAgain_UnsupportedMethodsAreSkipped()
         {
-            hosts.Reset(@"UPDATE eParametry SET API_token = 'wrong-token', SupportedMethod = REPLACE(SupportedMethod, 'jednotky,', '') WHERE ID_eParametry = 1;
+            // Without the zbozi and zpdoruc entries, zbozisledovani and zpdorucplatby alone do not enable those exports.
+            hosts.Reset(@"UPDATE eParametry SET API_token = 'wrong-token', SupportedMethod = REPLACE(REPLACE(REPLACE(SupportedMethod, 'jednotky,', ''), ',zbozi,', ','), ',zpdoruc,', ',') WHERE ID_eParametry = 1;
                 SET IDENTITY_INSERT dbo.Meny ON;
                 INSERT INTO dbo.Meny (ID_Meny, Kod, Nazev) VALUES (0, 'XXX', N'Bez ID'), (1, 'CZK', N'Koruna');
                 SET IDENTITY_INSERT dbo.Meny OFF;
-                INSERT INTO dbo.Jednotky (Kod, Popis) VALUES ('ks', N'kus');");
+                INSERT INTO dbo.Jednotky (Kod, Popis) VALUES ('ks', N'kus');
+                INSERT INTO dbo.Zbozi (Cislo, Nazev_CZ, Export_web_ID) VALUES ('Z1', N'Hrnek', '1');
+                INSERT INTO dbo.ZpDorucNew (ID_StatSkup, Nazev, Aktivni, Rezervace) VALUES (1, N'Do ruky', 1, 0);
+                INSERT INTO dbo.eParametryZpDorucMustek (ID_eParametry, ID_ZpDoruc) VALUES (1, 1);");
             Assert.Contains("Eshop (č. 1) - status: 401", Run());
             Assert.Empty(Shop("staty"));
             Assert.Equal(0, Scalar<int>("SELECT COUNT(*) FROM eMustek WHERE ID_eParametry = 1"));
@@ -282,6 +286,8 @@ namespace TaldeRia.Tests
             Assert.Contains("Měny - export (eshop č. 1): ke zpracování 1 záznam(ů)", log);
             Assert.DoesNotContain("Jednotky", log);
             Assert.Empty(Shop("jednotky"));
+            Assert.Empty(Shop("zbozi"));
+            Assert.Empty(Shop("zpdoruc"));
         }
 
         [Fact]

@@ -6,14 +6,14 @@ namespace TaldeRia.Services
 	internal class uowAkce : _uowBase
 	{
 		/// <summary>
-		/// Substring match: an entry such as AkceKlient, AkceZbozi or ObjedAkce also enables this
-		/// export.
+		/// Whole-entry match: an entry such as AkceKlient, AkceZbozi or ObjedAkce alone does not
+		/// enable this export.
 		/// </summary>
 		public override void Export()
 		{
 			foreach (Eshop e in App.Eshopy)
 			{
-				if (e.Typ == TypEshop.etPelneNor && e.API_verze == "1.0" && string.Join(",", e.SupportedMethod.ToArray()).ToLower().Contains("Akce".ToLower()))
+				if (e.Typ == TypEshop.etPelneNor && e.API_verze == "1.0" && e.SupportedMethod.Exists(m => m.ToLower() == "Akce".ToLower()))
 				{
 					using (csAkce s = new csAkce(e)) { s.ExportData(); }
 				}

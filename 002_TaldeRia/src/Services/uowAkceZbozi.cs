@@ -6,13 +6,13 @@ namespace TaldeRia.Services
 	internal class uowAkceZbozi : _uowBase
 	{
 		/// <summary>
-		/// Substring match: an AkceZboziVlast entry also enables this export.
+		/// Whole-entry match: an AkceZboziVlast entry alone does not enable this export.
 		/// </summary>
 		public override void Export()
 		{
 			foreach (Eshop e in App.Eshopy)
 			{
-				if (e.Typ == TypEshop.etPelneNor && e.API_verze == "1.0" && string.Join(",", e.SupportedMethod.ToArray()).ToLower().Contains("AkceZbozi".ToLower()))
+				if (e.Typ == TypEshop.etPelneNor && e.API_verze == "1.0" && e.SupportedMethod.Exists(m => m.ToLower() == "AkceZbozi".ToLower()))
 				{
 					using (csAkceZbozi s = new csAkceZbozi(e)) { s.ExportData(); }
 				}

@@ -6,13 +6,13 @@ namespace TaldeRia.Services
 	internal class uowDopravci : _uowBase
 	{
 		/// <summary>
-		/// Substring match: a DopravciSluzby entry also enables this export.
+		/// Whole-entry match: a DopravciSluzby entry alone does not enable this export.
 		/// </summary>
 		public override void Export()
 		{
 			foreach (Eshop e in App.Eshopy)
 			{
-				if (e.Typ == TypEshop.etPelneNor && e.API_verze == "1.0" && string.Join(",", e.SupportedMethod.ToArray()).ToLower().Contains("Dopravci".ToLower()))
+				if (e.Typ == TypEshop.etPelneNor && e.API_verze == "1.0" && e.SupportedMethod.Exists(m => m.ToLower() == "Dopravci".ToLower()))
 				{
 					using (csDopravci s = new csDopravci(e)) { s.ExportData(); }
 				}

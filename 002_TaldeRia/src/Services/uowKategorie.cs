@@ -7,10 +7,10 @@ namespace TaldeRia.Services
 	{
 		public override void Export()
 		{
-			// Substring match: a KategorieVlast entry also enables this export.
+			// Whole-entry match: a KategorieVlast entry alone does not enable this export.
 			foreach (Eshop e in App.Eshopy)
 			{
-				if (e.Typ == TypEshop.etPelneNor && e.API_verze == "1.0" && string.Join(",", e.SupportedMethod.ToArray()).ToLower().Contains("Kategorie".ToLower()))
+				if (e.Typ == TypEshop.etPelneNor && e.API_verze == "1.0" && e.SupportedMethod.Exists(m => m.ToLower() == "Kategorie".ToLower()))
 				{
 					using (csKategorie s = new csKategorie(e)) { s.ExportData(); }
 				}

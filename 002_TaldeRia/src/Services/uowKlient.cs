@@ -6,14 +6,14 @@ namespace TaldeRia.Services
 	internal class uowKlient : _uowBase
 	{
 		/// <summary>
-		/// Substring match: KlientiImport, KlientiLoginImport or KlientiMustek entries also enable
-		/// this export.
+		/// Whole-entry match: KlientiImport, KlientiLoginImport or KlientiMustek entries alone do
+		/// not enable this export.
 		/// </summary>
 		public override void Export()
 		{
 			foreach (Eshop e in App.Eshopy)
 			{
-				if (e.Typ == TypEshop.etPelneNor && e.API_verze == "1.0" && string.Join(",", e.SupportedMethod.ToArray()).ToLower().Contains("Klienti".ToLower()))
+				if (e.Typ == TypEshop.etPelneNor && e.API_verze == "1.0" && e.SupportedMethod.Exists(m => m.ToLower() == "Klienti".ToLower()))
 				{
 					using (csKlient s = new csKlient(e)) { s.ExportData(); }
 				}

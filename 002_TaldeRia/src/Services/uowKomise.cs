@@ -7,10 +7,10 @@ namespace TaldeRia.Services
 	{
 		public override void Export()
 		{
-			// Substring match: a SmlouvyPol entry also enables this export.
+			// Whole-entry match: a SmlouvyPol entry alone does not enable this export.
 			foreach (Eshop e in App.Eshopy)
 			{
-				if (e.Typ == TypEshop.etPelneNor && e.API_verze == "1.0" && string.Join(",", e.SupportedMethod.ToArray()).ToLower().Contains("Smlouvy".ToLower()))
+				if (e.Typ == TypEshop.etPelneNor && e.API_verze == "1.0" && e.SupportedMethod.Exists(m => m.ToLower() == "Smlouvy".ToLower()))
 				{
 					using (csKomise s = new csKomise(e)) { s.ExportData(); }
 				}

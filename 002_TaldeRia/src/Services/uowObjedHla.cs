@@ -6,13 +6,13 @@ namespace TaldeRia.Services
 	internal class uowObjedHla : _uowBase
 	{
 		/// <summary>
-		/// Substring match: an ObjedHlaImport entry also enables this export.
+		/// Whole-entry match: an ObjedHlaImport entry alone does not enable this export.
 		/// </summary>
 		public override void Export()
 		{
 			foreach (Eshop e in App.Eshopy)
 			{
-				if (e.Typ == TypEshop.etPelneNor && e.API_verze == "1.0" && string.Join(",", e.SupportedMethod.ToArray()).ToLower().Contains("ObjedHla".ToLower()))
+				if (e.Typ == TypEshop.etPelneNor && e.API_verze == "1.0" && e.SupportedMethod.Exists(m => m.ToLower() == "ObjedHla".ToLower()))
 				{
 					using (csObjedHla s = new csObjedHla(e)) { s.ExportData(); }
 				}

@@ -7,10 +7,10 @@ namespace TaldeRia.Services
 	{
 		public override void Export()
 		{
-			// Substring match: StatySkup or StatySkupMustek entries also enable this.
+			// Whole-entry match: StatySkup or StatySkupMustek entries alone do not enable this.
 			foreach (Eshop e in App.Eshopy)
 			{
-				if (e.Typ == TypEshop.etPelneNor && e.API_verze == "1.0" && string.Join(",", e.SupportedMethod.ToArray()).ToLower().Contains("Staty".ToLower()))
+				if (e.Typ == TypEshop.etPelneNor && e.API_verze == "1.0" && e.SupportedMethod.Exists(m => m.ToLower() == "Staty".ToLower()))
 				{
 					using (csStat s = new csStat(e)) { s.ExportData(); }
 				}

@@ -7,10 +7,10 @@ namespace TaldeRia.Services
 	{
 		public override void Export()
 		{
-			// Substring match: a StatySkupMustek entry also enables this export.
+			// Whole-entry match: a StatySkupMustek entry alone does not enable this export.
 			foreach (Eshop e in App.Eshopy)
 			{
-				if (e.Typ == TypEshop.etPelneNor && e.API_verze == "1.0" && string.Join(",", e.SupportedMethod.ToArray()).ToLower().Contains("StatySkup".ToLower()))
+				if (e.Typ == TypEshop.etPelneNor && e.API_verze == "1.0" && e.SupportedMethod.Exists(m => m.ToLower() == "StatySkup".ToLower()))
 				{
 					using (csStatSkup s = new csStatSkup(e)) { s.ExportData(); }
 				}

@@ -13,10 +13,10 @@ namespace TaldeRia.Services
         {
             foreach (Eshop tmpEshop in App.Eshopy)
             {
-                // The method check is a case-insensitive substring match, so any listed method
-                // whose name contains "vlastnosti" passes it.
+                // The method check matches a whole entry, case-insensitive, so a listed method
+                // that only contains "vlastnosti" (VlastnostiSkup) does not pass it.
                 if (tmpEshop.Typ == TypEshop.etPelneNor && tmpEshop.API_verze == "1.0")
-                    if (string.Join(",", tmpEshop.SupportedMethod.ToArray()).ToLower().Contains("Vlastnosti".ToLower()))
+                    if (tmpEshop.SupportedMethod.Exists(m => m.ToLower() == "Vlastnosti".ToLower()))
                     {
                         using (csVlastnosti uow = new csVlastnosti(tmpEshop))
                         {

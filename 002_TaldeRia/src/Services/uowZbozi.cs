@@ -13,10 +13,10 @@ namespace TaldeRia.Services
         {
             foreach (Eshop tmpEshop in App.Eshopy)
             {
-                // The match is a case-insensitive substring, so entries such as "ZboziHodn" or
-                // "ZboziObr" in the list also pass this check.
+                // The entry must match as a whole (case-insensitive), so entries such as
+                // "ZboziHodn" or "ZboziObr" in the list do not pass this check.
                 if (tmpEshop.Typ == TypEshop.etPelneNor && tmpEshop.API_verze == "1.0")
-                    if (string.Join(",", tmpEshop.SupportedMethod.ToArray()).ToLower().Contains("Zbozi".ToLower()))
+                    if (tmpEshop.SupportedMethod.Exists(m => m.ToLower() == "Zbozi".ToLower()))
                 {
                         using (csZbozi uow = new csZbozi(tmpEshop))
                         {

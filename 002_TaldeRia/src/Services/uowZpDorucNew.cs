@@ -6,15 +6,15 @@ namespace TaldeRia.Services
     internal class uowZpDorucNew : _uowBase
     {
         /// <summary>
-        /// Exports delivery methods per eligible shop. The check on "ZpDoruc" is a substring match,
-        /// so "ZpDorucPlatby" alone also passes it.
+        /// Exports delivery methods per eligible shop. The check on "ZpDoruc" matches a whole entry,
+        /// so "ZpDorucPlatby" alone does not pass it.
         /// </summary>
         public override void Export()
         {
             foreach (Eshop tmpEshop in App.Eshopy)
             {
                 if (tmpEshop.Typ == TypEshop.etPelneNor && tmpEshop.API_verze == "1.0")
-                    if (string.Join(",", tmpEshop.SupportedMethod.ToArray()).ToLower().Contains("ZpDoruc".ToLower()))
+                    if (tmpEshop.SupportedMethod.Exists(m => m.ToLower() == "ZpDoruc".ToLower()))
                     {
                         using (csZpDorucNew uow = new csZpDorucNew(tmpEshop))
                         {
