@@ -55,7 +55,8 @@ SET IDENTITY_INSERT dbo.ObjedPol ON;
 INSERT INTO dbo.ObjedPol (ID_ObjedPol, ID_ObjedHla, ID_Zbozi, Ks) VALUES (70, 7, 1, 1);
 SET IDENTITY_INSERT dbo.ObjedPol OFF;
 INSERT INTO dbo.eMustek (Typ, Doklad, BinCheck, ID_eParametry, ID_wObjedHla) VALUES (30, 7, 1, 1, 204);
-INSERT INTO dbo.eMustek (Typ, Doklad, BinCheck, ID_eParametry, ID_wObjedPol) VALUES (31, 70, 1, 1, 2041);", @"{
+INSERT INTO dbo.eMustek (Typ, Doklad, BinCheck, ID_eParametry, ID_wObjedPol) VALUES (31, 70, 1, 1, 2041);
+UPDATE dbo.eParametryBinCheck SET BinCheckFields = 'ID_ObjedHla, Id_Klient, Cislo, Datum, ID_StavObj' WHERE ID_eParametry = 1 AND Typ = 30;", @"{
   ""klienti"": [ { ""ID"": 101, ""Fak_nazev"": ""Jana Nová"", ""Fak_email"": ""jana@example.cz"" } ],
   ""objed"": [
     { ""ID"": 201, ""Cislo"": ""W-201"", ""Datum"": ""2025-01-20T09:15:00"", ""StavObjID"": 1, ""ParcelNazev"": ""Výdejna Praha"", ""Klient"": { ""ID"": 101 },
@@ -95,6 +96,9 @@ INSERT INTO dbo.eMustek (Typ, Doklad, BinCheck, ID_eParametry, ID_wObjedPol) VAL
             Assert.Equal((DateTime.Today, DateTime.Parse(soon).AddMonths(14)), ((DateTime)vip[1].VIP_od, (DateTime)vip[1].VIP_do));
             Assert.Equal((DateTime.Today, DateTime.Today.AddMonths(1)), ((DateTime)vip[2].VIP_od, (DateTime)vip[2].VIP_do));
             Assert.Null(vip[jana].VIP_do);
+            // The shop checksums only some header fields; a saved order's link uses the same ones, so it is not sent back.
+            Assert.Equal(0, hosts.Run());
+            Assert.DoesNotContain(hosts.Get("synchronizace/objedhla"), o => (int)o["ID_ObjedHla"] >= 8);
         }
             [Fact]
         public void Payments_RecordedOnceWithThePaymentOfTheOrder_UnknownOrderWaits()
@@ -129,7 +133,7 @@ INSERT INTO dbo.ObjedPlatTrans (ID_ObjedPlatTrans, ID_ObjedHla, Platba, Uhrazeno
   ""klienti"": [ { ""ID"": 101, ""Fak_nazev"": ""Jana Nová"", ""Fak_email"": ""jana@example.cz"" } ],
   ""loginy"": [ { ""ID_Klient"": 1, ""DateCreated"": ""2024-05-01T12:00:00"", ""DateLastLogin"": ""2025-01-21T13:55:00"" } ],
   ""sledovani"": [ { ""ID"": 1, ""ZboziID"": 4, ""Email"": ""petr@example.cz"" }, { ""ID"": 2, ""ZboziID"": 5, ""Datum"": ""2025-01-18T08:00:00"", ""Email"": ""petr@example.cz"" },
-                   { ""ID"": 3, ""ZboziID"": 6, ""Email"": ""hlidac@example.cz"" } ] }");
+                   { ""ID"": 3, ""ZboziID"": 6, ""Datum"": ""0001-01-01T00:00:00"", ""Email"": ""petr@example.cz"" }, { ""ID"": 4, ""ZboziID"": 6, ""Email"": ""hlidac@example.cz"" } ] }");
             using var con = hosts.Db();
             Assert.Equal(0, hosts.Run("-import"));
             Assert.Equal(2, con.ExecuteScalar<int>("SELECT COUNT(*) FROM Klient"));
@@ -142,9 +146,10 @@ INSERT INTO dbo.ObjedPlatTrans (ID_ObjedPlatTrans, ID_ObjedHla, Platba, Uhrazeno
             var login = con.QuerySingle("SELECT DateCreated, DateLastLogin FROM Klient WHERE ID_Klient = 1");
             Assert.Equal((new DateTime(2024, 5, 1, 12, 0, 0), new DateTime(2025, 1, 21, 13, 55, 0)), ((DateTime)login.DateCreated, (DateTime)login.DateLastLogin));
             // Only watches above the stored LastID are asked for; the watcher is the customer with that e-mail.
-            Assert.Equal(new[] { "2:5:1:2025-01-18", "3:6::" },
+            // Watch 3 has a date SQL Server cannot hold, so LastID stays before it and it is asked for again.
+            Assert.Equal(new[] { "2:5:1:2025-01-18", "4:6::" },
                 con.Query("SELECT * FROM wSledovani ORDER BY ID_Sledovani").Select(w => $"{w.ID_Sledovani}:{w.ID_Zbozi}:{w.ID_Klient}:{w.Datum:yyyy-MM-dd}"));
-            Assert.Equal(new[] { "3" }, con.Query<string>("SELECT Hodnota FROM Registry WHERE Vlastnik = 'synchro\\sledovani' AND Klic = 'LastID'"));
+            Assert.Equal(new[] { "2" }, con.Query<string>("SELECT Hodnota FROM Registry WHERE Vlastnik = 'synchro\\sledovani' AND Klic = 'LastID'"));
         }
     }
 }

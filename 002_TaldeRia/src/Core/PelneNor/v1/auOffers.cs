@@ -422,11 +422,11 @@ namespace TaldeRia.Core.PelneNor.v1
                                 case WebhookEventWrapperEventType.ItemBid_v2:
                                 { 
                                     // An AukroLog row with this WebhookEventID means the event was
-                                    // already recorded. The continue moves to the next webhook
-                                    // without writing again and without the confirm call below.
+                                    // already recorded. The break skips writing again and goes on
+                                    // to the confirm call below.
                                     if (WebhookExists(webhook.Id))
                                     {
-                                        continue;
+                                        break;
                                     }
 
                                     if (WebhookItemBid_v2(model, webhook))
@@ -441,7 +441,7 @@ namespace TaldeRia.Core.PelneNor.v1
                                     //akce ukoncena bez prijeti nabidky
                                     if (WebhookExists(webhook.Id))
                                     {
-                                        continue;
+                                        break;
                                     }
 
                                     if (WebhookItemExpired(model, webhook))
@@ -455,7 +455,7 @@ namespace TaldeRia.Core.PelneNor.v1
                                 {
                                     if (WebhookExists(webhook.Id))
                                     {
-                                        continue;
+                                        break;
                                     }
 
                                     if (WebhookItemWon(model, webhook))
@@ -469,7 +469,7 @@ namespace TaldeRia.Core.PelneNor.v1
                                 {
                                     if (WebhookExists(webhook.Id))
                                     {
-                                        continue;
+                                        break;
                                     }
                                     if (WebhookItemWonExpired(model, webhook))
                                     { 
@@ -482,7 +482,7 @@ namespace TaldeRia.Core.PelneNor.v1
                                 {
                                     if (WebhookExists(webhook.Id))
                                     {
-                                        continue;
+                                        break;
                                     }
 
                                     if (WebhookItemTerminated(model, webhook))
@@ -496,7 +496,7 @@ namespace TaldeRia.Core.PelneNor.v1
                                 {
                                     if (WebhookExists(webhook.Id))
                                     {
-                                        continue;
+                                        break;
                                     }
 
                                     if (WebhookReexposed(model, webhook))

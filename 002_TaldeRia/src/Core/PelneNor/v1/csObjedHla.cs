@@ -314,7 +314,8 @@ namespace TaldeRia.Core.PelneNor.v1
                                 {
                                     // Inserts the header and its eMustek link in one batch. Typ is
                                     // always 2 and Storno is always 0. The stored checksum is
-                                    // computed from the row as saved, so the next export sees no
+                                    // computed from the row as saved, over the fields the shop
+                                    // supports as in the export, so the next export sees no
                                     // difference and does not send the order back. ID_wObjedHla
                                     // marks the link as still unconfirmed. The IF NOT EXISTS
                                     // branch reuses a stale link row if one already exists for the
@@ -336,7 +337,7 @@ namespace TaldeRia.Core.PelneNor.v1
                                             UPDATE eMustek set BinCheck = @BinCheck WHERE(Typ = {6}) and (ID_eParametry = {7}) and (Doklad = @NewID)
 
                                         Select @NewID"
-                                    , o.Klient.ID_Klient, _param.BinCheckFields, (int)_param.BinCheckTyp, _eshop.ID, (int)_param.BinCheckTyp, _eshop.ID, (int)_param.BinCheckTyp, _eshop.ID);
+                                    , o.Klient.ID_Klient, StringExtension.GetJoinString(_param.BinCheckFields, _eshop.SupportedBinCheckFields[(int)_param.BinCheckTyp]), (int)_param.BinCheckTyp, _eshop.ID, (int)_param.BinCheckTyp, _eshop.ID, (int)_param.BinCheckTyp, _eshop.ID);
 
                                     // The batch ends with Select @NewID, so the scalar is the new
                                     // ID_ObjedHla. Item rows and promotion rows depend on this

@@ -302,6 +302,7 @@ namespace TaldeRia.Core.PelneNor.v1
 
 
                 int vimportovano = 0;
+                bool vChyba = false;
                 foreach (var vTemp in _lsSend.Sledovani)
                 {
 
@@ -325,14 +326,14 @@ namespace TaldeRia.Core.PelneNor.v1
 
 
                         vimportovano++;
-                        // LastID follows the last record that saved without error, in the order
-                        // received. A failure after that point is still covered by the saved ID,
-                        // so that record is not fetched again.
-                        vIDSem = vTemp.ID;
+                        // LastID follows the records received before the first failure, so a
+                        // record that failed to save is fetched again on the next run.
+                        if (!vChyba) vIDSem = vTemp.ID;
 
                     }
                     catch (Exception e2)
                     {
+                        vChyba = true;
                         App.Log.AddLog(_captionImpSled + e2.GetFullMessage() + " (3)", true);
                     }
                 }

@@ -116,11 +116,14 @@ namespace TaldeRia.Core.PelneNor.v1
                                 // Image bytes are sent only when the file hash differs from the
                                 // recorded CRC or no sync-state entry exists; otherwise the shop
                                 // gets the metadata without Img. If LoadFile fails, Img stays
-                                // unset and the row is still sent.
+                                // unset and the row is still sent, but it keeps the recorded CRC,
+                                // so the image is sent again on the next run.
                                 if (!(lRow.Field<int?>("ID_eMustek") != null && lRow.Field<long?>("CRC") == lCRCcur))
                                 {
                                     if (App.LoadFile(out byte[] ImageData, lFileName, _param.CaptionExp + string.Format(" nepodařilo se načíst soubor (ID: {0})", lZboziObr.ID)))
                                         lZboziObr.Img = ImageData;
+                                    else
+                                        lRow["CRCPom"] = lRow.Field<long?>("CRC") ?? 0;
                                 }
                             }
                         }
