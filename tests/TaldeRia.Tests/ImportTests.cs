@@ -20,7 +20,8 @@ SET IDENTITY_INSERT dbo.Klient OFF;";
         public void Customers_NewGetsNumberAndLink_EditedIsUpdated_EachServedOnce()
         {
             // A series longer than 20 characters keeps the number's last digits.
-            hosts.Reset(Petr + "\nUPDATE dbo.CisRady SET Prefix = 'KL', PocetNul = 19, Cislo = 41 WHERE Typ = 'K';", @"{ ""klienti"": [
+            hosts.Reset(Petr + "\nUPDATE dbo.CisRady SET Prefix = 'KL', PocetNul = 19, Cislo = 41 WHERE Typ = 'K';" +
+                "\nUPDATE dbo.eParametryBinCheck SET BinCheckFields = 'Id_Klient, Cislo, Fak_nazev, Fak_misto, Fak_email' WHERE ID_eParametry = 1 AND Typ = 5;", @"{ ""klienti"": [
   { ""ID"": 101, ""ID_Klient"": null, ""Fak_nazev"": ""Jana Nová"", ""Fak_misto"": ""Praha"", ""Fak_email"": ""jana@example.cz"", ""StatFakID"": 1, ""Pohlavi"": 2 },
   { ""ID"": 102, ""ID_Klient"": 1, ""Cislo"": ""K0001"", ""Fak_nazev"": ""Petr Starý"", ""Fak_misto"": ""Ostrava"", ""Fak_email"": ""petr@example.cz"", ""Storno"": false, ""Aktivni"": true } ] }");
             Assert.Equal(0, hosts.Run("-import"));
@@ -38,6 +39,9 @@ SET IDENTITY_INSERT dbo.Klient OFF;";
             var confirms = hosts.Get("synchronizace/klientiimportid");
             Assert.Equal(new[] { "101:" + jana.ID_Klient + ":KL000000000000000042", "102:1:K0001" },
                 confirms.Select(c => $"{c["ID_wKlient"]}:{c["ID_Klient"]}:{c["Cislo"]}"));
+            // The shop checksums only some fields; the links use the same ones, so the saved customers are not sent back.
+            Assert.Equal(0, hosts.Run());
+            Assert.Empty(hosts.Get("synchronizace/klienti"));
         }
             [Fact]
         public void Orders_SavedWithItemsActionsAndLinks_ConfirmedOnce_PaidVipProductsExtendVip()

@@ -294,7 +294,7 @@ namespace TaldeRia.Core.PelneNor.v1
                                             @Fak_PSC, @Dod_PSC, @Fak_misto, @Dod_misto, 0, 1, @Pohlavi)
 
 	                                    set @NewID = SCOPE_IDENTITY()
-                                        set @BinCheck = (Select BINARY_CHECKSUM({_param.BinCheckFields.Replace(", Skupiny", "")}) FROM dbo.Klient WHERE ID_Klient = @NewID)
+                                        set @BinCheck = (Select BINARY_CHECKSUM({_param.BinCheckFields.GetJoinString(_eshop.SupportedBinCheckFields[(byte)_param.BinCheckTyp]).Replace(",skupiny", "")}) FROM dbo.Klient WHERE ID_Klient = @NewID)
 
                                         IF NOT EXISTS(SELECT Doklad FROM eMustek WHERE (Typ = {(int)((byte)_param.BinCheckTyp)}) and (ID_eParametry = {_eshop.ID}) and (Doklad = @NewID))
                                             INSERT INTO eMustek (Typ, Doklad, BinCheck, ID_wKlient, ID_eParametry) VALUES ({(int)((byte)_param.BinCheckTyp)}, @NewID, @BinCheck, @ID, {_eshop.ID})
@@ -318,7 +318,7 @@ namespace TaldeRia.Core.PelneNor.v1
                                           Storno = @Storno, Aktivni = @Aktivni, Pohlavi = @Pohlavi WHERE ID_Klient = {ID_Klient}
 
                                         Declare @BinCheck int
-                                        set @BinCheck = (Select BINARY_CHECKSUM({_param.BinCheckFields.Replace(", Skupiny", "")}) FROM dbo.Klient WHERE ID_Klient = {ID_Klient})
+                                        set @BinCheck = (Select BINARY_CHECKSUM({_param.BinCheckFields.GetJoinString(_eshop.SupportedBinCheckFields[(byte)_param.BinCheckTyp]).Replace(",skupiny", "")}) FROM dbo.Klient WHERE ID_Klient = {ID_Klient})
 
                                         IF NOT EXISTS(SELECT Doklad FROM eMustek WHERE (Typ = {(int)((byte)_param.BinCheckTyp)}) and (ID_eParametry = {_eshop.ID}) and (Doklad = {ID_Klient}))
                                             INSERT INTO eMustek (Typ, Doklad, BinCheck, ID_wKlient, ID_eParametry) VALUES ({(int)((byte)_param.BinCheckTyp)}, {ID_Klient}, @BinCheck, @ID, {_eshop.ID})
