@@ -12,11 +12,7 @@ using Xunit;
 
 namespace TaldeRia.Tests
 {
-    /// <summary>
-    /// The jobs of the RenreNor.Utils library through its public calls. AukroLib caches the category
-    /// tree statically by parent id for the life of the process, so every test here uses the one
-    /// category file of Categories.
-    /// </summary>
+    /// <summary>The jobs of the RenreNor.Utils library through its public calls.</summary>
     [Collection("hosts")]
     public class UtilsTests
     {
@@ -49,6 +45,9 @@ namespace TaldeRia.Tests
                 Assert.Equal(new[] { 21, 13, 12, 30 }, leaves.Select(l => (int)l["id"]));
                 Assert.Equal("Knihy | Odborná literatura", (string)leaves[2]["full_name"]);
 
+                File.WriteAllText(file, @"{""categories"": [{""id"": 40, ""name"": ""Hračky"", ""parentCategoryId"": 0}]}");   // the file changed since
+                Assert.Equal(new[] { "Hračky" }, ((List<AukroCategory>)AukroLib.GetAukroCategories(file, "token", false, true, false).Data).Select(c => c.name));
+
                 File.WriteAllText(file, "<html>");   // a fresh file that is not a category file
                 var bad = AukroLib.GetAukroCategories(file, "token", false, true, false);
                 Assert.Equal(1, bad.Success);
@@ -68,6 +67,8 @@ namespace TaldeRia.Tests
                 var used = (List<AukroCategory>)AukroLib.GetAukroUsedCategories(file, "token", false, "13, 21").Data;
                 Assert.Equal(new[] { "Hudba", "Knihy" }, used.Select(c => c.name));
                 Assert.Equal(new[] { "20;21", "10;11;13" }, used.Select(c => c.childItems));
+                // A listed category with listed descendants appears once, with them.
+                Assert.Equal("10;11;13", ((List<AukroCategory>)AukroLib.GetAukroUsedCategories(file, "token", false, "11, 13").Data).Single().childItems);
 
                 var unknown = AukroLib.GetAukroUsedCategories(file, "token", false, "999");
                 Assert.Equal(0, unknown.Success);
@@ -126,8 +127,8 @@ namespace TaldeRia.Tests
             {
                 string storage = Path.Combine(hosts.WorkDir, "obrazky") + Path.DirectorySeparatorChar;
                 var log = new List<string>();
-                Result Import(string token) => AukroLib.ImportOffers(new ImportParams { connectionString = hosts.ConnectionString, eParamId = 2, token = token,
-                    status = "active,ended", shippingTemplatesId = 5, imageStorage = storage }, (e, p, m) => log.Add(m));
+                Result Import(string token, string status = "active,ended") => AukroLib.ImportOffers(new ImportParams { connectionString = hosts.ConnectionString, eParamId = 2, token = token,
+                    status = status, shippingTemplatesId = 5, imageStorage = storage }, (e, p, m) => log.Add(m));
 
                 Assert.Equal(0, Import(Hosts.CloudToken).Success);
                 string img = Path.Combine("Zbozi", "Aukro", "101_kniha.png");
@@ -158,6 +159,15 @@ namespace TaldeRia.Tests
                 using (var con = hosts.Db())
                     Assert.Equal((2, 1, 2), (con.ExecuteScalar<int>("SELECT COUNT(*) FROM Aukro"), con.ExecuteScalar<int>("SELECT COUNT(*) FROM AukroObr"),
                         con.ExecuteScalar<int>("SELECT COUNT(*) FROM eMustek WHERE Typ = 49")));
+
+                // Every page keeps the status asked for: the ended offer between the two active ones is not taken.
+                const string Detail = @"{""startingTime"": ""2025-01-05T08:00:00"", ""endingTime"": ""2025-01-10T08:00:00"", ""itemType"": ""BUYNOW"", ""category"": [{""id"": 20, ""name"": ""Hudba""}]}";
+                hosts.Reset(null, @"{""pageSize"": 1, ""offers"": [{""itemId"": 201, ""createTime"": ""2025-01-05T08:00:00"", ""name"": ""A"", ""status"": ""ACTIVE""}, {""itemId"": 202, ""createTime"": ""2025-01-05T08:00:00"", ""name"": ""B"", ""status"": ""ENDED""},
+                    {""itemId"": 203, ""createTime"": ""2025-01-05T08:00:00"", ""name"": ""C"", ""status"": ""ACTIVE""}], ""offerDetails"": {""201"": " + Detail + @", ""203"": " + Detail + "}}");
+                AukroLib.AukroBaseUrl = hosts.WebUrl;
+                Assert.Equal(0, Import(Hosts.CloudToken, "active").Success);
+                using (var con = hosts.Db())
+                    Assert.Equal(new long[] { 201, 203 }, con.Query<long>("SELECT EntityID FROM Aukro ORDER BY EntityID"));
             }
             finally { AukroLib.AukroBaseUrl = null; }
         }

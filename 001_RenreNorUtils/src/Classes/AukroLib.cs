@@ -131,10 +131,10 @@ namespace RenreNor.Utils.Classes
         }
 
         /// <summary>
-        /// Static, so it holds its contents across calls for the life of the process and is shared
-        /// by every caller. Later calls get the tree built on the first call, even if the category
-        /// file has changed since.
+        /// One per thread, and started again by every top-level call, so each call builds its tree
+        /// from the category file it has just read and concurrent callers do not share it.
         /// </summary>
+        [ThreadStatic]
         private static Dictionary<int, List<AukroCategory>> memoizationCache = 
             new Dictionary<int, List<AukroCategory>>();
 
@@ -144,8 +144,9 @@ namespace RenreNor.Utils.Classes
         /// </summary>
         private static List<AukroCategory> GetTree(List<AukroCategory> list, int parent, string parentCat)
         {
-            // This is keyed only by parent id, so the list argument is not consulted once a parent
-            // has been cached.
+            // This is keyed only by parent id, so a top-level call (parent 0) starts a new cache
+            // for the list it is given.
+            if (parent == 0) memoizationCache = new Dictionary<int, List<AukroCategory>>();
             if (memoizationCache.ContainsKey(parent))
             {
                 return memoizationCache[parent];
@@ -228,14 +229,15 @@ namespace RenreNor.Utils.Classes
                 }
             }
 
-            // Any child that has matching descendants is added again as a filtered subtree. A
-            // child that both matches and has matching descendants therefore appears twice.
+            // Any child that has matching descendants is added as a filtered subtree. A child that
+            // both matches and has matching descendants replaces its bare copy, so it appears once.
             foreach (var child in category.child)
             {
                 // If any children of the child should be included, recursively filter and add it
                 AukroCategory filteredChild = FilterCategory(child, targetIds);
                 if (filteredChild.child.Any())
                 {
+                    childCategory.child.RemoveAll(c => c.id == child.id);
                     childCategory.child.Add(filteredChild);
                 }
                 
@@ -391,7 +393,7 @@ namespace RenreNor.Utils.Classes
                                 offers.AddRange(offersJSON.content);
 
                             // The first request returned page 0, so the loop fetches pages 1 to
-                            // totalPages-1. A page that fails is skipped without being reported.
+                            // totalPages-1. A page that fails is reported and the result fails.
                             if (offersJSON.page.totalPages > 1)
                             {
                                 progressCallback(false, "", $"Počet stránek k načtení: {offersJSON.page.totalPages}.");
@@ -402,14 +404,18 @@ namespace RenreNor.Utils.Classes
                                     int percentage = (int)Math.Round((double)page / (double)(offersJSON.page.totalPages - 1) * 100);
                                     progressCallback(false, $"{percentage}", "");
 
-                                    // Later pages use a fixed status of active,ended instead of
-                                    // importParams.status.
-                                    httpResponse = httpClient.GetAsync($"{eparametr.Api_URL}/api/aukro/offers/list?status=active,ended&page={page}").Result;
+                                    // Later pages use the same status filter as the first one.
+                                    httpResponse = httpClient.GetAsync($"{eparametr.Api_URL}/api/aukro/offers/list?status={importParams.status}&page={page}").Result;
                                     if (httpResponse.IsSuccessStatusCode)
                                     {
                                         offersJSON = JsonConvert.DeserializeObject<OffersResult>(httpResponse.Content.ReadAsStringAsync().Result);
                                         if (offersJSON.content.Count > 0)
                                             offers.AddRange(offersJSON.content);
+                                    }
+                                    else
+                                    {
+                                        res.Success = 1;
+                                        progressCallback(true, "", "Chyba při načtení základních nabídek: " + httpResponse.Content.ReadAsStringAsync().Result);
                                     }
                                 }
                             }

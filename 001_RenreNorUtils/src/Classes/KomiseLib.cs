@@ -67,7 +67,7 @@ namespace RenreNor.Utils.Classes
                             int vykupID = con.QuerySingle<int>(param, vykup, transaction);
 
                             //Komisní smlouvu modifikuju - doplním do povznámky číslo nové Smlouvy
-                            string commandText = $"Update Smlouvy set poznamka = cast(poznamka as varchar(max)) + case when len(cast(poznamka as varchar(max))) > 0 then char(13)+char(10) else '' end + 'Zboží převedeno na výkupní smlouvu č. ' + @CisloSml where id_smlouvy = {KomiseID}";
+                            string commandText = $"Update Smlouvy set poznamka = isnull(cast(poznamka as varchar(max)), '') + case when len(cast(poznamka as varchar(max))) > 0 then char(13)+char(10) else '' end + 'Zboží převedeno na výkupní smlouvu č. ' + @CisloSml where id_smlouvy = {KomiseID}";
                             con.Execute(commandText, new { CisloSml = vykup.CisloSml }, transaction);
 
                             // Stays -1 only until a buyout line is inserted; in OnlyOneItem mode
