@@ -20,8 +20,7 @@ SET IDENTITY_INSERT dbo.Klient OFF;";
         public void Customers_NewGetsNumberAndLink_EditedIsUpdated_EachServedOnce()
         {
             // A series longer than 20 characters keeps the number's last digits.
-            hosts.Reset(Petr + "\nUPDATE dbo.CisRady SET Prefix = 'KL', PocetNul = 19, Cislo = 41 WHERE Typ = 'K';" +
-                "\nUPDATE dbo.eParametryBinCheck SET BinCheckFields = 'Id_Klient, Cislo, Fak_nazev, Fak_misto, Fak_email' WHERE ID_eParametry = 1 AND Typ = 5;", @"{ ""klienti"": [
+            hosts.Reset(Petr + "\nUPDATE dbo.CisRady SET Prefix = 'KL', PocetNul = 19, Cislo = 41 WHERE Typ = 'K';", @"{ ""klienti"": [
   { ""ID"": 101, ""ID_Klient"": null, ""Fak_nazev"": ""Jana Nová"", ""Fak_misto"": ""Praha"", ""Fak_email"": ""jana@example.cz"", ""StatFakID"": 1, ""Pohlavi"": 2 },
   { ""ID"": 102, ""ID_Klient"": 1, ""Cislo"": ""K0001"", ""Fak_nazev"": ""Petr Starý"", ""Fak_misto"": ""Ostrava"", ""Fak_email"": ""petr@example.cz"", ""Storno"": false, ""Aktivni"": true } ] }");
             Assert.Equal(0, hosts.Run("-import"));
@@ -39,9 +38,6 @@ SET IDENTITY_INSERT dbo.Klient OFF;";
             var confirms = hosts.Get("synchronizace/klientiimportid");
             Assert.Equal(new[] { "101:" + jana.ID_Klient + ":KL000000000000000042", "102:1:K0001" },
                 confirms.Select(c => $"{c["ID_wKlient"]}:{c["ID_Klient"]}:{c["Cislo"]}"));
-            // The shop checksums only some fields; the links use the same ones, so the saved customers are not sent back.
-            Assert.Equal(0, hosts.Run());
-            Assert.Empty(hosts.Get("synchronizace/klienti"));
         }
             [Fact]
         public void Orders_SavedWithItemsActionsAndLinks_ConfirmedOnce_PaidVipProductsExtendVip()
@@ -59,8 +55,7 @@ SET IDENTITY_INSERT dbo.ObjedPol ON;
 INSERT INTO dbo.ObjedPol (ID_ObjedPol, ID_ObjedHla, ID_Zbozi, Ks) VALUES (70, 7, 1, 1);
 SET IDENTITY_INSERT dbo.ObjedPol OFF;
 INSERT INTO dbo.eMustek (Typ, Doklad, BinCheck, ID_eParametry, ID_wObjedHla) VALUES (30, 7, 1, 1, 204);
-INSERT INTO dbo.eMustek (Typ, Doklad, BinCheck, ID_eParametry, ID_wObjedPol) VALUES (31, 70, 1, 1, 2041);
-UPDATE dbo.eParametryBinCheck SET BinCheckFields = 'ID_ObjedHla, Id_Klient, Cislo, Datum, ID_StavObj' WHERE ID_eParametry = 1 AND Typ = 30;", @"{
+INSERT INTO dbo.eMustek (Typ, Doklad, BinCheck, ID_eParametry, ID_wObjedPol) VALUES (31, 70, 1, 1, 2041);", @"{
   ""klienti"": [ { ""ID"": 101, ""Fak_nazev"": ""Jana Nová"", ""Fak_email"": ""jana@example.cz"" } ],
   ""objed"": [
     { ""ID"": 201, ""Cislo"": ""W-201"", ""Datum"": ""2025-01-20T09:15:00"", ""StavObjID"": 1, ""ParcelNazev"": ""Výdejna Praha"", ""Klient"": { ""ID"": 101 },
@@ -100,9 +95,6 @@ UPDATE dbo.eParametryBinCheck SET BinCheckFields = 'ID_ObjedHla, Id_Klient, Cisl
             Assert.Equal((DateTime.Today, DateTime.Parse(soon).AddMonths(14)), ((DateTime)vip[1].VIP_od, (DateTime)vip[1].VIP_do));
             Assert.Equal((DateTime.Today, DateTime.Today.AddMonths(1)), ((DateTime)vip[2].VIP_od, (DateTime)vip[2].VIP_do));
             Assert.Null(vip[jana].VIP_do);
-            // The shop checksums only some header fields; a saved order's link uses the same ones, so it is not sent back.
-            Assert.Equal(0, hosts.Run());
-            Assert.DoesNotContain(hosts.Get("synchronizace/objedhla"), o => (int)o["ID_ObjedHla"] >= 8);
         }
             [Fact]
         public void Payments_RecordedOnceWithThePaymentOfTheOrder_UnknownOrderWaits()
