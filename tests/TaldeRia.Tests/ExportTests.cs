@@ -408,10 +408,12 @@ namespace TaldeRia.Tests
                 INSERT INTO dbo.Klient (Cislo, Fak_email) VALUES ('K1', 'jan@example.cz');
                 INSERT INTO dbo.ObjedHla (ID_Klient, ID_StavObj, Cislo, Datum, Sml_na_dalku, Storno) VALUES (1, 1, 'OB1', '2024-05-01', 0, 0), (1, 1, 'OB2', '2024-05-01', NULL, 0);
                 INSERT INTO dbo.ObjedPol (ID_ObjedHla, Ks, Nazev) VALUES (1, 1, N'Hrnek'), (1, 1, N'Talíř');
-                INSERT INTO dbo.eMustek (Typ, Doklad, BinCheck, ID_wObjedPol, ID_eParametry) VALUES (31, 2, 0, 7, 1);");
+                INSERT INTO dbo.eMustek (Typ, Doklad, BinCheck, ID_wObjedPol, ID_eParametry) VALUES (31, 2, 0, 7, 1);
+                UPDATE eParametry SET KontoSynchro = 1 WHERE ID_eParametry = 1;
+                INSERT INTO dbo.Smlouvy (CisloSml, ID_Klient, DruhSml, StavsmlKod, Dat_Smlouvy, Storno) VALUES ('S1', 1, 2, 2, '2024-03-01', 0), ('S2', 1, NULL, 2, '2024-03-01', 0);");
             Run();
             foreach (var (name, key) in new[] { ("staty", "ID"), ("statyskupmustek", "ID"), ("dopravci", "ID"), ("zpdoruc", "ID"), ("vlastnosti", "ID"),
-                ("stitky", "ID"), ("akce", "ID"), ("objedhla", "ID_ObjedHla"), ("objedpol", "ID_ObjedPol") })
+                ("stitky", "ID"), ("akce", "ID"), ("objedhla", "ID_ObjedHla"), ("objedpol", "ID_ObjedPol"), ("smlouvy", "ID") })
                 Assert.Contains(1, Shop(name).Select(r => (int)r[key]));
         }
     }
