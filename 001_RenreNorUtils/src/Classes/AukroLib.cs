@@ -12,8 +12,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
-using System.Net.NetworkInformation;
-using System.Runtime.InteropServices.ComTypes;
 using System.Security.Authentication;
 using System.Threading.Tasks;
 using static RenreNor.Utils.Classes.ExtensionsLib;
@@ -110,14 +108,14 @@ namespace RenreNor.Utils.Classes
 
                     // Roots with no matching category anywhere below them are dropped. A root
                     // whose own id is in the list but has no matching descendants is dropped too.
-                    var res2 = allCategories
+                    var usedCategories = allCategories
                             .Select(category => FilterCategory(category, _target))
                             .Where(w => w.child.Count > 0).ToList();
 
-                    foreach (var node in res2)
+                    foreach (var node in usedCategories)
                         node.childItems = GetChildItems(node);                    
 
-                    res.Data = res2;
+                    res.Data = usedCategories;
                 }
                 Console.WriteLine("");
                 return res;
@@ -401,7 +399,7 @@ namespace RenreNor.Utils.Classes
                                 {
                                     // For example, with 5 pages the steps report 25, 50, 75 and
                                     // 100.
-                                    int percentage = (int)Math.Round((double)page / (double)(offersJSON.page.totalPages - 1) * 100);
+                                    int percentage = (int)Math.Round((double)page / (offersJSON.page.totalPages - 1) * 100);
                                     progressCallback(false, $"{percentage}", "");
 
                                     // Later pages use the same status filter as the first one.
@@ -433,7 +431,7 @@ namespace RenreNor.Utils.Classes
                                     // only one offer. For example, 3 offers report 0, 50 and 100.
                                     // IndexOf searches the list, so each step costs more as the
                                     // list grows.
-                                    int percentage = (int)Math.Round((double)offers.IndexOf(item) / (double)Math.Max(1, offers.Count - 1) * 100);
+                                    int percentage = (int)Math.Round((double)offers.IndexOf(item) / Math.Max(1, offers.Count - 1) * 100);
                                     progressCallback(false, $"{percentage}", "");
 
                                     // An offer whose itemId is already stored as imported is
@@ -454,12 +452,10 @@ namespace RenreNor.Utils.Classes
                                         // Whole calendar days between start and end. A start on
                                         // the 1st and an end on the 8th gives 7. Any value outside
                                         // the allowed set falls back to 7.
-                                        int duration = (int)(offerDetail.endingTime.Value.Date - offerDetail.startingTime.Value.Date).Days;
+                                        int duration = (offerDetail.endingTime.Value.Date - offerDetail.startingTime.Value.Date).Days;
                                         if (!dostupné_intervaly.Contains(duration)) duration = 7;
 
-                                        int catCount = offerDetail.category.Count;
-
-                                        if (catCount.Equals(0))
+                                        if (offerDetail.category.Count == 0)
                                         {
                                             progressCallback(true, "", $"K nabídce č. {item.itemId} se nepodařilo dohledat kategorii.");
                                             res.Success = 1;

@@ -93,7 +93,7 @@ namespace RenreNor.Utils.Classes
                                 // With exactly one consignment item, the single buyout line takes
                                 // that item's name, nomenclature and unit instead of the generic
                                 // summary text.
-                                if(komise.Count().Equals(1))
+                                if(komise.Count == 1)
                                 {
                                     pol.Nazev = komise.First().nazev_cz.Trim();
                                     pol.ID_Nomenklatura = komise.First().id_nomenklatura;
