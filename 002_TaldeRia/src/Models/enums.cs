@@ -10,12 +10,7 @@ namespace TaldeRia.Models
         alOfferInsert = 1,
         alOfferUpdate = 2,
         alOfferDelete = 3,
-        alWebhook = 4,
-        // The names Core/Aukro/v1/auOffers.cs uses for the same entries.
-        Odeslani = alOfferInsert,
-        Aktualizace = alOfferUpdate,
-        Stornovani = alOfferDelete,
-        Akce = alWebhook
+        alWebhook = 4
     }
 
     public enum enExterniDopravaType : byte

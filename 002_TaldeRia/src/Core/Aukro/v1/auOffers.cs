@@ -111,7 +111,7 @@ namespace TaldeRia.Core.Aukro.v1
                                 {
                                     //pokud neni zbozi skladem, není možné založit nabídku -> rusime jí                                
                                     log.ID_Aukro = r.Field<int>("ID_Aukro");
-                                    log.Typ = enAukroLogType.Odeslani;
+                                    log.Typ = enAukroLogType.alOfferInsert;
                                     log.Log = $"Nabídka ID: {r.Field<int>("ID_Aukro")} byla zrušena z důvodu nedostatečného množství. Pokud chcete toto zboží vystavit, je potřeba jej nejdříve naskladnit, aby bylo dostatečné množství";
                                     log.IsError = true;
 
@@ -193,7 +193,7 @@ namespace TaldeRia.Core.Aukro.v1
                                 try
                                 {
                                     log.ID_Aukro = r.Field<int>("ID_Aukro");
-                                    log.Typ = enAukroLogType.Odeslani;
+                                    log.Typ = enAukroLogType.alOfferInsert;
 
                                     // Blocking on Result wraps any API failure in an
                                     // AggregateException. That is why the catch blocks below look
@@ -259,7 +259,7 @@ namespace TaldeRia.Core.Aukro.v1
                                 try
                                 {
                                     log.ID_Aukro = r.Field<int>("ID_Aukro");
-                                    log.Typ = enAukroLogType.Aktualizace;
+                                    log.Typ = enAukroLogType.alOfferUpdate;
                                     log.Log = $"Aktualizace nabídky č. {r.Field<long>("EntityID")}, Data: {JsonConvert.SerializeObject(uo)}";
 
                                     var orr = c.UpdateOfferAsync(r.Field<long>("EntityID"), uo).Result;
@@ -303,7 +303,7 @@ namespace TaldeRia.Core.Aukro.v1
                                 try
                                 {
                                     log.ID_Aukro = r.Field<int>("ID_Aukro");
-                                    log.Typ = enAukroLogType.Stornovani;
+                                    log.Typ = enAukroLogType.alOfferDelete;
                                     log.Log = $"Storno nabídky č. {r.Field<long>("EntityID")}";
 
                                     var ur = c.DeleteOfferAsync(r.Field<long>("EntityID")).Result;
@@ -517,7 +517,7 @@ namespace TaldeRia.Core.Aukro.v1
                 {
                     ID_Aukro = id,
                     Castka = (decimal)item.Amount,
-                    Typ = enAukroLogType.Akce,
+                    Typ = enAukroLogType.alWebhook,
                     WebhookType = WebhookEventWrapperEventType.ItemBid_v2,
                     WebhookName = WebhookEventWrapperEventType.ItemBid_v2.ToString(),
                     WebhookTime = _event.EventTimestamp.Ticks,
@@ -553,7 +553,7 @@ namespace TaldeRia.Core.Aukro.v1
                     App.AppConn.Insert(new AukroLog()
                     {
                         ID_Aukro = a,
-                        Typ = enAukroLogType.Akce,
+                        Typ = enAukroLogType.alWebhook,
                         WebhookType = WebhookEventWrapperEventType.ItemExpired_v1,
                         WebhookName = WebhookEventWrapperEventType.ItemExpired_v1.ToString(),
                         WebhookTime = _event.EventTimestamp.Ticks,
@@ -585,7 +585,7 @@ namespace TaldeRia.Core.Aukro.v1
                     App.AppConn.Insert(new AukroLog()
                     {
                         ID_Aukro = a,
-                        Typ = enAukroLogType.Akce,
+                        Typ = enAukroLogType.alWebhook,
                         WebhookType = WebhookEventWrapperEventType.ItemWon_v1,
                         WebhookName = WebhookEventWrapperEventType.ItemWon_v1.ToString(),
                         WebhookTime = _event.EventTimestamp.Ticks,
@@ -620,7 +620,7 @@ namespace TaldeRia.Core.Aukro.v1
                     App.AppConn.Insert(new AukroLog()
                     {
                         ID_Aukro = a,
-                        Typ = enAukroLogType.Akce,
+                        Typ = enAukroLogType.alWebhook,
                         WebhookType = WebhookEventWrapperEventType.ItemWonExpired_v1,
                         WebhookName = WebhookEventWrapperEventType.ItemWonExpired_v1.ToString(),
                         WebhookTime = _event.EventTimestamp.Ticks,
@@ -654,7 +654,7 @@ namespace TaldeRia.Core.Aukro.v1
                     App.AppConn.Insert(new AukroLog()
                     {
                         ID_Aukro = a,
-                        Typ = enAukroLogType.Akce,
+                        Typ = enAukroLogType.alWebhook,
                         WebhookType = WebhookEventWrapperEventType.ItemTerminated_v1,
                         WebhookName = WebhookEventWrapperEventType.ItemTerminated_v1.ToString(),
                         WebhookTime = _event.EventTimestamp.Ticks,
@@ -689,7 +689,7 @@ namespace TaldeRia.Core.Aukro.v1
                     App.AppConn.Insert(new AukroLog()
                     {
                         ID_Aukro = a,
-                        Typ = enAukroLogType.Akce,
+                        Typ = enAukroLogType.alWebhook,
                         WebhookType = WebhookEventWrapperEventType.ItemReexposed_v1,
                         WebhookName = WebhookEventWrapperEventType.ItemReexposed_v1.ToString(),
                         WebhookTime = _event.EventTimestamp.Ticks,

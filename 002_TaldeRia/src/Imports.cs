@@ -1,8 +1,0 @@
-// Namespaces and a type that the code imports but uses nothing from.
-namespace TaldeRia.Tools { }
-namespace TaldeRia.Core.Extensions { }
-
-namespace TaldeRia.Models
-{
-    internal static class StaticStates { }
-}
