@@ -1,5 +1,4 @@
 using TaldeRia.Models;
-using TaldeRia.Tools;
 using System;
 using System.Data;
 using System.Data.SqlClient;

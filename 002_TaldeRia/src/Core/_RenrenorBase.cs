@@ -1,4 +1,3 @@
-using RenreNor.Data.Models.Synchronization;
 using RenreNor.Data.Models.Synchronizace;
 using TaldeRia.Models;
 using System;

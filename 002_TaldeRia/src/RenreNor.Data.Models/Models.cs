@@ -18,9 +18,3 @@ namespace RenreNor.Data.Models
     }
 }
 
-// Namespaces the sync units import; nothing in them is used.
-namespace RenreNor.Data.Models.Synchronization { }
-namespace RenreNor.Data.Models.Eshop.Parameters { }
-namespace RenreNor.Data.Models.Parametry { }
-namespace RenreNor.Data.Models.Chces { }
-namespace RenreNor.Data.Models.Api { }

@@ -10,9 +10,7 @@ using Newtonsoft.Json;
 using ElreTec.Core.Extensions;
 
 using RenreNor.Data.Models.DB;
-using RenreNor.Data.Models.Chces;
 using RenreNor.Data.Models.Synchronizace;
-using RenreNor.Data.Models.Eshop;
 using RenreNor.Data.Models.Types;
 
 using Dapper;

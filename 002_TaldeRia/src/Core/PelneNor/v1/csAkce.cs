@@ -2,7 +2,6 @@ using RenreNor.Data.Models;
 using RenreNor.Data.Models.DB;
 using RenreNor.Data.Models.Synchronizace;
 using RenreNor.Data.Models.Types;
-using TaldeRia.Core.Extensions;
 using TaldeRia.Models;
 using Newtonsoft.Json;
 using System;
@@ -68,13 +67,11 @@ namespace TaldeRia.Core.PelneNor.v1
                     App.Log.ShowInfo(_param.CaptionExp + " příprava dávky " + " (" + countProcess.ToString() + "/" + _data.Rows.Count.ToString() + ")");
 
                     // A deleted row carries only its ID and the deletion flag.
-                    cAkce tmpAkce = new cAkce()
+                    dataValue = new cAkce()
                     {
                         ID = drow.Field<int>("ID_Akce"),
                         _Vymaz = drow.Field<bool>("Vymaz"),
                     };
-                    dataValue = tmpAkce;
-
                     // Payload fields are filled only for rows being kept. _BinaryCheck travels
                     // with them for ExportResultProcess.
                     if (!dataValue._Vymaz)

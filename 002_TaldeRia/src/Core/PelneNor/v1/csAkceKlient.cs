@@ -1,7 +1,6 @@
 using RenreNor.Data.Models;
 using RenreNor.Data.Models.DB;
 using RenreNor.Data.Models.Synchronizace;
-using TaldeRia.Core.Extensions;
 using TaldeRia.Models;
 using Newtonsoft.Json;
 using System;
@@ -54,13 +53,11 @@ namespace TaldeRia.Core.PelneNor.v1
                     // partial batch.
                     countProcess = _data.Rows.IndexOf(drow) + 1;
                     App.Log.ShowInfo(_param.CaptionExp + " příprava dávky " + " (" + countProcess.ToString() + "/" + _data.Rows.Count.ToString() + ")");
-                    cAkceKlient tmpAkceKlient = new cAkceKlient()
+                    dataValue = new cAkceKlient()
                     {
                         ID = drow.Field<int>("ID_AkceKlient"),
                         _Vymaz = drow.Field<bool>("Vymaz"),
                     };
-                    dataValue = tmpAkceKlient;
-
                     // Deleted rows send only ID and _Vymaz. For the rest, a null ID_Akce throws
                     // and the row is logged and skipped.
                     if (!dataValue._Vymaz)

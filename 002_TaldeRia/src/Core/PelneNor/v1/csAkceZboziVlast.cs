@@ -1,5 +1,4 @@
 using RenreNor.Data.Models.DB;
-using RenreNor.Data.Models.Parametry;
 using RenreNor.Data.Models.Synchronizace;
 using TaldeRia.Models;
 using Newtonsoft.Json;

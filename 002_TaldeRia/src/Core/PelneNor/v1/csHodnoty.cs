@@ -9,9 +9,7 @@ using Newtonsoft.Json;
 using RenreNor.Data.Models.Synchronizace;
 using System.Text;
 using System.Net;
-using static TaldeRia.Models.StaticStates;
 using ElreTec.Core.Extensions;
-using RenreNor.Data.Models.Eshop.Parameters;
 
 namespace TaldeRia.Core.PelneNor.v1
 {

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using Dapper;
-using RenreNor.Data.Models.Api;
 using System.Data.SqlClient;
 using System.Text;
 using System.Net.Http;

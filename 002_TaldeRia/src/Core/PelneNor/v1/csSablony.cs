@@ -74,13 +74,11 @@ namespace TaldeRia.Core.PelneNor.v1
 
                     // Deleted rows carry only the ID and the flag; every other column is NULL for
                     // them.
-                    cSablony _soSablona = new cSablony
+                    _sablona = new cSablony
                     {
                         ID = row.Field<int>("ID_Sablony"),
                         _Vymaz = row.Field<bool>("Vymaz"),
                     };
-
-                    _sablona = _soSablona;
 
                     if (!_sablona._Vymaz)
                     {

@@ -56,13 +56,11 @@ namespace TaldeRia.Core.PelneNor.v1
 
                     App.Log.ShowInfo(_param.CaptionExp + " příprava dávky  (" + _ind + "/" + _data.Rows.Count + ")");
 
-                    cStat _soStat = new cStat
+                    _stat = new cStat
                     {
                         ID = row.Field<int>("ID_Stat"),
                         _Vymaz = row.Field<bool>("Vymaz"),
                     };
-
-                    _stat = _soStat;
 
                     if (!_stat._Vymaz)
                     {

@@ -55,13 +55,11 @@ namespace TaldeRia.Core.PelneNor.v1
 
                     App.Log.ShowInfo(_param.CaptionExp + " příprava dávky  (" + _ind + "/" + _data.Rows.Count + ")");
 
-                    cStatSkup _soStatSkup = new cStatSkup
+                    _statSkup = new cStatSkup
                     {
                         ID = row.Field<int>("ID_StatSkup"),
                         _Vymaz = row.Field<bool>("Vymaz"),
                     };
-
-                    _statSkup = _soStatSkup;
 
                     // Deleted groups send only ID and the delete flag.
                     if (!_statSkup._Vymaz)

@@ -61,13 +61,11 @@ namespace TaldeRia.Core.PelneNor.v1
 
                     App.Log.ShowInfo(_param.CaptionExp + " příprava dávky  (" + _ind + "/" + _data.Rows.Count + ")");
 
-                    cStitky _soStitek = new cStitky
+                    _stitek = new cStitky
                     {
                         ID = row.Field<int>("ID_Stitky"),
                         _Vymaz = row.Field<bool>("Vymaz"),
                     };
-
-                    _stitek = _soStitek;
 
                     // For deletions only ID and _Vymaz are sent, since the query returns NULL for
                     // all label columns.
