@@ -31,10 +31,10 @@ namespace TaldeRia
             // shops.
             if (Process.GetProcessesByName(Path.GetFileNameWithoutExtension(Assembly.GetEntryAssembly().Location)).Count() > 1)
             {
-                Console.WriteLine("Synchronizace je již spuštěna. \n" + "Pro ukončení stikněte libovolnou klávesu ...");
+                Console.WriteLine("Synchronizace je již spuštěna. \nPro ukončení stikněte libovolnou klávesu ...");
                 // The -q switch suppresses every wait for a key press, so scheduled runs never
                 // block on console input.
-                if (!args.Any((string a) => a == "-q")) Console.ReadKey();
+                if (!args.Any(a => a == "-q")) Console.ReadKey();
                 Process.GetCurrentProcess().Kill();
             }
             // Daily rolling files, each capped at 1 GiB (1073741824 bytes), and only the 30 newest
@@ -67,7 +67,7 @@ namespace TaldeRia
                         {
                             client.DefaultRequestHeaders.Add("token", eshop.API_token);
                             client.DefaultRequestHeaders.Add("AppName", eshop.API_name);
-                            HttpResponseMessage result = client.GetAsync((eshop.API_URL + "/service/restarteshop")).Result;
+                            HttpResponseMessage result = client.GetAsync(eshop.API_URL + "/service/restarteshop").Result;
                             if (result.StatusCode == HttpStatusCode.OK)
                             {
                                 var data = JsonConvert.DeserializeObject<_soResult>(result.Content.ReadAsStringAsync().Result);
@@ -114,7 +114,7 @@ namespace TaldeRia
                             client.DefaultRequestHeaders.Add("token", eshop.API_token);
                             client.DefaultRequestHeaders.Add("AppName", eshop.API_name);
                             client.DefaultRequestHeaders.Add("State", State.ToString());
-                            HttpResponseMessage result = client.GetAsync((eshop.API_URL + "/service/offlineeshop")).Result;
+                            HttpResponseMessage result = client.GetAsync(eshop.API_URL + "/service/offlineeshop").Result;
                             if (result.StatusCode == HttpStatusCode.OK)
                             {
                                 var data = JsonConvert.DeserializeObject<_soResult>(result.Content.ReadAsStringAsync().Result);
@@ -166,7 +166,7 @@ namespace TaldeRia
                             data.Soubor = byteContent;
                             StringContent content = new StringContent(JsonConvert.SerializeObject(data), Encoding.UTF8, "application/json");
                             content.Headers.Add("token", eshop.API_token);
-                            HttpResponseMessage result = client.PostAsync((eshop.API_URL + "/service/generatecertificate"), content).Result;
+                            HttpResponseMessage result = client.PostAsync(eshop.API_URL + "/service/generatecertificate", content).Result;
                             if (result.StatusCode == HttpStatusCode.OK)
                             {
                                 var _result = JsonConvert.DeserializeObject<_soResult>(result.Content.ReadAsStringAsync().Result);
@@ -204,7 +204,7 @@ namespace TaldeRia
                             data.Soubor = byteContent;
                             StringContent content = new StringContent(JsonConvert.SerializeObject(data), Encoding.UTF8, "application/json");
                             content.Headers.Add("token", eshop.API_token);
-                            HttpResponseMessage result = client.PostAsync((eshop.API_URL + "/service/changetheme"), content).Result;
+                            HttpResponseMessage result = client.PostAsync(eshop.API_URL + "/service/changetheme", content).Result;
                             if (result.StatusCode == HttpStatusCode.OK)
                             {
                                 var _result = JsonConvert.DeserializeObject<_soResult>(result.Content.ReadAsStringAsync().Result);
@@ -313,7 +313,7 @@ namespace TaldeRia
                 {
                     service.Export();
                 }
-                using (var service = new uowZpDorucNewplatby())
+                using (var service = new uowZpDorucNewPlatby())
                 {
                     service.Export();
                 }
@@ -525,13 +525,13 @@ namespace TaldeRia
             }
             finally
             {
-                outLog.Information("Konec zpracování. Zpracováno za: " + Math.Round((DateTime.Now.Subtract(timeStart)).TotalMinutes, 2) + " min");
-                App.Log.AddLog("Konec zpracování. Zpracováno za: " + Math.Round((DateTime.Now.Subtract(timeStart)).TotalMinutes, 2) + " min");
+                outLog.Information("Konec zpracování. Zpracováno za: " + Math.Round(DateTime.Now.Subtract(timeStart).TotalMinutes, 2) + " min");
+                App.Log.AddLog("Konec zpracování. Zpracováno za: " + Math.Round(DateTime.Now.Subtract(timeStart).TotalMinutes, 2) + " min");
                 App.Log.SaveLog();
                 if (App.AppConn != null && App.AppConn.State == ConnectionState.Open) App.AppConn.Close();
-                if (!args.Any((string a) => a == "-q"))
+                if (!args.Any(a => a == "-q"))
                 {
-                    Console.WriteLine("\n" + "Pro ukončení stikněte libovolnou klávesu...");
+                    Console.WriteLine("\nPro ukončení stikněte libovolnou klávesu...");
                     Console.ReadKey();
                 }
             }

@@ -56,7 +56,7 @@ namespace TaldeRia.Core
                 }
                 // Every check runs before this return, so all missing settings are logged in one
                 // pass.
-                if (Error == true)
+                if (Error)
                     return;
 
                 // The connection is never opened here; it must already be open.
@@ -106,7 +106,7 @@ namespace TaldeRia.Core
                     _param.CaptionImp = this.GetType().Name + ": ";
                     App.Log.AddLog(_param.CaptionImp + ": není vyplněna proměnná _Caption", true);
                 }
-                if (Error == true)
+                if (Error)
                     return;
 
                 if (App.AppConn.State == ConnectionState.Open)

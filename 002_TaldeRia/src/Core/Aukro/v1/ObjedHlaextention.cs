@@ -165,7 +165,7 @@ namespace TaldeRia.Core.Aukro.v1
 
                         // Zásilkovna goes to a pickup-point service when the buyer picked a point,
                         // otherwise to address delivery.
-                        if (webhook.ShippingAddress.Type.Equals(AddressV2Type.PICKUP_POINT))
+                        if (webhook.ShippingAddress.Type == AddressV2Type.PICKUP_POINT)
                         {
                             lc_KodSluzby = "ZAS_VM";
                         }
@@ -212,7 +212,7 @@ namespace TaldeRia.Core.Aukro.v1
 
                     // No match leaves the order's delivery ids unchanged and makes the method
                     // return false, but the address and notes are still filled below.
-                    if (ls_Result.Count().Equals(0))
+                    if (ls_Result.Count() == 0)
                     {
                         ret = false;                        
                     }

@@ -92,7 +92,7 @@ namespace TaldeRia.Core.Aukro.v1
                         var state = r.Field<enStateType>("StateType");
 
                         //osetreni, pokud se k narizeni dostal jiz uzavreny nabidku s nulovym mnozstvim
-                        if (state.Equals(enStateType.Vystavena))
+                        if (state == enStateType.Vystavena)
                         {
                             // A null Mnoz_dostupne compares as false here and does not trigger
                             // cancellation.
@@ -130,8 +130,8 @@ namespace TaldeRia.Core.Aukro.v1
                                     Duration = r.Field<byte>("Duration"),
                                     StartingAt = r.Field<DateTime?>("StartingAt"),
                                     BuyNowQuantity = r.Field<int>("BuyNowQuantity"),
-                                    AuctionPrice = r.Field<decimal?>("AuctionPrice") is null ? (double?)null : (double)(r.Field<decimal?>("AuctionPrice")),
-                                    BuyNowPrice = r.Field<decimal?>("BuyNowPrice") is null ? (double?)null : (double)(r.Field<decimal?>("BuyNowPrice")),
+                                    AuctionPrice = (double?)r.Field<decimal?>("AuctionPrice"),
+                                    BuyNowPrice = (double?)r.Field<decimal?>("BuyNowPrice"),
                                     BestOffer = r.Field<bool>("BestOffer"),
                                     Highlight = r.Field<bool>("HighlightOffer"),
                                     PriorityListing = r.Field<bool>("TopOffer"),
@@ -237,8 +237,8 @@ namespace TaldeRia.Core.Aukro.v1
                                     }
                                     else
                                     {
-                                        App.Log.AddLog($"CreateOffer2 (ID: {r.Field<int>("ID_Aukro")}): " + JsonConvert.SerializeObject((object)(ex.InnerException)), true);
-                                        log.Log = JsonConvert.SerializeObject((object)(ex.InnerException));
+                                        App.Log.AddLog($"CreateOffer2 (ID: {r.Field<int>("ID_Aukro")}): " + JsonConvert.SerializeObject(ex.InnerException), true);
+                                        log.Log = JsonConvert.SerializeObject(ex.InnerException);
                                     }
                                     App.AppConn.Insert<AukroLog>(log);
                                 }
@@ -293,8 +293,8 @@ namespace TaldeRia.Core.Aukro.v1
                                     }
                                     else
                                     {
-                                        App.Log.AddLog($"UpdateOffer2 (ID: {r.Field<int>("ID_Aukro")}): " + JsonConvert.SerializeObject((object)(ex.InnerException)), true);
-                                        log.Log = JsonConvert.SerializeObject((object)(ex.InnerException));
+                                        App.Log.AddLog($"UpdateOffer2 (ID: {r.Field<int>("ID_Aukro")}): " + JsonConvert.SerializeObject(ex.InnerException), true);
+                                        log.Log = JsonConvert.SerializeObject(ex.InnerException);
                                     }
                                     App.AppConn.Insert<AukroLog>(log);
                                 }
@@ -338,8 +338,8 @@ namespace TaldeRia.Core.Aukro.v1
                                     }
                                     else
                                     {
-                                        App.Log.AddLog($"DeleteOffer2 (ID: {r.Field<int>("ID_Aukro")}): {ex.Message}; " + JsonConvert.SerializeObject((object)(ex.InnerException)), true);
-                                        log.Log = ex.Message + "; " + JsonConvert.SerializeObject((object)(ex.InnerException));
+                                        App.Log.AddLog($"DeleteOffer2 (ID: {r.Field<int>("ID_Aukro")}): {ex.Message}; " + JsonConvert.SerializeObject(ex.InnerException), true);
+                                        log.Log = ex.Message + "; " + JsonConvert.SerializeObject(ex.InnerException);
                                     }
                                     App.AppConn.Insert<AukroLog>(log);
                                 }
@@ -381,8 +381,8 @@ namespace TaldeRia.Core.Aukro.v1
                         {
                             WebhookEventWrapperImport i = JsonConvert.DeserializeObject<WebhookEventWrapperImport>(ev.EventDetail);
 
-                            var dagv = ConvertToEnum(i.EventType);
-                            if (!dagv.HasValue)
+                            var eventType = ConvertToEnum(i.EventType);
+                            if (!eventType.HasValue)
                             {
                                 App.Log.AddLog(_param.CaptionImp + $"neznámý Webhook: {i.EventType} (ID: {ev.Id}): { ev.EventDetail} (3)", true);
                                 chyba = true;
@@ -390,7 +390,7 @@ namespace TaldeRia.Core.Aukro.v1
                             }
                             else
                             {
-                                switch (dagv)
+                                switch (eventType)
                                 {
                                     // Item events are skipped when a log row with this event ID
                                     // already exists. The event is then still acknowledged below,
@@ -475,7 +475,7 @@ namespace TaldeRia.Core.Aukro.v1
                                     // Reached for enum values that are known but have no handler.
                                     // The event is not acknowledged, so it keeps coming back.
                                     default:
-                                        App.Log.AddLog(_param.CaptionImp + $"neznámý Webhook: {i.EventType} (ID: {ev.Id}): {ev.EventDetail }" + " (4)", true);
+                                        App.Log.AddLog(_param.CaptionImp + $"neznámý Webhook: {i.EventType} (ID: {ev.Id}): {ev.EventDetail} (4)", true);
                                         chyba = true;
                                         continue;
                                 }
@@ -543,16 +543,15 @@ namespace TaldeRia.Core.Aukro.v1
                 // is recorded for duplicate detection.
                 foreach (long id in item.ItemIds)
                 {
-                    int? a;
-                    a = App.AppConn.Query<int?>($"Select ID_Aukro from Aukro Where EntityID = { id }").FirstOrDefault();
+                    int? idAukro = App.AppConn.Query<int?>($"Select ID_Aukro from Aukro Where EntityID = { id }").FirstOrDefault();
                     // Only offers found locally get state 7. Expired, won (8), won-expired (9),
                     // terminated (6) and re-exposed (3) events each map to their own state.
-                    if (a.HasValue)
-                        App.AppConn.Execute($"Update Aukro set StateType = 7 where ID_Aukro = {a}");
+                    if (idAukro.HasValue)
+                        App.AppConn.Execute($"Update Aukro set StateType = 7 where ID_Aukro = {idAukro}");
 
                     App.AppConn.Insert(new AukroLog()
                     {
-                        ID_Aukro = a,
+                        ID_Aukro = idAukro,
                         Typ = enAukroLogType.alWebhook,
                         WebhookType = WebhookEventWrapperEventType.ItemExpired_v1,
                         WebhookName = WebhookEventWrapperEventType.ItemExpired_v1.ToString(),
@@ -577,14 +576,13 @@ namespace TaldeRia.Core.Aukro.v1
                 WebhookEventItemWon item = JsonConvert.DeserializeObject<WebhookEventItemWon>(_event.EventDetail.ToString());
                 foreach (OrderItems ii in item.OrderItems)
                 {
-                    int? a;
-                    a = App.AppConn.Query<int?>($"Select ID_Aukro from Aukro Where EntityID = { ii.ItemId }").FirstOrDefault();
-                    if (a.HasValue)
-                        App.AppConn.Execute($"Update Aukro set StateType = 8 where ID_Aukro = {a}");
+                    int? idAukro = App.AppConn.Query<int?>($"Select ID_Aukro from Aukro Where EntityID = { ii.ItemId }").FirstOrDefault();
+                    if (idAukro.HasValue)
+                        App.AppConn.Execute($"Update Aukro set StateType = 8 where ID_Aukro = {idAukro}");
 
                     App.AppConn.Insert(new AukroLog()
                     {
-                        ID_Aukro = a,
+                        ID_Aukro = idAukro,
                         Typ = enAukroLogType.alWebhook,
                         WebhookType = WebhookEventWrapperEventType.ItemWon_v1,
                         WebhookName = WebhookEventWrapperEventType.ItemWon_v1.ToString(),
@@ -612,14 +610,13 @@ namespace TaldeRia.Core.Aukro.v1
                 WebhookEventItemWonExpired item = JsonConvert.DeserializeObject<WebhookEventItemWonExpired>(_event.EventDetail.ToString());
                 foreach (ExpiredWonItems ii in item.ExpiredWonItems)
                 {
-                    int? a;
-                    a = App.AppConn.Query<int?>($"Select ID_Aukro from Aukro Where EntityID = { ii.ItemId }").FirstOrDefault();
-                    if (a.HasValue)
-                        App.AppConn.Execute($"Update Aukro set StateType = 9 where ID_Aukro = {a}");
+                    int? idAukro = App.AppConn.Query<int?>($"Select ID_Aukro from Aukro Where EntityID = { ii.ItemId }").FirstOrDefault();
+                    if (idAukro.HasValue)
+                        App.AppConn.Execute($"Update Aukro set StateType = 9 where ID_Aukro = {idAukro}");
 
                     App.AppConn.Insert(new AukroLog()
                     {
-                        ID_Aukro = a,
+                        ID_Aukro = idAukro,
                         Typ = enAukroLogType.alWebhook,
                         WebhookType = WebhookEventWrapperEventType.ItemWonExpired_v1,
                         WebhookName = WebhookEventWrapperEventType.ItemWonExpired_v1.ToString(),
@@ -646,14 +643,13 @@ namespace TaldeRia.Core.Aukro.v1
                 WebhookEventItemTerminated item = JsonConvert.DeserializeObject<WebhookEventItemTerminated>(_event.EventDetail.ToString());
                 foreach (long id in item.ItemIds)
                 {
-                    int? a;
-                    a = App.AppConn.Query<int?>($"Select ID_Aukro from Aukro Where EntityID = { id }").FirstOrDefault();
-                    if (a.HasValue)
-                        App.AppConn.Execute($"Update Aukro set StateType = 6 where ID_Aukro = {a}");
+                    int? idAukro = App.AppConn.Query<int?>($"Select ID_Aukro from Aukro Where EntityID = { id }").FirstOrDefault();
+                    if (idAukro.HasValue)
+                        App.AppConn.Execute($"Update Aukro set StateType = 6 where ID_Aukro = {idAukro}");
 
                     App.AppConn.Insert(new AukroLog()
                     {
-                        ID_Aukro = a,
+                        ID_Aukro = idAukro,
                         Typ = enAukroLogType.alWebhook,
                         WebhookType = WebhookEventWrapperEventType.ItemTerminated_v1,
                         WebhookName = WebhookEventWrapperEventType.ItemTerminated_v1.ToString(),
@@ -679,16 +675,15 @@ namespace TaldeRia.Core.Aukro.v1
                 WebhookEventItemReexposed item = JsonConvert.DeserializeObject<WebhookEventItemReexposed>(_event.EventDetail.ToString());
                 foreach (ReexposedItems ii in item.ReexposedItems)
                 {
-                    int? a;
                     // The offer is looked up by the re-exposed item ID, so it matches only if
                     // EntityID already holds that ID.
-                    a = App.AppConn.Query<int?>($"Select ID_Aukro from Aukro Where EntityID = { ii.ReexposedItemId }").FirstOrDefault();
-                    if (a.HasValue)
-                        App.AppConn.Execute($"Update Aukro set StateType = 3 where ID_Aukro = {a}");
+                    int? idAukro = App.AppConn.Query<int?>($"Select ID_Aukro from Aukro Where EntityID = { ii.ReexposedItemId }").FirstOrDefault();
+                    if (idAukro.HasValue)
+                        App.AppConn.Execute($"Update Aukro set StateType = 3 where ID_Aukro = {idAukro}");
 
                     App.AppConn.Insert(new AukroLog()
                     {
-                        ID_Aukro = a,
+                        ID_Aukro = idAukro,
                         Typ = enAukroLogType.alWebhook,
                         WebhookType = WebhookEventWrapperEventType.ItemReexposed_v1,
                         WebhookName = WebhookEventWrapperEventType.ItemReexposed_v1.ToString(),

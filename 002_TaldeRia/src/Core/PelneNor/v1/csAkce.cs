@@ -64,7 +64,7 @@ namespace TaldeRia.Core.PelneNor.v1
                     // The position is 1-based, so the last row gives countProcess == Rows.Count,
                     // which flushes the final partial batch.
                     countProcess = _data.Rows.IndexOf(drow) + 1;
-                    App.Log.ShowInfo(_param.CaptionExp + " příprava dávky " + " (" + countProcess.ToString() + "/" + _data.Rows.Count.ToString() + ")");
+                    App.Log.ShowInfo(_param.CaptionExp + " příprava dávky  (" + countProcess.ToString() + "/" + _data.Rows.Count.ToString() + ")");
 
                     // A deleted row carries only its ID and the deletion flag.
                     dataValue = new cAkce()

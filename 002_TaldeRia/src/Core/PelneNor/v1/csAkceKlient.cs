@@ -52,7 +52,7 @@ namespace TaldeRia.Core.PelneNor.v1
                     // The position is 1-based, so the last row triggers the send of the remaining
                     // partial batch.
                     countProcess = _data.Rows.IndexOf(drow) + 1;
-                    App.Log.ShowInfo(_param.CaptionExp + " příprava dávky " + " (" + countProcess.ToString() + "/" + _data.Rows.Count.ToString() + ")");
+                    App.Log.ShowInfo(_param.CaptionExp + " příprava dávky  (" + countProcess.ToString() + "/" + _data.Rows.Count.ToString() + ")");
                     dataValue = new cAkceKlient()
                     {
                         ID = drow.Field<int>("ID_AkceKlient"),

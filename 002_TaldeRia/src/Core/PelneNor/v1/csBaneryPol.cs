@@ -80,7 +80,7 @@ namespace TaldeRia.Core.PelneNor.v1
                     Soubor = (dr.Field<string>("Img_SK") ?? "").Trim();
                     if ((Soubor.Length > 0) && File.Exists(Soubor)) CRC += App.GetFileChecksum(Soubor, SHA256.Create());
                     // Export bude proveden i pokud je smazána položka.
-                    if (!(dr.Field<int?>("ID_eBaneryPol") == null) && !(dr.Field<int?>("ID_eMustek") == null)
+                    if (dr.Field<int?>("ID_eBaneryPol") != null && dr.Field<int?>("ID_eMustek") != null
                         && dr.Field<int?>("BinCheck") == dr.Field<int?>("BinCheckMustek") && dr.Field<long?>("CRC") == CRC)
                     {
                         //Tyto není potřeba exportovat:
@@ -100,14 +100,14 @@ namespace TaldeRia.Core.PelneNor.v1
                 }
             }
             // No changes means no request at all.
-            DataRow[] Data2 = _data.Select("Zmena = true");
-            if (Data2.Count() == 0) return;
-            App.Log.AddLog(_param.CaptionExp + string.Format("ke zpracování {0} záznam(ů)", Data2.Count()), false);
+            DataRow[] zmeneneRadky = _data.Select("Zmena = true");
+            if (zmeneneRadky.Count() == 0) return;
+            App.Log.AddLog(_param.CaptionExp + string.Format("ke zpracování {0} záznam(ů)", zmeneneRadky.Count()), false);
             cBaneryPol Zazn;
             List<cBaneryPol> Data = new List<cBaneryPol>();
             int i = 0;
             // Promítnutí dat do struktury specifické pro export
-            foreach (DataRow dr in Data2)
+            foreach (DataRow dr in zmeneneRadky)
             {
                 try
                 {
@@ -161,7 +161,7 @@ namespace TaldeRia.Core.PelneNor.v1
                 finally
                 {
                     //Pokud je v dávce dostatek dat, provede se export do eshopu
-                    if (Data.Count > 0 && (Data.Count == _param.Davka || i == Data2.Count()))
+                    if (Data.Count > 0 && (Data.Count == _param.Davka || i == zmeneneRadky.Count()))
                     {
                         try
                         {
@@ -223,11 +223,11 @@ namespace TaldeRia.Core.PelneNor.v1
                 cmd.Parameters.AddWithValue("Vymaz", item.Vymaz);
                 // A result ID with no matching row stores CRC 0, so the next run sees the images
                 // as changed and sends the row again.
-                DataRow[] dra = _data.Select("ID_eBaneryPol = " + item.ID);
-                if (dra.Count() == 0)
+                DataRow[] radky = _data.Select("ID_eBaneryPol = " + item.ID);
+                if (radky.Count() == 0)
                     cmd.Parameters.AddWithValue("CRC", 0);
                 else
-                    cmd.Parameters.AddWithValue("CRC", dra[0].Field<long>("CrcAll"));
+                    cmd.Parameters.AddWithValue("CRC", radky[0].Field<long>("CrcAll"));
                 cmd.ExecuteNonQuery();
                 Vysledek = true;
             }

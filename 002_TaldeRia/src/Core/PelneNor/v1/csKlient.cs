@@ -58,7 +58,7 @@ namespace TaldeRia.Core.PelneNor.v1
                                                   (dataKlienti.BinCheck <> ISNULL(dataMustek.BinCheck, 0))) AS dataKlientiZmeny LEFT OUTER JOIN
                                                   dbo.Klient AS Klient1 ON dataKlientiZmeny.Id_Klient = Klient1.Id_Klient"
               , StringExtension.GetJoinString(_param.BinCheckFields, pEshop.SupportedBinCheckFields[(byte)_param.BinCheckTyp]), App.DB.DB.Klient_where,
-                            (int)((byte)_param.BinCheckTyp), pEshop.ID);
+                            (int)_param.BinCheckTyp, pEshop.ID);
         }
 
         protected override void ExportOwn()
@@ -76,7 +76,7 @@ namespace TaldeRia.Core.PelneNor.v1
                     // IndexOf scans the collection on every row, so the whole loop is quadratic in
                     // the row count. The 1-based index is also what detects the last row.
                     rowIndex = _data.Rows.IndexOf(row) + 1;
-                    App.Log.ShowInfo(_param.CaptionExp + " " + $"příprava dávky  ({rowIndex}/{_data.Rows.Count})");
+                    App.Log.ShowInfo(_param.CaptionExp + $" příprava dávky  ({rowIndex}/{_data.Rows.Count})");
 
                     // Deleted customers carry only the id and the Vymaz flag. Every other field
                     // stays at its default so the shop treats the item as a delete.
@@ -132,7 +132,7 @@ namespace TaldeRia.Core.PelneNor.v1
                         try
                         {
                             //posli data na server
-                            App.Log.ShowInfo(_param.CaptionExp + " " + "odeslání dat ke zpracování");
+                            App.Log.ShowInfo(_param.CaptionExp + " odeslání dat ke zpracování");
 
                             using (var httpClient = new HttpClient())
                             {
@@ -295,10 +295,10 @@ namespace TaldeRia.Core.PelneNor.v1
 	                                    set @NewID = SCOPE_IDENTITY()
                                         set @BinCheck = (Select BINARY_CHECKSUM({_param.BinCheckFields.GetJoinString(_eshop.SupportedBinCheckFields[(byte)_param.BinCheckTyp]).Replace(",skupiny", "")}) FROM dbo.Klient WHERE ID_Klient = @NewID)
 
-                                        IF NOT EXISTS(SELECT Doklad FROM eMustek WHERE (Typ = {(int)((byte)_param.BinCheckTyp)}) and (ID_eParametry = {_eshop.ID}) and (Doklad = @NewID))
-                                            INSERT INTO eMustek (Typ, Doklad, BinCheck, ID_wKlient, ID_eParametry) VALUES ({(int)((byte)_param.BinCheckTyp)}, @NewID, @BinCheck, @ID, {_eshop.ID})
+                                        IF NOT EXISTS(SELECT Doklad FROM eMustek WHERE (Typ = {(int)_param.BinCheckTyp}) and (ID_eParametry = {_eshop.ID}) and (Doklad = @NewID))
+                                            INSERT INTO eMustek (Typ, Doklad, BinCheck, ID_wKlient, ID_eParametry) VALUES ({(int)_param.BinCheckTyp}, @NewID, @BinCheck, @ID, {_eshop.ID})
                                         ELSE
-                                            UPDATE eMustek set BinCheck = @BinCheck WHERE(Typ = {(int)((byte)_param.BinCheckTyp)}) and (ID_eParametry = {_eshop.ID}) and (Doklad = @NewID)
+                                            UPDATE eMustek set BinCheck = @BinCheck WHERE(Typ = {(int)_param.BinCheckTyp}) and (ID_eParametry = {_eshop.ID}) and (Doklad = @NewID)
 
                                         Select @NewID";
 
@@ -319,10 +319,10 @@ namespace TaldeRia.Core.PelneNor.v1
                                         Declare @BinCheck int
                                         set @BinCheck = (Select BINARY_CHECKSUM({_param.BinCheckFields.GetJoinString(_eshop.SupportedBinCheckFields[(byte)_param.BinCheckTyp]).Replace(",skupiny", "")}) FROM dbo.Klient WHERE ID_Klient = {ID_Klient})
 
-                                        IF NOT EXISTS(SELECT Doklad FROM eMustek WHERE (Typ = {(int)((byte)_param.BinCheckTyp)}) and (ID_eParametry = {_eshop.ID}) and (Doklad = {ID_Klient}))
-                                            INSERT INTO eMustek (Typ, Doklad, BinCheck, ID_wKlient, ID_eParametry) VALUES ({(int)((byte)_param.BinCheckTyp)}, {ID_Klient}, @BinCheck, @ID, {_eshop.ID})
+                                        IF NOT EXISTS(SELECT Doklad FROM eMustek WHERE (Typ = {(int)_param.BinCheckTyp}) and (ID_eParametry = {_eshop.ID}) and (Doklad = {ID_Klient}))
+                                            INSERT INTO eMustek (Typ, Doklad, BinCheck, ID_wKlient, ID_eParametry) VALUES ({(int)_param.BinCheckTyp}, {ID_Klient}, @BinCheck, @ID, {_eshop.ID})
                                         ELSE
-                                            UPDATE eMustek set BinCheck = @BinCheck WHERE(Typ = {(int)((byte)_param.BinCheckTyp)}) and (ID_eParametry = {_eshop.ID}) and (Doklad = {ID_Klient})";
+                                            UPDATE eMustek set BinCheck = @BinCheck WHERE(Typ = {(int)_param.BinCheckTyp}) and (ID_eParametry = {_eshop.ID}) and (Doklad = {ID_Klient})";
 
                                     App.AppConn.Execute(sqlUpd, item, dbTrans);
                                 }
@@ -369,7 +369,7 @@ namespace TaldeRia.Core.PelneNor.v1
                                             // reports ResultCode 0. If the confirm fails, the id
                                             // stays in the bridge.
                                             string sqlDel =
-                                                $@"Update eMustek set ID_wKlient = null where Typ = {(int)((byte)_param.BinCheckTyp)} and ID_eParametry = {_eshop.ID} and Doklad = {ID_Klient}";
+                                                $@"Update eMustek set ID_wKlient = null where Typ = {(int)_param.BinCheckTyp} and ID_eParametry = {_eshop.ID} and Doklad = {ID_Klient}";
 
                                             App.AppConn.Execute(sqlDel);
                                         }

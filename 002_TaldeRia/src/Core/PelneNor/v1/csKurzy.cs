@@ -42,7 +42,7 @@ namespace TaldeRia.Core.PelneNor.v1
                             WHERE (dataKurzy.ID_Kurzy IS NULL) OR
                                   (dataMustek.ID_eMustek IS NULL) OR
                                   (dataKurzy.Bincheck <> ISNULL(dataMustek.BinCheck, 0))",
-                StringExtension.GetJoinString(_param.BinCheckFields, pEshop.SupportedBinCheckFields[((byte)_param.BinCheckTyp)]),
+                StringExtension.GetJoinString(_param.BinCheckFields, pEshop.SupportedBinCheckFields[(byte)_param.BinCheckTyp]),
                 (int)_param.BinCheckTyp, pEshop.ID);
         }
 

@@ -85,7 +85,7 @@ namespace TaldeRia.Core.PelneNor.v1
                         iDB.Voucher = row.Field<string>("Voucher")?.Trim();
                         // A promotion without a linked sale has a null Storno after the left join,
                         // and it is sent as false instead of null.
-                        iDB.Prodej_Storno = (row.Field<bool?>("Prodej_Storno") == null) ? false : row.Field<bool>("Prodej_Storno");
+                        iDB.Prodej_Storno = row.Field<bool?>("Prodej_Storno") ?? false;
                         iDB.Prodej_KlientID = row.Field<int?>("Prodej_KlientID");
                     }
 

@@ -75,14 +75,14 @@ namespace TaldeRia.Core.PelneNor.v1
             App.Log.AddLog(_param.CaptionExp + String.Format("ke zpracování {0} záznam(ů)", _data.Rows.Count), false);
 
             cObjedHla _objhla;
-            List<cObjedHla> _ures = new List<cObjedHla>();
-            int V = 0;
+            List<cObjedHla> _davka = new List<cObjedHla>();
+            int _radek = 0;
             foreach (DataRow r in _data.Rows)
             {
                 try
                 {
-                    V = _data.Rows.IndexOf(r) + 1;
-                    App.Log.ShowInfo(_param.CaptionExp + " příprava dávky  (" + V.ToString() + "/" + _data.Rows.Count.ToString() + ")");
+                    _radek = _data.Rows.IndexOf(r) + 1;
+                    App.Log.ShowInfo(_param.CaptionExp + " příprava dávky  (" + _radek.ToString() + "/" + _data.Rows.Count.ToString() + ")");
 
                     // Imported orders whose confirmation has not yet cleared ID_wObjedHla are
                     // skipped. This keeps an unconfirmed web order from being sent back to the
@@ -136,7 +136,7 @@ namespace TaldeRia.Core.PelneNor.v1
                         _objhla.ParcelNazev = r.Field<String>("DopravcePobockaName")?.Trim();                        
                     }
 
-                    _ures.Add(_objhla);
+                    _davka.Add(_objhla);
                 }
                 catch (Exception pExc)
                 {
@@ -146,7 +146,7 @@ namespace TaldeRia.Core.PelneNor.v1
                 {
                     // A batch is sent when it is full or when the last row of the data has been
                     // reached.
-                    if (_ures.Count > 0 && (_ures.Count == _param.Davka || V == _data.Rows.Count))
+                    if (_davka.Count > 0 && (_davka.Count == _param.Davka || _radek == _data.Rows.Count))
                     {
                         try
                         {
@@ -154,7 +154,7 @@ namespace TaldeRia.Core.PelneNor.v1
 
                             using (var httpClient = new HttpClient())
                             {
-                                var content = new StringContent(JsonConvert.SerializeObject(_ures), Encoding.UTF8, "application/json");
+                                var content = new StringContent(JsonConvert.SerializeObject(_davka), Encoding.UTF8, "application/json");
                                 content.Headers.Add("token", _eshop.API_token);
 
                                 // The call blocks on .Result, so the whole synchronisation runs
@@ -179,7 +179,7 @@ namespace TaldeRia.Core.PelneNor.v1
                         {
                             // The batch is cleared even after a failure. A failed batch is not
                             // added to the next one in this run.
-                            _ures.Clear();
+                            _davka.Clear();
                         }
                     }
                 }
@@ -253,38 +253,32 @@ namespace TaldeRia.Core.PelneNor.v1
                                             (SELECT Doklad AS ID_ObjedHla, ID_wObjedHla FROM dbo.eMustek WHERE (Typ = {0}) and (ID_eParametry = {1})) AS objm 
                                     ON obj.ID_ObjedHla = objm.ID_ObjedHla WHERE (1=1) and (objm.ID_wObjedHla = {2})", (int)_param.BinCheckTyp, _eshop.ID, o.ID);
 
-                        var _data = App.AppConn.Query<cObjedHla>(sql).ToList();
+                        var _nalezene = App.AppConn.Query<cObjedHla>(sql).ToList();
                         // Two links to one web order are ambiguous, so the order is only logged
                         // and left for manual handling.
-                        if (_data.Count > 1) { App.Log.AddLog(_param.CaptionImp + String.Format("objednávka (ID_wObjedHla: {0}) byla nalezena v Contosu vícekrát.", o.ID), true); continue; }
-                        else if (_data.Count == 1)
+                        if (_nalezene.Count > 1) { App.Log.AddLog(_param.CaptionImp + String.Format("objednávka (ID_wObjedHla: {0}) byla nalezena v Contosu vícekrát.", o.ID), true); continue; }
+                        else if (_nalezene.Count == 1)
                         {
                             // The bridge row points to an order that no longer exists locally.
                             // Nothing is re-imported or confirmed.
-                            if (!_data.First().ID_ObjedHla.HasValue) { continue; }
+                            if (!_nalezene.First().ID_ObjedHla.HasValue) { continue; }
 
                             //byla nalezena tak vytvoření potvrzení o přečtení modelu
                             _newData = false;
                             _confirm = new _soObjedConfirm();
                             _confirm.ID_wObjedHla = o.ID;
-                            _confirm.ID_ObjedHla = _data.First().ID_ObjedHla.Value;
+                            _confirm.ID_ObjedHla = _nalezene.First().ID_ObjedHla.Value;
 
                             // An order that already exists is not saved again; only its
                             // confirmation is rebuilt. This lets a confirmation that failed in an
-                            // earlier run be resent. Typ 31 is the eMustek type this class uses
-                            // for order items.
+                            // earlier run be resent.
                             sql = String.Format(@"SELECT opm.ID_ObjedPol, opm.ID_wObjedPol FROM dbo.ObjedPol op INNER JOIN (SELECT ID_eMustek, Doklad AS ID_ObjedPol, ID_wObjedPol FROM dbo.eMustek 
                                 WHERE (Typ = {0}) and (ID_eParametry = {1})) AS opm ON op.ID_ObjedPol = opm.ID_ObjedPol WHERE op.ID_ObjedHla = {2}"
-                            , 31, _eshop.ID, _data.First().ID_ObjedHla.Value);
+                            , (int)enBinCheckTyp.ObjedPol, _eshop.ID, _nalezene.First().ID_ObjedHla.Value);
 
-                            List<_soObjedConfirm._ObjedPol> _uplatby = App.AppConn.Query<_soObjedConfirm._ObjedPol>(sql).ToList();
-                            List<_soObjedConfirm._ObjedPol> _uplUpl = new List<_soObjedConfirm._ObjedPol>();
-                            foreach (_soObjedConfirm._ObjedPol up in _uplatby)
-                            {
-                                _uplUpl.Add(up);
-                            }
+                            List<_soObjedConfirm._ObjedPol> _polozky = App.AppConn.Query<_soObjedConfirm._ObjedPol>(sql).ToList();
 
-                            if (_uplUpl.Count > 0) { _confirm.Polozky = _uplUpl; }
+                            if (_polozky.Count > 0) { _confirm.Polozky = _polozky; }
                         }
                         else
                         {
@@ -366,7 +360,7 @@ namespace TaldeRia.Core.PelneNor.v1
                                                 UPDATE eMustek set BinCheck = @BinCheck WHERE(Typ = {6}) and (ID_eParametry = {7}) and (Doklad = @NewID)
 
                                             Select @NewID"
-                                        , _ID_ObjedHla, _BincheckFieldsObjedPol, 31, _eshop.ID, 31, _eshop.ID, 31, _eshop.ID);
+                                        , _ID_ObjedHla, _BincheckFieldsObjedPol, (int)enBinCheckTyp.ObjedPol, _eshop.ID, (int)enBinCheckTyp.ObjedPol, _eshop.ID, (int)enBinCheckTyp.ObjedPol, _eshop.ID);
 
                                         _ID_ObjedPol = App.AppConn.ExecuteScalar<int>(sql, op, _trans);
                                         _confirmPolozky.Add(new _soObjedConfirm._ObjedPol { ID_wObjedPol = op.ID, ID_ObjedPol = _ID_ObjedPol });
@@ -395,7 +389,7 @@ namespace TaldeRia.Core.PelneNor.v1
                                             UPDATE eMustek set BinCheck = @BinCheck WHERE(Typ = {6}) and (ID_eParametry = {7}) and (Doklad = @NewID)
 
                                         Select @NewID"
-                                        , _ID_ObjedHla, _BincheckFieldsObjedAkce, 40, _eshop.ID, 40, _eshop.ID, 40, _eshop.ID);
+                                        , _ID_ObjedHla, _BincheckFieldsObjedAkce, (int)enBinCheckTyp.ObjedAkce, _eshop.ID, (int)enBinCheckTyp.ObjedAkce, _eshop.ID, (int)enBinCheckTyp.ObjedAkce, _eshop.ID);
 
                                         _ID_ObjedHlaAkce = App.AppConn.ExecuteScalar<int>(sql, oa, _trans);
                                         _confirmAkce.Add(new _soObjedConfirm._ObjedAkce { ID_wObjedHlaAkce = oa.ID, ID_ObjedHlaAkce = _ID_ObjedHlaAkce });
@@ -435,7 +429,7 @@ namespace TaldeRia.Core.PelneNor.v1
                                                 // end. For example, an end of 10 March with 14
                                                 // months becomes 10 May of the following year.
                                                 // VIP_od is always reset to today.
-                                                _vipKlient.VipDo = _vipKlient.VipDo < DateTime.Today || !(_vipKlient.VipDo.HasValue) ? DateTime.Today : _vipKlient.VipDo;
+                                                _vipKlient.VipDo = _vipKlient.VipDo < DateTime.Today || !_vipKlient.VipDo.HasValue ? DateTime.Today : _vipKlient.VipDo;
                                                 _vipKlient.VipDo = _vipKlient.VipDo.Value.AddMonths((int)_vipM);
 
                                                 sql = "Update Klient set VIP_od = @VIPOd, VIP_do = @VIPDo Where ID_Klient = @ID_Klient";
@@ -487,7 +481,7 @@ namespace TaldeRia.Core.PelneNor.v1
                                         App.AppConn.Execute(string.Format(@"Update eMustek set ID_wObjedHla = null where Typ = {0} and ID_eParametry = {1} and Doklad = {2}", (int)_param.BinCheckTyp, _eshop.ID, _confirm.ID_ObjedHla));
                                         foreach (_soObjedConfirm._ObjedPol po in _confirm.Polozky)
                                         {
-                                            App.AppConn.Execute(string.Format(@"Update eMustek set ID_wObjedPol = null where Typ = {0} and ID_eParametry = {1} and Doklad = {2}", 31, _eshop.ID, po.ID_ObjedPol));
+                                            App.AppConn.Execute(string.Format(@"Update eMustek set ID_wObjedPol = null where Typ = {0} and ID_eParametry = {1} and Doklad = {2}", (int)enBinCheckTyp.ObjedPol, _eshop.ID, po.ID_ObjedPol));
                                         }
                                     }
                                     else

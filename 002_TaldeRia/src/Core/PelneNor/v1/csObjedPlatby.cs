@@ -109,7 +109,7 @@ namespace TaldeRia.Core.PelneNor.v1
                             // again on a later run.
                             bIDposlano = false;
 
-                            var oo = rsObjedHla.First();
+                            var objed = rsObjedHla.First();
 
                             using (SqlTransaction tran = App.AppConn.BeginTransaction())
                             {
@@ -122,20 +122,20 @@ namespace TaldeRia.Core.PelneNor.v1
                                         Values(@ID_ObjedPlatby, @ID_ObjedHla, @Platba, @Datum, @Poznamka, @Uhrazeno, @ObjedRef)", item, tran);
 
                                     // samotná platba objednávky
-                                    if (item.Uhrazeno == true && _eshop.CreatePayment && oo.Uhrazeno == 0)
+                                    if (item.Uhrazeno == true && _eshop.CreatePayment && objed.Uhrazeno == 0)
                                     {
                                         // The amount is the order total from vObjed (SumObjed),
                                         // not the amount carried on the shop record.
                                         var _pltObj = new _Platba()
                                         {
-                                            ID_Klient = oo.ID_Klient,
-                                            ID_ZpPlatby = oo.Id_ZpPlatby,
+                                            ID_Klient = objed.ID_Klient,
+                                            ID_ZpPlatby = objed.Id_ZpPlatby,
                                             Agenda = 4,
-                                            ID_Doklad = oo.ID_ObjedHla,
+                                            ID_Doklad = objed.ID_ObjedHla,
                                             Datum = item.Datum,
-                                            Castka = oo.SumObjed,
-                                            VS = oo.Cislo,
-                                            Pozn_platby1 = $"Úhrada objednávky č. {oo.Cislo}, ID transakce: {item.ID_ObjedPlatby}",
+                                            Castka = objed.SumObjed,
+                                            VS = objed.Cislo,
+                                            Pozn_platby1 = $"Úhrada objednávky č. {objed.Cislo}, ID transakce: {item.ID_ObjedPlatby}",
                                             ID_BankaUcty = _eshop.ID_BankaUcty,
                                             Typ = 1,
                                             Cislo = CisRady.GetNewCislo(@"BA", tran)
@@ -162,7 +162,7 @@ namespace TaldeRia.Core.PelneNor.v1
                                     // never stays without its payment when the payment was due.
                                     tran.Rollback();
 
-                                    App.Log.AddLog(_param.CaptionImp + ex.GetFullMessage() + $" nepodařilo se uložit platbu objednávky ID_wObjedHla: {oo.ID_ObjedHla} (4)", true);
+                                    App.Log.AddLog(_param.CaptionImp + ex.GetFullMessage() + $" nepodařilo se uložit platbu objednávky ID_wObjedHla: {objed.ID_ObjedHla} (4)", true);
 
                                     continue;
                                 }

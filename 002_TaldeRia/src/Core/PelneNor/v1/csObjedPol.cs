@@ -59,7 +59,7 @@ namespace TaldeRia.Core.PelneNor.v1
 
             cObjedPol lData;
             List<cObjedPol> lDataList = new List<cObjedPol>();
-            Int32 lPocetZbyva = 0;
+            Int32 lRadek = 0;
 
             foreach (System.Data.DataRow row in _data.Rows)
             {
@@ -67,8 +67,8 @@ namespace TaldeRia.Core.PelneNor.v1
                 {
                     // The 1-based position is used to spot the last row, so the final partial
                     // batch is flushed.
-                    lPocetZbyva = _data.Rows.IndexOf(row) + 1;
-                    App.Log.ShowInfo(_param.CaptionExp + $" příprava dávky  ({lPocetZbyva}/{_data.Rows.Count})");
+                    lRadek = _data.Rows.IndexOf(row) + 1;
+                    App.Log.ShowInfo(_param.CaptionExp + $" příprava dávky  ({lRadek}/{_data.Rows.Count})");
 
                     // A live line whose ID_wObjedPol is set still has changes from the shop that
                     // are not confirmed. It is skipped, not sent, and picked up at a later sync.
@@ -125,7 +125,7 @@ namespace TaldeRia.Core.PelneNor.v1
                 finally
                 {
                     // Each batch is flushed once it is full or at the last row.
-                    if (lDataList.Count > 0 && (lDataList.Count == _param.Davka || lPocetZbyva == _data.Rows.Count))
+                    if (lDataList.Count > 0 && (lDataList.Count == _param.Davka || lRadek == _data.Rows.Count))
                     {
                         try
                         {

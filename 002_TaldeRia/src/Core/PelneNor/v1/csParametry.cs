@@ -286,9 +286,9 @@ namespace TaldeRia.Core.PelneNor.v1
         protected override bool SaveMustek(_soResult.Zaznam item)
         {
             bool result = false;
-            using (SqlCommand StInsert = App.AppConn.CreateCommand())
+            using (SqlCommand cmd = App.AppConn.CreateCommand())
             {
-                StInsert.CommandText = @"IF (ISNULL(@Vymaz,0) = 1) 
+                cmd.CommandText = @"IF (ISNULL(@Vymaz,0) = 1) 
                                         DELETE FROM eMustek WHERE(Typ = @Typ) and (Doklad = @Doklad) and (ID_eParametry = @EshopID)
                                       ELSE
                                         IF NOT EXISTS(SELECT Doklad FROM eMustek WHERE(Typ = @Typ) and (ID_eParametry = @EshopID) and (Doklad = @Doklad))
@@ -297,24 +297,24 @@ namespace TaldeRia.Core.PelneNor.v1
                                             UPDATE eMustek set BinCheck = @BinCheck, CRC = @CRC WHERE (Typ = @Typ) and (Doklad = @Doklad) and (ID_eParametry = @EshopID)";
                 // The key is Typ plus Doklad plus shop ID, matching the filter used by the export
                 // query.
-                StInsert.Parameters.AddWithValue("Typ", _param.BinCheckTyp);
-                StInsert.Parameters.AddWithValue("EshopID", _eshop.ID);
-                StInsert.Parameters.AddWithValue("Doklad", item.ID);
-                StInsert.Parameters.AddWithValue("BinCheck", item.BinCheck);
-                StInsert.Parameters.AddWithValue("Vymaz", item.Vymaz);
+                cmd.Parameters.AddWithValue("Typ", _param.BinCheckTyp);
+                cmd.Parameters.AddWithValue("EshopID", _eshop.ID);
+                cmd.Parameters.AddWithValue("Doklad", item.ID);
+                cmd.Parameters.AddWithValue("BinCheck", item.BinCheck);
+                cmd.Parameters.AddWithValue("Vymaz", item.Vymaz);
                 // The DataTable column lookup falls back to a case-insensitive match, so "CrcAll"
                 // finds the CRCAll column.
                 DataRow[] row = _data.Select($"ID_eParametry = {item.ID}");
                 // A confirmed ID that is not in the current data stores CRC 0 instead of failing.
                 if (row.Count() == 0)
                 {
-                    StInsert.Parameters.AddWithValue("CRC", 0);
+                    cmd.Parameters.AddWithValue("CRC", 0);
                 }
                 else
                 {
-                    StInsert.Parameters.AddWithValue("CRC", row[0].Field<long>("CrcAll"));
+                    cmd.Parameters.AddWithValue("CRC", row[0].Field<long>("CrcAll"));
                 }
-                StInsert.ExecuteNonQuery();
+                cmd.ExecuteNonQuery();
                 result = true;
             }
             return result;

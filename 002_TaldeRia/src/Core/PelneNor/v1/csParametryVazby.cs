@@ -46,7 +46,7 @@ namespace TaldeRia.Core.PelneNor.v1
                                      WHERE  (dataVazby.ID_eParametryVazby IS NULL) OR
 			                            (dataMustek.ID_eMustek IS NULL) OR
                                             (dataVazby.Bincheck <> ISNULL(dataMustek.BinCheck, 0))",
-                StringExtension.GetJoinString(_param.BinCheckFields, pEshop.SupportedBinCheckFields[((byte)_param.BinCheckTyp)]),
+                StringExtension.GetJoinString(_param.BinCheckFields, pEshop.SupportedBinCheckFields[(byte)_param.BinCheckTyp]),
                 pEshop.ID, (int)_param.BinCheckTyp, pEshop.ID);
         }
 

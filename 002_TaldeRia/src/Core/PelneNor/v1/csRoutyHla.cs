@@ -49,7 +49,7 @@ namespace TaldeRia.Core.PelneNor.v1
                             WHERE	(dataRouty.ID_eRoutyHla IS NULL) OR
                                     (dataMustek.ID_eMustek IS NULL) OR
                                     (dataRouty.BinCheck <> ISNULL(dataMustek.BinCheck, 0))",
-                StringExtension.GetJoinString(_param.BinCheckFields, pEshop.SupportedBinCheckFields[((byte)_param.BinCheckTyp)]),
+                StringExtension.GetJoinString(_param.BinCheckFields, pEshop.SupportedBinCheckFields[(byte)_param.BinCheckTyp]),
                 pEshop.ID, (int)_param.BinCheckTyp, pEshop.ID);
         }
 

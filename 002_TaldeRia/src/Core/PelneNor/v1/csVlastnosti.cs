@@ -57,7 +57,7 @@ namespace TaldeRia.Core.PelneNor.v1
             cVlastnosti tVlastnosti;
             List<cVlastnosti> lstData = new List<cVlastnosti>();
 
-            int vPocetZaznamu = 0;
+            int vRadek = 0;
             if (_data.Rows.Count > 0)
             {
                 // Any pending change here sets the catalog regeneration flag, even if every send
@@ -71,9 +71,9 @@ namespace TaldeRia.Core.PelneNor.v1
                 {
                     // IndexOf scans the rows on each pass, so the loop costs grow quadratically
                     // with row count; the value is 1-based so it can be compared with Rows.Count.
-                    vPocetZaznamu = _data.Rows.IndexOf(drow) + 1;
+                    vRadek = _data.Rows.IndexOf(drow) + 1;
 
-                    App.Log.ShowInfo($"{_param.CaptionExp} příprava dávky  ({vPocetZaznamu}/{_data.Rows.Count})");
+                    App.Log.ShowInfo($"{_param.CaptionExp} příprava dávky  ({vRadek}/{_data.Rows.Count})");
 
                     tVlastnosti = new cVlastnosti
                     {
@@ -116,7 +116,7 @@ namespace TaldeRia.Core.PelneNor.v1
                 {
                     // A batch is sent when it reaches _param.Davka or at the last row, so a final
                     // partial batch is never left unsent.
-                    if (lstData.Count > 0 && ((lstData.Count == _param.Davka) || (vPocetZaznamu == _data.Rows.Count)))
+                    if (lstData.Count > 0 && ((lstData.Count == _param.Davka) || (vRadek == _data.Rows.Count)))
                     {
 
                         try

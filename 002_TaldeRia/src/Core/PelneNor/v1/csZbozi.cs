@@ -272,7 +272,7 @@ namespace TaldeRia.Core.PelneNor.v1
                 // When no LastID row exists yet, the query returns no value and vIDSem starts at
                 // 0, so the shop is asked from the beginning.
                 vIDSem = App.AppConn.ExecuteScalar<int>("Select Hodnota from Registry where (Vlastnik = 'synchro\\sledovani') and (klic = 'LastID')");
-                RenreNor.Data.Models.Synchronizace._soResultZboziSledovani _lsSend = new RenreNor.Data.Models.Synchronizace._soResultZboziSledovani();
+                RenreNor.Data.Models.Synchronizace._soResultZboziSledovani _prijato = new RenreNor.Data.Models.Synchronizace._soResultZboziSledovani();
 
                 using (var httpClient = new HttpClient())
                 {
@@ -283,7 +283,7 @@ namespace TaldeRia.Core.PelneNor.v1
                     if (response.StatusCode == HttpStatusCode.OK)
                     {
                         //načtení výsledku
-                        _lsSend = JsonConvert.DeserializeObject<RenreNor.Data.Models.Synchronizace._soResultZboziSledovani>(response.Content.ReadAsStringAsync().Result);
+                        _prijato = JsonConvert.DeserializeObject<RenreNor.Data.Models.Synchronizace._soResultZboziSledovani>(response.Content.ReadAsStringAsync().Result);
                     }
                     else
                         App.Log.AddLog("Eshop (č. " + _eshop.ID.ToString() + ") - status: " + ((int)response.StatusCode).ToString() + ", chyba (ZboziSledovani): " + response.ReasonPhrase, true);
@@ -291,19 +291,19 @@ namespace TaldeRia.Core.PelneNor.v1
                 }
 
 
-                // When the response was not 200, _lsSend stays the empty object created above.
-                if (_lsSend.Sledovani.Count() == 0)
+                // When the response was not 200, _prijato stays the empty object created above.
+                if (_prijato.Sledovani.Count() == 0)
                 {
                     App.ClearCurrentConsoleLine();
                     return;
                 }
                 else
-                    App.Log.AddLog(_captionImpSled + string.Format("ke zpracování {0} záznam(ů)", _lsSend.Sledovani.Count()));
+                    App.Log.AddLog(_captionImpSled + string.Format("ke zpracování {0} záznam(ů)", _prijato.Sledovani.Count()));
 
 
                 int vimportovano = 0;
                 bool vChyba = false;
-                foreach (var vTemp in _lsSend.Sledovani)
+                foreach (var vSledovani in _prijato.Sledovani)
                 {
 
                     try
@@ -313,22 +313,22 @@ namespace TaldeRia.Core.PelneNor.v1
                         // The client is taken from the billing email, ignoring trailing spaces.
                         // When several clients share it, the one with the latest login wins, then
                         // the newest one. With no match, ID_Klient is NULL.
-                        if (App.AppConn.Query<cZboziSledovani>(vSQL, new { ID = vTemp.ID }).FirstOrDefault() == null)
+                        if (App.AppConn.Query<cZboziSledovani>(vSQL, new { ID = vSledovani.ID }).FirstOrDefault() == null)
                             App.AppConn.Execute(@"Declare @nIDKlient int
                                    set @nIDKlient = (Select TOP (1) id_klient From Klient Where rtrim(Fak_email) = @Email order by DateLastLogin desc, DateCreated desc, id_klient desc)
 
                                    INSERT INTO dbo.wSledovani (ID_Sledovani, ID_Zbozi, ID_Klient, Datum, Email)
-                                   VALUES (@ID, @ZboziID, @nIDKlient, @Datum, @Email)", vTemp);
+                                   VALUES (@ID, @ZboziID, @nIDKlient, @Datum, @Email)", vSledovani);
                         else
                             App.AppConn.Execute(@"UPDATE dbo.wSledovani
                                     SET ID_Zbozi = @ZboziID, Datum = @Datum, Email = @Email
-                                    WHERE ID_Sledovani = @ID", vTemp);
+                                    WHERE ID_Sledovani = @ID", vSledovani);
 
 
                         vimportovano++;
                         // LastID follows the records received before the first failure, so a
                         // record that failed to save is fetched again on the next run.
-                        if (!vChyba) vIDSem = vTemp.ID;
+                        if (!vChyba) vIDSem = vSledovani.ID;
 
                     }
                     catch (Exception e2)

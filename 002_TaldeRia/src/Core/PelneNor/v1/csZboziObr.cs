@@ -212,7 +212,7 @@ namespace TaldeRia.Core.PelneNor.v1
                 if (lDataRow.Count() == 0)
                     lComm.Parameters.AddWithValue("CRC", 0);
                 else
-                    lComm.Parameters.AddWithValue("CRC", (long)lDataRow[0].Field<long>("CRCPom"));
+                    lComm.Parameters.AddWithValue("CRC", lDataRow[0].Field<long>("CRCPom"));
 
                 lComm.ExecuteNonQuery();
                 lResult = true;

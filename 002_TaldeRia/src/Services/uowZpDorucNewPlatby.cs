@@ -3,7 +3,7 @@ using TaldeRia.Models;
 
 namespace TaldeRia.Services
 {
-    internal class uowZpDorucNewplatby : _uowBase
+    internal class uowZpDorucNewPlatby : _uowBase
     {
         /// <summary>
         /// Exports delivery-to-payment links per eligible shop, gated by a case-insensitive
