@@ -24,7 +24,7 @@ namespace TaldeRia.Core
         {
             /// <summary>
             /// The format arguments pair up with the numbered placeholders: {1}, {3} and {5} are
-            /// the shop ID, {4} is the checksum type, and {2} is the fixed eMustek type that lists
+            /// the shop ID, {4} is the checksum type, and {2} is the eMustek type that lists
             /// delivery methods already sent to this shop.
             /// </summary>
             public csZpDorucNewPlatby(Eshop pEshop) : base(pEshop)
@@ -56,7 +56,7 @@ namespace TaldeRia.Core
                                     dbo.ZpDorucNewPlatby AS ZpDorPl1 ON dataZpDorucPlZmeny.ID_ZpDorucNewPlatby = ZpDorPl1.ID_ZpDorucNewPlatby"
 
                         , _param.BinCheckFields.GetJoinString(pEshop.SupportedBinCheckFields[(byte)_param.BinCheckTyp])
-                        , pEshop.ID, 22, pEshop.ID, (byte)_param.BinCheckTyp, pEshop.ID);
+                        , pEshop.ID, (byte)enBinCheckTyp.ZpDoruc, pEshop.ID, (byte)_param.BinCheckTyp, pEshop.ID);
             }
 
             protected override void ExportOwn()

@@ -77,11 +77,6 @@ namespace TaldeRia.PribeNex
     }
 
     /// <summary>
-    /// The PelneNor/v1 name of an offer attribute (AttributesJson).
-    /// </summary>
-    public class Attribute : PublicApiItemAttributeDto { }
-
-    /// <summary>
     /// One offer image; FileStream goes on the wire as Base64.
     /// </summary>
     public class RenrenorImage

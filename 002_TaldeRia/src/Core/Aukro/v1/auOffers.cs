@@ -608,7 +608,7 @@ namespace TaldeRia.Core.Aukro.v1
             {
                 //nastavit stav aukce
                 WebhookEventItemWonExpired item = JsonConvert.DeserializeObject<WebhookEventItemWonExpired>(_event.EventDetail.ToString());
-                foreach (ExpiredWonItems ii in item.ExpiredWonItems)
+                foreach (OrderItems ii in item.ExpiredWonItems)
                 {
                     int? idAukro = App.AppConn.Query<int?>($"Select ID_Aukro from Aukro Where EntityID = { ii.ItemId }").FirstOrDefault();
                     if (idAukro.HasValue)

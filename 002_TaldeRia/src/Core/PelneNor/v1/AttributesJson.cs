@@ -8,6 +8,6 @@ namespace TaldeRia.Core.PelneNor.v1
     /// </summary>
     internal class AttributesJson
     {
-        public ICollection<Attribute> Attributes { get; set; }
+        public ICollection<PublicApiItemAttributeDto> Attributes { get; set; }
     }
 }

@@ -161,7 +161,7 @@ namespace TaldeRia.Core.PelneNor.v1
                             createData.BoldTitle = r.Field<bool?>("BoldTitle");
 
                             createData.Location = new TaldeRia.PribeNex.Location() { City = r.Field<string>("Loc_City")?.Trim(), CountryCode = r.Field<string>("Loc_CountryCode")?.Trim(), PostCode = r.Field<string>("Loc_PostCode")?.Trim() };
-                            createData.Attributes = new List<TaldeRia.PribeNex.Attribute>();
+                            createData.Attributes = new List<TaldeRia.PribeNex.PublicApiItemAttributeDto>();
 
                             // ReexposeType starts at 0 and is switched to 2 only when AutoExtend
                             // is set.

@@ -92,7 +92,7 @@ namespace TaldeRia.Core.PelneNor.v1
             // _param.Davka and posted together.
             App.Log.AddLog(_param.CaptionExp + string.Format("ke zpracování {0} záznam(ů)", _data.Rows.Count));
             cZbozi item;
-            var List = new List<cZbozi>();
+            var davka = new List<cZbozi>();
             int vRadek = 0;
 
             // Any change at all sets the catalogue generation flag, even if every batch later
@@ -155,7 +155,7 @@ namespace TaldeRia.Core.PelneNor.v1
                     }
 
                     //vše dám do temp Listu
-                    List.Add(item);
+                    davka.Add(item);
                 }
                 catch (Exception e1)
                 {
@@ -165,7 +165,7 @@ namespace TaldeRia.Core.PelneNor.v1
                 finally
                 {
                     // Pokud je v Listu Davka položek anebo se jedná o poslední dávku, pak provést Export přes API
-                    if (List.Count > 0 && ((List.Count == _param.Davka) || (vRadek == _data.Rows.Count)))
+                    if (davka.Count > 0 && ((davka.Count == _param.Davka) || (vRadek == _data.Rows.Count)))
                     {
                         try
                         {
@@ -173,7 +173,7 @@ namespace TaldeRia.Core.PelneNor.v1
                             using (var httpClient = new HttpClient())
                             {
 
-                                var vValueString = new StringContent(JsonConvert.SerializeObject(List), Encoding.UTF8, "application/json");
+                                var vValueString = new StringContent(JsonConvert.SerializeObject(davka), Encoding.UTF8, "application/json");
                                 // The token travels as a content header on the JSON body, not as a
                                 // request header.
                                 vValueString.Headers.Add("token", _eshop.API_token);
@@ -202,7 +202,7 @@ namespace TaldeRia.Core.PelneNor.v1
 
                             // The batch is cleared even when the post fails, so a failed batch is
                             // dropped for this run rather than merged into the next one.
-                            List.Clear();
+                            davka.Clear();
                         }
 
                     }

@@ -57,7 +57,7 @@ namespace TaldeRia.Core.PelneNor.v1
                                             WHERE (Typ = {4}) and (ID_eParametry = {5})) AS dataMustek ON dataZboziHodn.ID_ZboziHodn = dataMustek.Doklad
                         WHERE (dataZboziHodn.ID_ZboziHodn IS NULL) OR
                               (dataMustek.ID_eMustek IS NULL) OR
-                              (dataZboziHodn.Bincheck <> ISNULL(dataMustek.BinCheck, 0))", StringExtension.GetJoinString(_param.BinCheckFields, pEshop.SupportedBinCheckFields[(byte)_param.BinCheckTyp]), vSQLHodnoty, 1, pEshop.ID, (int)_param.BinCheckTyp, pEshop.ID);
+                              (dataZboziHodn.Bincheck <> ISNULL(dataMustek.BinCheck, 0))", StringExtension.GetJoinString(_param.BinCheckFields, pEshop.SupportedBinCheckFields[(byte)_param.BinCheckTyp]), vSQLHodnoty, (int)enBinCheckTyp.Zbozi, pEshop.ID, (int)_param.BinCheckTyp, pEshop.ID);
         }
 
 
@@ -68,7 +68,7 @@ namespace TaldeRia.Core.PelneNor.v1
         {
             App.Log.AddLog(_param.CaptionExp + string.Format("ke zpracování {0} záznam(ů)", _data.Rows.Count));
             cZboziHodn item;
-            var List = new List<cZboziHodn>();
+            var davka = new List<cZboziHodn>();
             int vRadek = 0;
 
             if (_data.Rows.Count > 0)
@@ -103,7 +103,7 @@ namespace TaldeRia.Core.PelneNor.v1
                     }
 
                     //vše dám do temp Listu
-                    List.Add(item);
+                    davka.Add(item);
                 }
                 catch (Exception e1)
                 {
@@ -112,7 +112,7 @@ namespace TaldeRia.Core.PelneNor.v1
                 finally
                 {
                     // Pokud je v Listu Davka položek anebo se jedná o poslední dávku, pak provést Export přes API
-                    if (List.Count > 0 && ((List.Count == _param.Davka) || (vRadek == _data.Rows.Count)))
+                    if (davka.Count > 0 && ((davka.Count == _param.Davka) || (vRadek == _data.Rows.Count)))
                     {
                         try
                         {
@@ -120,7 +120,7 @@ namespace TaldeRia.Core.PelneNor.v1
                             using (var httpClient = new HttpClient())
                             {
 
-                                var vValueString = new StringContent(JsonConvert.SerializeObject(List), Encoding.UTF8, "application/json");
+                                var vValueString = new StringContent(JsonConvert.SerializeObject(davka), Encoding.UTF8, "application/json");
                                 vValueString.Headers.Add("token", _eshop.API_token);
 
                                 HttpResponseMessage response = httpClient.PostAsync(_eshop.API_URL + "/synchronizace/zbozihodn", vValueString).Result;
@@ -147,7 +147,7 @@ namespace TaldeRia.Core.PelneNor.v1
 
                             // The batch is emptied even after a failure, so failed items are not
                             // resent within this run.
-                            List.Clear();
+                            davka.Clear();
                         }
 
                     }

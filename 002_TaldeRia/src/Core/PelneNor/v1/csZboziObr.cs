@@ -44,7 +44,7 @@ namespace TaldeRia.Core.PelneNor.v1
                                                                               WHERE(Typ = {3}) and (ID_eParametry = {4})) AS dataMustek ON
                                             dataZboziObr.ID_ZboziObr = dataMustek.Doklad {5}) AS dataZboziObrZmeny LEFT OUTER JOIN
                                             dbo.ZboziObr AS ZboziObr_1 ON dataZboziObrZmeny.ID_ZboziObr = ZboziObr_1.ID_ZboziObr LEFT OUTER JOIN
-                                            dbo.ZboziObr AS ZboziObr_2 ON dataZboziObrZmeny.ID_ZboziObrDel = ZboziObr_2.ID_ZboziObr", _param.BinCheckFields.GetJoinString(pEshop.SupportedBinCheckFields[(byte)_param.BinCheckTyp]), 1, pEshop.ID, (int)_param.BinCheckTyp, pEshop.ID, ChangeDataFilter);
+                                            dbo.ZboziObr AS ZboziObr_2 ON dataZboziObrZmeny.ID_ZboziObrDel = ZboziObr_2.ID_ZboziObr", _param.BinCheckFields.GetJoinString(pEshop.SupportedBinCheckFields[(byte)_param.BinCheckTyp]), (int)enBinCheckTyp.Zbozi, pEshop.ID, (int)_param.BinCheckTyp, pEshop.ID, ChangeDataFilter);
         }
 
         protected override void ExportOwn()
